@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace TalronorHost
+{
+    // Lo que hace el juego con el cargador de mods: carpeta BepInEx, plug-ins cargados y la escena del juego.
+    public static class GameHost
+    {
+        public static bool Started { get; private set; }
+        public static string Root { get; private set; }
+
+        // Las partes del build: las assemblies TALRONOR.* junto al anfitrión, más el plug-in de sincronización.
+        public static IEnumerable<Assembly> PartAssemblies()
+        {
+            yield return typeof(ConditionalConfigSync.ConfigSync).Assembly;
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "TALRONOR.*.dll").OrderBy(f => f, StringComparer.Ordinal))
+                yield return Assembly.Load(AssemblyName.GetAssemblyName(file));
+        }
+
+        public static void Start(string workDir, bool dedicated)
+        {
+            if (Started)
+                return;
+            Started = true;
+            Root = Path.GetFullPath(workDir);
+            Paths.SetRoot(Path.Combine(Root, "BepInEx"));
+            Application.isBatchMode = dedicated;
+            SystemInfo.graphicsDeviceType = dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.OpenGLCore;
+            ZNet.m_isServer = true;
+            ZNet.m_isDedicated = dedicated;
+
+            Chainloader.Load(PartAssemblies());
+            Frames.Run();
+
+            // La escena del juego: red (servidor), consola.
+            new GameObject("_NetScene").AddComponent<ZNet>();
+            new GameObject("Console").AddComponent<global::Console>();
+            Frames.Run(3);
+        }
+
+        // Una línea de consola; devuelve lo que el juego escribió en respuesta.
+        public static List<string> Run(string line)
+        {
+            var console = global::Console.instance;
+            int before = console.m_chatBuffer.Count;
+            console.TryRunCommand(line);
+            Frames.Run();
+            return console.m_chatBuffer.Skip(before).ToList();
+        }
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in of the game's inventory screen: the fields the parts' UI helpers read.
+using TMPro;
+using UnityEngine;
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public RectTransform m_player;
+    public InventoryGrid m_playerGrid;
+    public TMP_Text m_playerName;
+    public TMP_Text m_armor;
+
+    public void Awake() => instance = this;
+}
+
+public class InventoryGrid : MonoBehaviour
+{
+    public RectTransform m_gridRoot;
+}

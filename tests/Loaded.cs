@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using TalronorHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TALRONOR.Tests
+{
+    // Las partes se cargan una vez por ejecución, como en el anfitrión (servidor anfitrión, no dedicado).
+    public sealed class Loaded : ILogListener
+    {
+        static readonly object s_lock = new object();
+        static Loaded s_instance;
+        public readonly List<LogEventArgs> Logs = new List<LogEventArgs>();
+
+        public static Loaded Instance
+        {
+            get
+            {
+                lock (s_lock)
+                {
+                    if (s_instance == null)
+                    {
+                        s_instance = new Loaded();
+                        Logger.Listeners.Add(s_instance);
+                        string dir = Path.Combine(Path.GetTempPath(), "talronor-tests-" + Guid.NewGuid().ToString("N"));
+                        GameHost.Start(dir, dedicated: false);
+                    }
+                    return s_instance;
+                }
+            }
+        }
+
+        public void LogEvent(object sender, LogEventArgs e)
+        {
+            lock (Logs)
+                Logs.Add(e);
+        }
+
+        public List<string> LogsSince(int mark, LogLevel level)
+        {
+            lock (Logs)
+                return Logs.Skip(mark).Where(e => (e.Level & level) != 0).Select(e => e.Data?.ToString()).ToList();
+        }
+
+        public int Mark
+        {
+            get { lock (Logs) return Logs.Count; }
+        }
+    }
+}
