@@ -32,14 +32,14 @@ namespace TalronorHost
             Paths.SetRoot(Path.Combine(Root, "BepInEx"));
             Application.isBatchMode = dedicated;
             SystemInfo.graphicsDeviceType = dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.OpenGLCore;
-            ZNet.m_isServer = true;
-            ZNet.m_isDedicated = dedicated;
 
             Chainloader.Load(PartAssemblies());
             Frames.Run();
 
             // La escena del juego: red (servidor), consola.
-            new GameObject("_NetScene").AddComponent<ZNet>();
+            ZNet net = new GameObject("_NetScene").AddComponent<ZNet>();
+            net.m_isServer = true;
+            net.m_isDedicated = dedicated;
             new GameObject("Console").AddComponent<global::Console>();
             Frames.Run(3);
         }

@@ -53,3 +53,31 @@ namespace TALRONOR.Tests
         }
     }
 }
+
+namespace TALRONOR.Tests
+{
+    using UnityEngine;
+
+    public static class Net
+    {
+        // Un cliente que se conecta al servidor del proceso; el proceso sigue siendo el servidor.
+        public static ZNet ConnectClient(string playerName, float bandwidth = 256 * 1024)
+        {
+            ZNet server = ZNet.instance;
+            ZNet client = new GameObject("client " + playerName).AddComponent<ZNet>();
+            client.m_isServer = false;
+            client.m_playerName = playerName;
+            server.MakeCurrent();
+            ZNetPeer toServer = client.Connect(server);
+            ((LoopbackSocket)server.m_peers[server.m_peers.Count - 1].m_socket).m_bandwidth = bandwidth;
+            Frames.Run(4);
+            return client;
+        }
+
+        public static void Drop(ZNet client)
+        {
+            Object.Destroy(client.gameObject);
+            Frames.Run(2);
+        }
+    }
+}
