@@ -128,19 +128,8 @@ public class ZRpc
         while ((pkg = m_socket.Recv()) != null)
         {
             int hash = pkg.ReadInt();
-            if (!m_functions.TryGetValue(hash, out var f))
-                continue;
-            var args = new List<object> { this };
-            foreach (Type t in f.types)
-                args.Add(ZRpcArgs.Read(pkg, t));
-            try
-            {
-                f.handler.DynamicInvoke(args.ToArray());
-            }
-            catch (TargetInvocationException e)
-            {
-                Debug.LogException(e.InnerException ?? e);
-            }
+            if (m_functions.TryGetValue(hash, out var f))
+                ZRpcArgs.Call(f.handler, f.types, this, pkg);
         }
         return IsConnected();
     }
@@ -148,6 +137,22 @@ public class ZRpc
 
 public static class ZRpcArgs
 {
+    // Lee los argumentos del paquete y llama al manejador con el primero dado (el ZRpc o el remitente).
+    public static void Call(Delegate handler, Type[] types, object first, ZPackage pkg)
+    {
+        var args = new List<object> { first };
+        foreach (Type t in types)
+            args.Add(Read(pkg, t));
+        try
+        {
+            handler.DynamicInvoke(args.ToArray());
+        }
+        catch (TargetInvocationException e)
+        {
+            Debug.LogException(e.InnerException ?? e);
+        }
+    }
+
     public static void Write(ZPackage pkg, object p)
     {
         switch (p)
@@ -456,18 +461,7 @@ public class ZRoutedRpc
         pkg.ReadLong();
         int hash = pkg.ReadInt();
         ZPackage args = pkg.ReadPackage();
-        if (!m_functions.TryGetValue(hash, out var f))
-            return;
-        var list = new List<object> { sender };
-        foreach (Type t in f.types)
-            list.Add(ZRpcArgs.Read(args, t));
-        try
-        {
-            f.handler.DynamicInvoke(list.ToArray());
-        }
-        catch (TargetInvocationException e)
-        {
-            Debug.LogException(e.InnerException ?? e);
-        }
+        if (m_functions.TryGetValue(hash, out var f))
+            ZRpcArgs.Call(f.handler, f.types, sender, args);
     }
 }
