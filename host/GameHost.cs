@@ -14,6 +14,8 @@ namespace TalronorHost
     {
         public static bool Started { get; private set; }
         public static string Root { get; private set; }
+        /// <summary>The process's own server (listen host or dedicated).</summary>
+        public static ZNet Server { get; private set; }
 
         // Las partes del build: las assemblies TALRONOR.* junto al anfitrión, más el plug-in de sincronización.
         public static IEnumerable<Assembly> PartAssemblies()
@@ -37,9 +39,9 @@ namespace TalronorHost
             Frames.Run();
 
             // La escena del juego: red (servidor), consola.
-            ZNet net = new GameObject("_NetScene").AddComponent<ZNet>();
-            net.m_isServer = true;
-            net.m_isDedicated = dedicated;
+            Server = new GameObject("_NetScene").AddComponent<ZNet>();
+            Server.m_isServer = true;
+            Server.m_isDedicated = dedicated;
             new GameObject("Console").AddComponent<global::Console>();
             Frames.Run(3);
         }

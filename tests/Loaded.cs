@@ -70,7 +70,7 @@ namespace TALRONOR.Tests
             server.MakeCurrent();
             ZNetPeer toServer = client.Connect(server);
             ((LoopbackSocket)server.m_peers[server.m_peers.Count - 1].m_socket).m_bandwidth = bandwidth;
-            Frames.Run(4);
+            Frames.Run(10);
             return client;
         }
 

@@ -125,6 +125,7 @@ namespace TALRONOR.Tests
 
             ZNet other = Net.ConnectClient("Fer");
             NetPlugin.Enabled.Value = false;
+            GameHost.Run("talronor_net reset");
             AddZdos(3, 10);
             Frames.Run(5);
             Assert.True(other.m_zdoMan.m_objectsByID.Count >= 3);

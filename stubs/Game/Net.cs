@@ -61,13 +61,13 @@ public sealed class LoopbackSocket : ISocket
     public void Deliver()
     {
         m_allowance += m_bandwidth * Time.deltaTime;
-        while (m_sendQueue.Count > 0 && IsConnected() && (m_sendQueue.Peek().Length <= m_allowance || m_allowance >= m_bandwidth * Time.deltaTime))
+        while (m_sendQueue.Count > 0 && IsConnected() && m_allowance > 0f)
         {
             byte[] data = m_sendQueue.Dequeue();
             m_allowance -= data.Length;
             m_other.m_received.Enqueue(new ZPackage(data));
         }
-        if (m_sendQueue.Count == 0)
+        if (m_sendQueue.Count == 0 && m_allowance > 0f)
             m_allowance = 0f;
     }
 }
@@ -243,6 +243,13 @@ public class ZNet : MonoBehaviour
     public ZDOMan m_zdoMan;
     public ZRoutedRpc m_routedRpc;
     public string m_playerName = "Jugador";
+    public string m_serverName = string.Empty;
+    public RectTransform m_passwordDialog;
+    public static string m_serverHost = string.Empty;
+    public static int m_serverHostPort;
+    public static string m_serverString = string.Empty;
+    /// <summary>The servers of this process, by the address a client joins them with.</summary>
+    public static readonly Dictionary<string, ZNet> s_listening = new Dictionary<string, ZNet>();
 
     public void Awake()
     {
@@ -265,6 +272,25 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault(p => p.m_server);
     public long GetUID() => m_zdoMan.m_sessionID;
+    public static string GetServerString(bool includeBackend = true) => m_serverString;
+    public bool InPasswordDialog() => m_passwordDialog != null && m_passwordDialog.gameObject.activeSelf;
+
+    // Este servidor acepta conexiones en la dirección dada.
+    public void Listen(string address, string serverName)
+    {
+        m_serverName = serverName;
+        s_listening[address] = this;
+    }
+
+    // El cliente se conecta a la dirección de m_serverString; sin servidor allí, falla la conexión.
+    public void ConnectToServerString()
+    {
+        if (s_listening.TryGetValue(m_serverString, out ZNet server) && server != null)
+            Connect(server);
+        else
+            m_connectionStatus = ConnectionStatus.ErrorConnectFailed;
+    }
+
     public static ConnectionStatus GetConnectionStatus() => instance != null && instance.m_isServer ? ConnectionStatus.Connected : m_connectionStatus;
 
     public void Update()
@@ -295,6 +321,7 @@ public class ZNet : MonoBehaviour
         m_peers.Add(peer);
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         peer.m_rpc.Register<int>("Disconnect", (rpc, _) => Disconnect(peer));
+        peer.m_rpc.Register<int>("Error", (rpc, error) => m_connectionStatus = (ConnectionStatus)error);
         if (m_isServer)
             peer.m_rpc.Register("ServerHandshake", rpc => RPC_ServerHandshake(rpc, string.Empty));
         else
@@ -315,7 +342,19 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ClientHandshake(ZRpc rpc, bool needPassword, string serverPasswordSalt)
     {
-        SendPeerInfo(rpc, string.Empty);
+        if (needPassword && m_passwordDialog != null)
+            m_passwordDialog.gameObject.SetActive(true);
+        else
+            SendPeerInfo(rpc, string.Empty);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnPasswordEntered(string pwd)
+    {
+        m_passwordDialog?.gameObject.SetActive(false);
+        ZNetPeer server = GetServerPeer();
+        if (server != null)
+            SendPeerInfo(server.m_rpc, pwd);
     }
 
     public void SendPeerInfo(ZRpc rpc, string password)

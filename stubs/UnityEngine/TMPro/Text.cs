@@ -19,7 +19,23 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; }
         public bool enableWordWrapping { get; set; } = true;
         public bool richText { get; set; } = true;
+        public bool enableAutoSizing { get; set; }
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public TextOverflowModes overflowMode { get; set; }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+}
+
+namespace TMPro
+{
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Truncate = 3 }
+
+    public class TMP_InputField : Selectable
+    {
+        public string text { get; set; } = string.Empty;
+        public int caretPosition { get; set; }
+        public void MoveTextEnd(bool shift) => caretPosition = text.Length;
+    }
 }
