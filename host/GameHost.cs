@@ -38,10 +38,17 @@ namespace TalronorHost
             Chainloader.Load(PartAssemblies());
             Frames.Run();
 
-            // La escena del juego: red (servidor), consola.
+            // La escena del juego: red (servidor), mundo, interfaz y consola.
             Server = new GameObject("_NetScene").AddComponent<ZNet>();
             Server.m_isServer = true;
             Server.m_isDedicated = dedicated;
+            var main = new GameObject("_GameMain");
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<RandEventSystem>();
+            main.AddComponent<Game>();
+            var gui = new GameObject("_GameMain/GUI");
+            gui.AddComponent<MessageHud>();
+            gui.AddComponent<TextInput>();
             new GameObject("Console").AddComponent<global::Console>();
             Frames.Run(3);
         }

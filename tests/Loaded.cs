@@ -68,9 +68,9 @@ namespace TALRONOR.Tests
             client.m_isServer = false;
             client.m_playerName = playerName;
             server.MakeCurrent();
-            ZNetPeer toServer = client.Connect(server);
-            ((LoopbackSocket)server.m_peers[server.m_peers.Count - 1].m_socket).m_bandwidth = bandwidth;
+            client.Connect(server);
             Frames.Run(10);
+            ((LoopbackSocket)server.m_peers[server.m_peers.Count - 1].m_socket).m_bandwidth = bandwidth;
             return client;
         }
 
@@ -79,5 +79,24 @@ namespace TALRONOR.Tests
             Object.Destroy(client.gameObject);
             Frames.Run(2);
         }
+    }
+}
+
+namespace TALRONOR.Tests
+{
+    using UnityEngine;
+
+    public static class World
+    {
+        // El jugador local de este proceso (entrada de las pruebas).
+        public static Player LocalPlayer(Vector3 position = default)
+        {
+            var player = new GameObject("Player").AddComponent<Player>();
+            player.transform.position = position;
+            Player.m_localPlayer = player;
+            return player;
+        }
+
+        public static string LastMessage() => MessageHud.instance.m_shown.Count == 0 ? null : MessageHud.instance.m_shown[MessageHud.instance.m_shown.Count - 1];
     }
 }

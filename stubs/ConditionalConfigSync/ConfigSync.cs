@@ -4,11 +4,38 @@ using System;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 
 namespace ConditionalConfigSync
 {
     [BepInPlugin("_shudnal.ConditionalConfigSync", "ConditionalConfigSync", "1.0.0")]
-    public sealed class ConditionalConfigSyncPlugin : BaseUnityPlugin { }
+    public sealed class ConditionalConfigSyncPlugin : BaseUnityPlugin
+    {
+        void Awake() => new Harmony("_shudnal.ConditionalConfigSync").PatchAll(typeof(ConditionalConfigSyncPlugin).Assembly);
+
+        // Cada conexión escucha los valores del servidor.
+        [HarmonyPatch(typeof(ZNet), nameof(ZNet.OnNewConnection))]
+        static class NewConnectionPatch
+        {
+            static void Postfix(ZNet __instance, ZNetPeer peer)
+            {
+                if (!__instance.IsServer())
+                    peer.m_rpc.Register<ZPackage>("ConfigSync", (rpc, pkg) => ConfigSync.Receive(pkg));
+            }
+        }
+
+        // El servidor manda todos los valores al cliente que acaba de entrar.
+        [HarmonyPatch(typeof(ZNet), nameof(ZNet.RPC_PeerInfo))]
+        static class PeerInfoPatch
+        {
+            static void Postfix(ZNet __instance, ZRpc rpc)
+            {
+                ZNetPeer peer = __instance.GetPeer(rpc);
+                if (__instance.IsServer() && peer != null && peer.IsReady())
+                    ConfigSync.SendAll(__instance, peer);
+            }
+        }
+    }
 
     public class ConfigSync
     {
@@ -40,7 +67,70 @@ namespace ConditionalConfigSync
         public ConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
             m_entries.Add(configEntry);
+            configEntry.SettingChanged += (s, e) => Broadcast();
             return configEntry;
+        }
+
+        // Un cambio en el servidor llega a todos los clientes conectados.
+        internal void Broadcast()
+        {
+            ZNet net = ZNet.instance;
+            if (net == null || !net.IsServer())
+                return;
+            foreach (ZNetPeer peer in net.GetPeers())
+                if (peer.IsReady())
+                    SendAll(net, peer);
+        }
+
+        internal static void SendAll(ZNet net, ZNetPeer peer)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(s_all.Count);
+            foreach (ConfigSync sync in s_all)
+            {
+                pkg.Write(sync.Name);
+                pkg.Write(net.IsAdmin(peer.m_socket.GetHostName()));
+                pkg.Write(sync.m_entries.Count);
+                foreach (ConfigEntryBase entry in sync.m_entries)
+                {
+                    pkg.Write(entry.Definition.Section);
+                    pkg.Write(entry.Definition.Key);
+                    pkg.Write(entry.GetSerializedValue());
+                }
+                pkg.Write(sync.m_values.Count);
+                foreach (CustomSyncedValueBase value in sync.m_values)
+                {
+                    pkg.Write(value.Identifier);
+                    pkg.Write(TomlTypeConverter.ConvertToString(value.BoxedValue, value.ValueType));
+                }
+            }
+            peer.m_rpc.Invoke("ConfigSync", pkg);
+        }
+
+        internal static void Receive(ZPackage pkg)
+        {
+            int syncs = pkg.ReadInt();
+            for (int i = 0; i < syncs; i++)
+            {
+                ConfigSync sync = s_all.Find(s => s.Name == pkg.ReadString());
+                bool admin = pkg.ReadBool();
+                var entries = new Dictionary<ConfigDefinition, string>();
+                for (int n = pkg.ReadInt(); n > 0; n--)
+                    entries[new ConfigDefinition(pkg.ReadString(), pkg.ReadString())] = pkg.ReadString();
+                var values = new Dictionary<string, string>();
+                for (int n = pkg.ReadInt(); n > 0; n--)
+                    values[pkg.ReadString()] = pkg.ReadString();
+                if (sync == null)
+                    continue;
+                sync.IsAdmin = admin;
+                foreach (ConfigEntryBase entry in sync.m_entries)
+                    if (entries.TryGetValue(entry.Definition, out string text))
+                        entry.SetSerializedValue(text);
+                foreach (CustomSyncedValueBase value in sync.m_values)
+                    if (values.TryGetValue(value.Identifier, out string text))
+                        value.BoxedValue = TomlTypeConverter.ConvertToValue(text, value.ValueType);
+                sync.MarkReceived();
+            }
         }
 
         public ConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig)
@@ -64,6 +154,7 @@ namespace ConditionalConfigSync
         {
             Identifier = identifier;
             configSync.m_values.Add(this);
+            ValueChanged += configSync.Broadcast;
         }
         public string Identifier { get; }
         public event Action ValueChanged;

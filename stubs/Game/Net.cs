@@ -273,6 +273,10 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault(p => p.m_server);
     public long GetUID() => m_zdoMan.m_sessionID;
     public static string GetServerString(bool includeBackend = true) => m_serverString;
+    public static World World { get; set; } = new World();
+    /// <summary>Ids of the server's admins (the adminlist).</summary>
+    public List<string> m_adminList = new List<string>();
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public bool InPasswordDialog() => m_passwordDialog != null && m_passwordDialog.gameObject.activeSelf;
 
     // Este servidor acepta conexiones en la dirección dada.

@@ -19,11 +19,33 @@ public class Character : MonoBehaviour
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 }
 
-public class Humanoid : Character { }
+public class Humanoid : Character
+{
+    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    public Inventory GetInventory() => m_inventory;
+}
 
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+
+    public bool IsTeleportable(bool allowAllItems = false) => allowAllItems || m_inventory.IsTeleportable();
+
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        transform.position = pos;
+        transform.rotation = rot;
+        return true;
+    }
+
+    // Coloca una copia de la pieza delante del jugador.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool TryPlacePiece(Piece piece)
+    {
+        GameObject placed = Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
+        placed.SetActive(true);
+        return true;
+    }
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {

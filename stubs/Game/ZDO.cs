@@ -20,6 +20,21 @@ public class ZDO
         DataRevision++;
     }
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
+    public Quaternion m_rotation = Quaternion.identity;
+    readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
+    public Quaternion GetRotation() => m_rotation;
+    public void SetRotation(Quaternion rot)
+    {
+        m_rotation = rot;
+        DataRevision++;
+    }
+    public int GetPrefab() => GetInt("prefab");
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target)
+    {
+        m_connections[type] = target;
+        DataRevision++;
+    }
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos)
     {
@@ -72,6 +87,14 @@ public class ZDO
         pkg.Write(m_owner);
         pkg.Write(DataRevision);
         pkg.Write(m_position);
+        pkg.Write(m_rotation.eulerAngles);
+        pkg.Write(m_connections.Count);
+        foreach (KeyValuePair<ZDOExtraData.ConnectionType, ZDOID> c in m_connections)
+        {
+            pkg.Write((int)c.Key);
+            pkg.Write(c.Value.UserID);
+            pkg.Write(c.Value.ID);
+        }
         pkg.Write(m_data.Count);
         foreach (KeyValuePair<int, object> kv in m_data)
         {
@@ -128,6 +151,15 @@ public class ZDOMan
     }
 
     public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
+
+    public List<ZDO> GetPortalList()
+    {
+        var list = new List<ZDO>();
+        foreach (ZDO zdo in m_objectsByID.Values)
+            if (Game.instance != null && Game.instance.PortalPrefabHash.Contains(zdo.GetPrefab()))
+                list.Add(zdo);
+        return list;
+    }
 
     public void AddPeer(ZNetPeer netPeer)
     {
@@ -190,6 +222,9 @@ public class ZDOMan
             zdo.SetOwner(body.ReadLong());
             uint rev = body.ReadUInt();
             zdo.m_position = body.ReadVector3();
+            zdo.m_rotation = Quaternion.Euler(body.ReadVector3());
+            for (int c = body.ReadInt(); c > 0; c--)
+                zdo.SetConnection((ZDOExtraData.ConnectionType)body.ReadInt(), new ZDOID(body.ReadLong(), body.ReadUInt()));
             int n = body.ReadInt();
             for (int j = 0; j < n; j++)
             {

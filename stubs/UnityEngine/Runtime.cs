@@ -115,3 +115,15 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
 }
+
+namespace UnityEngine
+{
+    public static class Random
+    {
+        static System.Random s_random = new System.Random(12345);
+        public static void InitState(int seed) => s_random = new System.Random(seed);
+        public static int Range(int min, int max) => max <= min ? min : s_random.Next(min, max);
+        public static float Range(float min, float max) => min + (float)s_random.NextDouble() * (max - min);
+        public static float value => (float)s_random.NextDouble();
+    }
+}

@@ -1,0 +1,79 @@
+// Stand-in of the game's world state: global keys, events, the world's player history, platform ids.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Splatform
+{
+    public struct PlatformUserID : IEquatable<PlatformUserID>
+    {
+        public string m_platform, m_userID;
+        public PlatformUserID(string platform, string userID) { m_platform = platform; m_userID = userID; }
+        public static bool operator ==(PlatformUserID a, PlatformUserID b) => a.Equals(b);
+        public static bool operator !=(PlatformUserID a, PlatformUserID b) => !a.Equals(b);
+        public bool Equals(PlatformUserID o) => m_platform == o.m_platform && m_userID == o.m_userID;
+        public override bool Equals(object o) => o is PlatformUserID p && Equals(p);
+        public override int GetHashCode() => HashCode.Combine(m_platform, m_userID);
+        public override string ToString() => m_platform + "_" + m_userID;
+    }
+}
+
+public class UserInfo
+{
+    public Splatform.PlatformUserID UserId;
+    /// <summary>The user playing in this process.</summary>
+    public static UserInfo s_localUser = new UserInfo { UserId = new Splatform.PlatformUserID("Steam", "1") };
+    public static UserInfo GetLocalUser() => s_localUser;
+}
+
+public class PlayerHistoryEntry
+{
+    public Splatform.PlatformUserID m_id;
+    public PlayerHistoryEntry(Splatform.PlatformUserID id) { m_id = id; }
+}
+
+public class World
+{
+    public string m_name = "mundo";
+    public List<PlayerHistoryEntry> m_playerHistory = new List<PlayerHistoryEntry>();
+}
+
+public enum GlobalKeys { noportals, portals_blocked, NoMap }
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    readonly Dictionary<GlobalKeys, float> m_globalKeys = new Dictionary<GlobalKeys, float>();
+
+    public void Awake() => instance = this;
+
+    public void SetGlobalKey(GlobalKeys key, float value = 0f) => m_globalKeys[key] = value;
+    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key);
+    public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.ContainsKey(key);
+    public bool GetGlobalKey(GlobalKeys key, out float value) => m_globalKeys.TryGetValue(key, out value);
+}
+
+public class RandomEvent
+{
+    public string m_name;
+}
+
+public class RandEventSystem : MonoBehaviour
+{
+    public static RandEventSystem instance;
+    public RandomEvent m_bossEvent;
+
+    public void Awake() => instance = this;
+    public RandomEvent GetBossEvent() => m_bossEvent;
+}
+
+public static class Utils
+{
+    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
+    public static string GetPrefabName(string name)
+    {
+        int i = name.IndexOf('(');
+        return (i >= 0 ? name.Substring(0, i) : name).Trim();
+    }
+}
