@@ -46,6 +46,8 @@ namespace TalronorHost
             main.AddComponent<ZoneSystem>();
             main.AddComponent<RandEventSystem>();
             main.AddComponent<Game>();
+            main.AddComponent<ObjectDB>();
+            main.AddComponent<ZNetScene>();
             var gui = new GameObject("_GameMain/GUI");
             gui.AddComponent<MessageHud>();
             gui.AddComponent<TextInput>();

@@ -18,6 +18,7 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public bool m_teleportable = true;
             public float m_weight = 1f;
+            public bool m_questItem;
         }
 
         public SharedData m_shared = new SharedData();

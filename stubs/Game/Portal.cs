@@ -109,6 +109,19 @@ public class Game : MonoBehaviour
     public HashSet<int> PortalPrefabHash = new HashSet<int>();
     readonly HashSet<ZDOID> m_connecting = new HashSet<ZDOID>();
     public Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
+    /// <summary>The world's Resources modifier.</summary>
+    public static float m_resourceRate = 1f;
+    public List<ItemDrop.ItemData.ItemType> m_nonScaledDropTypes = new List<ItemDrop.ItemData.ItemType> { ItemDrop.ItemData.ItemType.Trophy, ItemDrop.ItemData.ItemType.Fish };
+
+    // Cantidad de un drop con el modificador de Recursos del mundo.
+    public static int ScaleByResourceRate(int amount, bool dontScale) => dontScale ? amount : Mathf.RoundToInt(amount * m_resourceRate);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static int ScaleDrops(ItemDrop.ItemData data, int amount)
+    {
+        bool nonScaled = instance != null && instance.m_nonScaledDropTypes.Contains(data.m_shared.m_itemType);
+        return ScaleByResourceRate(amount, nonScaled);
+    }
 
     public void Awake() => instance = this;
 

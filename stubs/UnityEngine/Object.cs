@@ -358,17 +358,20 @@ namespace UnityEngine
             m_awoken = m_started = m_isEnabledCalled = false;
         }
 
-        internal override void Created()
-        {
-            m_awoken = true;
-            Messages.Send(this, "Awake");
-            ActiveChanged();
-        }
+        // Awake al crearse, o al activarse si el objeto estaba inactivo (como en Unity).
+        internal override void Created() => ActiveChanged();
 
         internal void ActiveChanged()
         {
+            if (!m_awoken)
+            {
+                if (gameObject == null || !gameObject.activeInHierarchy)
+                    return;
+                m_awoken = true;
+                Messages.Send(this, "Awake");
+            }
             bool now = isActiveAndEnabled;
-            if (now == m_isEnabledCalled || !m_awoken)
+            if (now == m_isEnabledCalled)
                 return;
             m_isEnabledCalled = now;
             Messages.Send(this, now ? "OnEnable" : "OnDisable");

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using BepInEx.Logging;
 using UnityEngine;
-using TALRONOR.Drops.Configuration;
 
 namespace TALRONOR.Drops.Categories;
 
