@@ -22,7 +22,8 @@ namespace TalronorHost
         {
             yield return typeof(ConditionalConfigSync.ConfigSync).Assembly;
             foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "TALRONOR.*.dll").OrderBy(f => f, StringComparer.Ordinal))
-                yield return Assembly.Load(AssemblyName.GetAssemblyName(file));
+                if (!file.EndsWith(".Tests.dll", StringComparison.Ordinal))
+                    yield return Assembly.Load(AssemblyName.GetAssemblyName(file));
         }
 
         public static void Start(string workDir, bool dedicated)

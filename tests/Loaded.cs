@@ -29,6 +29,8 @@ namespace TALRONOR.Tests
                         Logger.Listeners.Add(s_instance);
                         string dir = Path.Combine(Path.GetTempPath(), "talronor-tests-" + Guid.NewGuid().ToString("N"));
                         GameHost.Start(dir, dedicated: false);
+                        // Otro mod cargado junto a las partes (entrada de las pruebas de Locks).
+                        BepInEx.Bootstrap.Chainloader.Load(new[] { typeof(Loaded).Assembly });
                     }
                     return s_instance;
                 }

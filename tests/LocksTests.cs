@@ -28,8 +28,6 @@ namespace TALRONOR.Tests
         public static TargetPlugin Load()
         {
             _ = Loaded.Instance;
-            if (Instance == null)
-                Chainloader.Load(new[] { typeof(TargetPlugin).Assembly });
             return Instance;
         }
     }

@@ -16,15 +16,21 @@ namespace BepInEx
             this.GUID = GUID;
             this.Name = Name;
             this.Version = TryParse(Version);
-            VersionExtra = Version;
+            VersionExtra = Version.Substring(Math.Min(Version.Length, this.Version.ToString().Length));
         }
         public string GUID { get; }
         public string Name { get; }
         public System.Version Version { get; }
-        /// <summary>The version text as written (it may carry more than System.Version reads).</summary>
+        /// <summary>What the version text carries after the numbers System.Version reads (e.g. "-beta").</summary>
         public string VersionExtra { get; }
 
-        static System.Version TryParse(string text) => System.Version.TryParse(text, out System.Version v) ? v : new System.Version(0, 0);
+        static System.Version TryParse(string text)
+        {
+            int end = 0;
+            while (end < text.Length && (char.IsDigit(text[end]) || text[end] == '.'))
+                end++;
+            return System.Version.TryParse(text.Substring(0, end).TrimEnd('.'), out System.Version v) ? v : new System.Version(0, 0);
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

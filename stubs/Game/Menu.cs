@@ -105,6 +105,8 @@ public class FejdStartup : MonoBehaviour
     public int m_profileIndex;
     public ServerJoinData m_joinServer;
     public ServerJoinData m_queuedJoinServer;
+    public GameObject m_connectionFailedPanel;
+    public TMPro.TMP_Text m_connectionFailedError;
 
     public void Awake() => instance = this;
 
@@ -118,6 +120,16 @@ public class FejdStartup : MonoBehaviour
     {
         if (instance == this)
             instance = null;
+    }
+
+    // De vuelta al menú tras una conexión fallida: el panel con el motivo.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowConnectError(ZNet.ConnectionStatus statusOverride = ZNet.ConnectionStatus.None)
+    {
+        ZNet.ConnectionStatus status = statusOverride != ZNet.ConnectionStatus.None ? statusOverride : ZNet.GetConnectionStatus();
+        m_connectionFailedPanel?.SetActive(true);
+        if (m_connectionFailedError != null)
+            m_connectionFailedError.text = status == ZNet.ConnectionStatus.ErrorVersion ? Localization.instance.Localize("$error_incompatibleversion") : status.ToString();
     }
 
     public void OnStartGame()

@@ -236,7 +236,7 @@ public class ZNet : MonoBehaviour
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull, ErrorPlatformExcluded, ErrorCrossplayPrivilege, ErrorKicked }
 
     public static ZNet instance;
-    static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
+    public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
     public bool m_isServer = true;
     public bool m_isDedicated;
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();

@@ -225,7 +225,7 @@ namespace TALRONOR.Guard.Admission
             }
         }
 
-        public static Version ParseVersion(string s)
+        public static System.Version ParseVersion(string s)
         {
             if (string.IsNullOrEmpty(s)) return null;
             var t = s.Trim();
@@ -243,7 +243,7 @@ namespace TALRONOR.Guard.Admission
                 int v; if (!int.TryParse(parts[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out v) || v < 0) return null;
                 nums[i] = v;
             }
-            return new Version(nums[0], nums[1], nums[2], nums[3]);
+            return new System.Version(nums[0], nums[1], nums[2], nums[3]);
         }
 
         public static bool VersionSatisfies(string actual, string expected, VersionMode mode)
