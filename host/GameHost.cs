@@ -52,7 +52,16 @@ namespace TalronorHost
             var gui = new GameObject("_GameMain/GUI");
             gui.AddComponent<MessageHud>();
             gui.AddComponent<TextInput>();
+            gui.AddComponent<Hud>();
+            gui.AddComponent<TextViewer>();
+            gui.AddComponent<Chat>();
             new GameObject("Console").AddComponent<global::Console>();
+            if (!dedicated)
+            {
+                // Un anfitrión juega: cámara del juego y jugador local.
+                new GameObject("Main Camera").AddComponent<GameCamera>();
+                Game.instance.SpawnPlayer(Vector3.zero);
+            }
             Frames.Run(3);
         }
 

@@ -95,7 +95,7 @@ namespace TALRONOR.Tests
         {
             var player = new GameObject("Player").AddComponent<Player>();
             player.transform.position = position;
-            Player.m_localPlayer = player;
+            player.SetLocalPlayer();
             return player;
         }
 

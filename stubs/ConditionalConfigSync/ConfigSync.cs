@@ -24,6 +24,18 @@ namespace ConditionalConfigSync
             }
         }
 
+        // Al cerrar la sesión de un cliente, la próxima vuelve a esperar los valores del servidor.
+        [HarmonyPatch(typeof(ZNet), nameof(ZNet.OnDestroy))]
+        static class DestroyPatch
+        {
+            static void Postfix(ZNet __instance)
+            {
+                if (!__instance.IsServer())
+                    foreach (ConfigSync sync in ConfigSync.s_all)
+                        sync.m_receivedFromServer = false;
+            }
+        }
+
         // El servidor manda todos los valores al cliente que acaba de entrar.
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.RPC_PeerInfo))]
         static class PeerInfoPatch
@@ -43,7 +55,7 @@ namespace ConditionalConfigSync
         internal readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
         internal readonly List<CustomSyncedValueBase> m_values = new List<CustomSyncedValueBase>();
         internal ConfigEntryBase m_lockingEntry;
-        bool m_receivedFromServer;
+        internal bool m_receivedFromServer;
 
         public ConfigSync(string name)
         {

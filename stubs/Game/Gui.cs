@@ -10,7 +10,11 @@ public class InventoryGui : MonoBehaviour
     public TMP_Text m_playerName;
     public TMP_Text m_armor;
 
+    public bool m_open;
+
     public void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.m_open;
 }
 
 public class InventoryGrid : MonoBehaviour

@@ -1,5 +1,8 @@
-// Stand-in of the game's characters and the local player: what the parts read and call.
+// Stand-in of the game's characters and the local player: body state, input fed through
+// SetControls/SetMouseLook, movement, damage, and the build raycasts.
+using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class MessageHud : MonoBehaviour
@@ -16,7 +19,40 @@ public class MessageHud : MonoBehaviour
 
 public class Character : MonoBehaviour
 {
+    public float m_health = 100f;
+    public Transform m_eye;
+    public Action<float, Character> m_onDamaged;
+
+    public virtual void Awake()
+    {
+        if (m_eye == null)
+        {
+            m_eye = new GameObject("EyePos").transform;
+            m_eye.SetParent(transform, false);
+            m_eye.localPosition = Vector3.up * 1.6f;
+        }
+    }
+
+    public bool IsDead() => m_health <= 0f;
+    public static bool InInterior(Vector3 position) => false;
+
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+
+    // Un golpe recibido: baja la salud, avisa a m_onDamaged y muere al llegar a cero.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (IsDead())
+            return;
+        float damage = hit.GetTotalDamage();
+        m_health -= damage;
+        m_onDamaged?.Invoke(damage, null);
+        if (IsDead())
+            OnDeath();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void OnDeath() { }
 }
 
 public class Humanoid : Character
@@ -28,6 +64,83 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    public float m_maxPlaceDistance = 8f;
+    public bool m_autoRun;
+    public float m_timeSinceSensed = 1000f;
+    public float m_walkSpeed = 4f;
+    public PieceTable m_buildPieces;
+    public bool m_inCutscene, m_inIntro, m_teleporting, m_swimming, m_attached, m_riding, m_inBed, m_sitting;
+    public object m_doodadController;
+    public Vector3 m_moveDir;
+    public bool m_run;
+    public Vector2 m_lookDir;
+    public Piece m_hoveringPiece;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetLocalPlayer() => m_localPlayer = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDestroy()
+    {
+        if (m_localPlayer == this)
+            m_localPlayer = null;
+    }
+
+    public bool InPlaceMode() => m_buildPieces != null;
+    public bool InCutscene() => m_inCutscene;
+    public bool InIntro() => m_inIntro;
+    public bool IsTeleporting() => m_teleporting;
+    public bool IsSwimming() => m_swimming;
+    public bool IsAttached() => m_attached;
+    public bool IsRiding() => m_riding;
+    public bool InBed() => m_inBed;
+    public bool IsSitting() => m_sitting;
+    public object GetDoodadController() => m_doodadController;
+    public bool IsSensed() => m_timeSinceSensed < 1f;
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null)
+            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
+    // El controlador del jugador: teclado y ratón pasan por SetControls y SetMouseLook.
+    public void Update()
+    {
+        m_timeSinceSensed += Time.deltaTime;
+        if (this != m_localPlayer)
+            return;
+        var move = new Vector3((ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f), 0f,
+                               (ZInput.GetButton("Forward") ? 1f : 0f) - (ZInput.GetButton("Backward") ? 1f : 0f));
+        SetControls(move, false, false, false, false, false, false, ZInput.GetButton("Jump"), ZInput.GetButton("Crouch"), ZInput.GetButton("Run"), false, false);
+        SetMouseLook(new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y")));
+    }
+
+    public void FixedUpdate()
+    {
+        if (IsDead())
+            return;
+        transform.rotation = Quaternion.Euler(0f, m_lookDir.x, 0f);
+        if (m_eye != null)
+            m_eye.localRotation = Quaternion.Euler(m_lookDir.y, 0f, 0f);
+        transform.position += transform.rotation * m_moveDir * m_walkSpeed * (m_run ? 2f : 1f) * Time.deltaTime;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        m_lookDir.x = Mathf.Repeat(m_lookDir.x + mouseLook.x, 360f);
+        m_lookDir.y = Mathf.Clamp(m_lookDir.y - mouseLook.y, -89f, 89f);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
+    {
+        m_moveDir = movedir;
+        m_run = run;
+        if (autoRun)
+            m_autoRun = !m_autoRun;
+    }
 
     public bool IsTeleportable(bool allowAllItems = false) => allowAllItems || m_inventory.IsTeleportable();
 
@@ -39,7 +152,7 @@ public class Player : Humanoid
     }
 
     // Coloca una copia de la pieza delante del jugador.
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
         GameObject placed = Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
@@ -47,9 +160,53 @@ public class Player : Humanoid
         return true;
     }
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    // Rayo desde la cámara: el suelo (plano del mundo) o una pieza, si queda a m_maxPlaceDistance del jugador.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
-        if (this == m_localPlayer && MessageHud.instance != null)
-            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        normal = Vector3.up;
+        heightmap = null;
+        waterSurface = null;
+        piece = RayPiece();
+        point = piece != null ? piece.transform.position : Vector3.zero;
+        if (piece != null)
+            return true;
+        Transform cam = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
+        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.m_groundHeight : 0f;
+        Vector3 dir = cam.forward;
+        if (dir.y >= -1e-4f)
+            return false;
+        point = cam.position + dir * ((cam.position.y - ground) / -dir.y);
+        return Vector3.Distance(point, m_eye.position) <= m_maxPlaceDistance;
     }
+
+    // La pieza que cruza el rayo de la cámara dentro del alcance.
+    Piece RayPiece()
+    {
+        Transform cam = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
+        foreach (Piece p in FindObjectsOfType<Piece>())
+        {
+            Vector3 to = p.transform.position - cam.position;
+            float along = Vector3.Dot(to, cam.forward);
+            if (along > 0f && (to - cam.forward * along).magnitude < 1f && Vector3.Distance(p.transform.position, m_eye.position) <= m_maxPlaceDistance)
+                return p;
+        }
+        return null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool RemovePiece()
+    {
+        Piece piece = RayPiece();
+        if (piece == null)
+            return false;
+        Destroy(piece.gameObject);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CopyPiece() => RayPiece() != null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateWearNTearHover() => m_hoveringPiece = RayPiece();
 }

@@ -43,7 +43,7 @@ public class TextInput : MonoBehaviour
         m_topic = topic;
     }
 
-    public bool IsVisible() => m_queuedSign != null;
+    public static bool IsVisible() => instance != null && instance.m_queuedSign != null;
 
     // El jugador escribe y acepta.
     public void OnEnter(string text)
@@ -127,6 +127,15 @@ public class Game : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
+
+    // El jugador local aparece en el mundo.
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        Player player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = spawnPoint;
+        player.SetLocalPlayer();
+        return player;
+    }
 
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
     {

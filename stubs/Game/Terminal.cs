@@ -107,5 +107,9 @@ public class Console : Terminal
         base.Awake();
     }
 
+    public bool m_visible;
+
     public void Print(string text) => AddString(text);
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
 }

@@ -45,6 +45,15 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     readonly Dictionary<GlobalKeys, float> m_globalKeys = new Dictionary<GlobalKeys, float>();
+    /// <summary>The world is flat ground at this height; the sea is at m_waterLevel.</summary>
+    public float m_groundHeight;
+    public float m_waterLevel = -10000f;
+
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = m_groundHeight;
+        return true;
+    }
 
     public void Awake() => instance = this;
 

@@ -52,31 +52,22 @@ namespace UnityEngine
         public static void LogException(Exception e) => Console.Error.WriteLine("[Exception] " + e);
     }
 
-    // Teclado simulado: las pruebas y el anfitrión pulsan teclas; duran un frame las pulsaciones.
+    // Teclado simulado: las pruebas y el anfitrión pulsan teclas; la pulsación cuenta en el frame siguiente.
     public static class Input
     {
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
-        static int s_frame = -1;
-
-        static void Roll()
-        {
-            if (s_frame == Time.frameCount)
-                return;
-            if (s_frame >= 0)
-            {
-                s_down.Clear();
-                s_up.Clear();
-            }
-            s_frame = Time.frameCount;
-        }
+        static readonly Dictionary<KeyCode, int> s_downFrame = new Dictionary<KeyCode, int>();
+        static readonly Dictionary<KeyCode, int> s_upFrame = new Dictionary<KeyCode, int>();
+        static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
 
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
+        // Ejes como "Mouse X", "Mouse Y" o "Mouse ScrollWheel": el valor dado dura hasta que se cambia.
+        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
+        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) { Roll(); return s_down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { Roll(); return s_up.Contains(key); }
+        public static bool GetKeyDown(KeyCode key) => s_downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
+        public static bool GetKeyUp(KeyCode key) => s_upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
@@ -84,15 +75,13 @@ namespace UnityEngine
         // Pulsa (y mantiene) una tecla para el frame siguiente.
         public static void Press(KeyCode key)
         {
-            s_frame = Time.frameCount + 1;
             s_held.Add(key);
-            s_down.Add(key);
+            s_downFrame[key] = Time.frameCount + 1;
         }
         public static void Release(KeyCode key)
         {
-            s_frame = Time.frameCount + 1;
             if (s_held.Remove(key))
-                s_up.Add(key);
+                s_upFrame[key] = Time.frameCount + 1;
         }
     }
 

@@ -296,9 +296,31 @@ namespace TALRONOR.BuildCam
             { "talronor_buildcam_deny_nostation", "Necesitas un banco de trabajo en rango" },
             { "talronor_buildcam_deny_confignotready", "Esperando la configuración del servidor…" },
             { "talronor_buildcam_deny_disabled", "El servidor tiene desactivada la cámara de construcción" },
+            { "talronor_buildcam_deny_noplayer", "No hay jugador para la cámara" },
+            { "talronor_buildcam_deny_foreignpatches", "Otro mod controla la cámara ({0}): cámara de construcción desactivada" },
+            { "talronor_buildcam_deny_freefly", "Sal antes de la cámara libre del juego" },
+            { "talronor_buildcam_deny_uiopen", "Cierra el menú o la ventana abierta primero" },
+            { "talronor_buildcam_deny_dead", "No puedes usar la cámara estando muerto" },
+            { "talronor_buildcam_deny_cutscene", "No disponible durante una escena" },
+            { "talronor_buildcam_deny_teleporting", "No disponible mientras te teletransportas" },
+            { "talronor_buildcam_deny_swimming", "No disponible mientras nadas" },
+            { "talronor_buildcam_deny_attached", "Baja del barco, la montura o el asiento primero" },
+            { "talronor_buildcam_deny_error", "No se pudo activar la cámara de construcción" },
+            { "talronor_buildcam_deny_camerabusy", "Otra cámara de TELDEBEX está en uso" },
             { "talronor_buildcam_exit_idle", "Cámara cerrada por inactividad" },
             { "talronor_buildcam_exit_damaged", "Cámara cerrada: has recibido daño" },
-            { "talronor_buildcam_exit_combat", "Cámara cerrada: enemigo cerca" }
+            { "talronor_buildcam_exit_combat", "Cámara cerrada: enemigo cerca" },
+            { "talronor_buildcam_exit_disabled", "Cámara cerrada: el servidor la ha desactivado" },
+            { "talronor_buildcam_exit_confignotready", "Cámara cerrada: esperando la configuración del servidor" },
+            { "talronor_buildcam_exit_noplayer", "Cámara cerrada: no hay jugador" },
+            { "talronor_buildcam_exit_freefly", "Cámara cerrada: cámara libre del juego activa" },
+            { "talronor_buildcam_exit_dead", "Cámara cerrada: has muerto" },
+            { "talronor_buildcam_exit_cutscene", "Cámara cerrada por una escena" },
+            { "talronor_buildcam_exit_teleporting", "Cámara cerrada: te estás teletransportando" },
+            { "talronor_buildcam_exit_swimming", "Cámara cerrada: estás nadando" },
+            { "talronor_buildcam_exit_attached", "Cámara cerrada: te has subido a algo" },
+            { "talronor_buildcam_exit_notool", "Cámara cerrada: has guardado el martillo" },
+            { "talronor_buildcam_exit_error", "Cámara cerrada por un error" }
         };
     }
 }
