@@ -59,7 +59,10 @@ namespace TalronorHost
             if (!dedicated)
             {
                 // Un anfitrión juega: cámara del juego y jugador local.
-                new GameObject("Main Camera").AddComponent<GameCamera>();
+                GameObject camera = new GameObject("Main Camera");
+                camera.AddComponent<GameCamera>();
+                camera.AddComponent<CameraEffects>();
+                new GameObject("_Environment").AddComponent<EnvMan>();
                 Game.instance.SpawnPlayer(Vector3.zero);
             }
             Frames.Run(3);

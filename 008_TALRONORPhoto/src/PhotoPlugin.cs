@@ -284,7 +284,44 @@ namespace TALRONOR.Photo
             { "talronor_photo_deny_combat", "Hay enemigos cerca: modo foto bloqueado {0} s" },
             { "talronor_photo_deny_camerabusy", "La cámara de construcción está activa: ciérrala primero" },
             { "talronor_photo_deny_confignotready", "Esperando la configuración del servidor…" },
-            { "talronor_photo_exit_damaged", "Modo foto cerrado: has recibido daño" }
+            { "talronor_photo_exit_damaged", "Modo foto cerrado: has recibido daño" },
+            { "talronor_photo_help", "<b>Modo foto</b>\n" +
+                "Mover: WASD · Subir/bajar: saltar/agacharse · Correr: rápido · Alt: lento\n" +
+                "Rueda: zoom · {0}: captura\n" +
+                "{1} / {2}: inclinar · {3}: quitar inclinación y zoom\n" +
+                "{4} / {5}: hora antes/después · {6}: hora real\n" +
+                "{7}: profundidad de campo (Alt + rueda: apertura)\n" +
+                "{8}: ocultar personaje · {9}: cuadrícula · {10}: interfaz del juego\n" +
+                "{11}: esta ayuda · {12} o Esc: salir" },
+            { "talronor_photo_aperture", "Apertura {0}" },
+            { "talronor_photo_reset", "Inclinación y zoom restablecidos" },
+            { "talronor_photo_time", "Hora {0}" },
+            { "talronor_photo_time_real", "Hora real" },
+            { "talronor_photo_dof_disabled", "El servidor no permite la profundidad de campo" },
+            { "talronor_photo_dof_on", "Profundidad de campo activada" },
+            { "talronor_photo_dof_off", "Profundidad de campo desactivada" },
+            { "talronor_photo_body_hidden", "Personaje oculto" },
+            { "talronor_photo_body_shown", "Personaje visible" },
+            { "talronor_photo_deny_disabled", "El servidor tiene desactivado el modo foto" },
+            { "talronor_photo_deny_noplayer", "No hay jugador para el modo foto" },
+            { "talronor_photo_deny_freefly", "Sal antes de la cámara libre del juego" },
+            { "talronor_photo_deny_uiopen", "Cierra el menú o la ventana abierta primero" },
+            { "talronor_photo_deny_dead", "No puedes usar el modo foto estando muerto" },
+            { "talronor_photo_deny_cutscene", "No disponible durante una escena" },
+            { "talronor_photo_deny_teleporting", "No disponible mientras te teletransportas" },
+            { "talronor_photo_deny_swimming", "No disponible mientras nadas" },
+            { "talronor_photo_deny_error", "No se pudo entrar en modo foto" },
+            { "talronor_photo_exit_disabled", "Modo foto cerrado: el servidor lo ha desactivado" },
+            { "talronor_photo_exit_confignotready", "Modo foto cerrado: esperando la configuración del servidor" },
+            { "talronor_photo_exit_noplayer", "Modo foto cerrado: no hay jugador" },
+            { "talronor_photo_exit_menu", "Modo foto cerrado" },
+            { "talronor_photo_exit_freefly", "Modo foto cerrado: cámara libre del juego activa" },
+            { "talronor_photo_exit_dead", "Modo foto cerrado: has muerto" },
+            { "talronor_photo_exit_cutscene", "Modo foto cerrado por una escena" },
+            { "talronor_photo_exit_teleporting", "Modo foto cerrado: te estás teletransportando" },
+            { "talronor_photo_exit_swimming", "Modo foto cerrado: estás nadando" },
+            { "talronor_photo_exit_sensed", "Modo foto cerrado: un enemigo te ha detectado" },
+            { "talronor_photo_exit_error", "Modo foto cerrado por un error" }
         };
     }
 }

@@ -33,7 +33,10 @@ public class Character : MonoBehaviour
         }
     }
 
+    public bool m_visible = true;
+
     public bool IsDead() => m_health <= 0f;
+    public void SetVisible(bool visible) => m_visible = visible;
     public static bool InInterior(Vector3 position) => false;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
@@ -75,6 +78,9 @@ public class Player : Humanoid
     public bool m_run;
     public Vector2 m_lookDir;
     public Piece m_hoveringPiece;
+    public GameObject m_placementGhost;
+    public GameObject m_placementMarkerInstance;
+    public bool m_lastTakeInput;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLocalPlayer() => m_localPlayer = this;
@@ -114,6 +120,28 @@ public class Player : Humanoid
                                (ZInput.GetButton("Forward") ? 1f : 0f) - (ZInput.GetButton("Backward") ? 1f : 0f));
         SetControls(move, false, false, false, false, false, false, ZInput.GetButton("Jump"), ZInput.GetButton("Crouch"), ZInput.GetButton("Run"), false, false);
         SetMouseLook(new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y")));
+        m_lastTakeInput = TakeInput();
+        if (InPlaceMode())
+        {
+            UpdatePlacementGhost(false);
+            UpdateWearNTearHover();
+        }
+    }
+
+    // El jugador atiende a sus acciones (usar, inventario...) si no hay texto ni consola abiertos.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TakeInput() => !global::Console.IsVisible() && !TextInput.IsVisible() && (Chat.instance == null || !Chat.instance.HasFocus());
+
+    // El fantasma de la pieza va al punto de construcción bajo la mirada.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null)
+            return;
+        bool hit = PieceRayTest(out Vector3 point, out _, out _, out _, out _, false);
+        m_placementGhost.SetActive(hit);
+        if (hit)
+            m_placementGhost.transform.position = point;
     }
 
     public void FixedUpdate()

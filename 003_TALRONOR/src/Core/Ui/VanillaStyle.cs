@@ -55,7 +55,7 @@ namespace TALRONOR.Core.Ui
             return true;
         }
 
-        public static Image InventoryBackground(Transform exclude)
+        public static Image InventoryBackground(Transform exclude = null)
         {
             InventoryGui gui = InventoryGui.instance;
             if (gui == null || gui.m_player == null) return null;
