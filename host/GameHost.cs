@@ -33,6 +33,7 @@ namespace TalronorHost
             Started = true;
             Root = Path.GetFullPath(workDir);
             Paths.SetRoot(Path.Combine(Root, "BepInEx"));
+            global::Utils.s_saveDataPath = Path.Combine(Root, "save");
             Application.isBatchMode = dedicated;
             SystemInfo.graphicsDeviceType = dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.OpenGLCore;
 
@@ -55,6 +56,8 @@ namespace TalronorHost
             gui.AddComponent<Hud>();
             gui.AddComponent<TextViewer>();
             gui.AddComponent<Chat>();
+            gui.AddComponent<global::Menu>();
+            gui.AddComponent<InventoryGui>();
             new GameObject("Console").AddComponent<global::Console>();
             if (!dedicated)
             {

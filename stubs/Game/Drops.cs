@@ -297,18 +297,33 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
+    readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() => instance = this;
+    public void Awake()
+    {
+        instance = this;
+        UpdateRegisters();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CopyOtherDB(ObjectDB other)
     {
         m_items = new List<GameObject>(other.m_items);
+        UpdateRegisters();
     }
 
-    public GameObject GetItemPrefab(string name) => m_items.Find(go => go != null && go.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(go => go != null && go.name.GetStableHashCode() == hash);
+    // Índice de los ítems por hash de nombre.
+    public void UpdateRegisters()
+    {
+        m_itemByHash.Clear();
+        foreach (GameObject go in m_items)
+            if (go != null)
+                m_itemByHash[go.name.GetStableHashCode()] = go;
+    }
+
+    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
+    public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject go) ? go : null;
 }
 
 // Catálogo de prefabs de red de la escena.
@@ -316,10 +331,17 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() => instance = this;
+    public void Awake()
+    {
+        instance = this;
+        foreach (GameObject go in m_prefabs)
+            if (go != null)
+                m_namedPrefabs[go.name.GetStableHashCode()] = go;
+    }
 
-    public GameObject GetPrefab(string name) => m_prefabs.Find(go => go != null && go.name == name);
-    public GameObject GetPrefab(int hash) => m_prefabs.Find(go => go != null && go.name.GetStableHashCode() == hash);
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
 }

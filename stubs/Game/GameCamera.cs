@@ -32,7 +32,20 @@ public class GameCamera : MonoBehaviour
 
     public static bool InFreeFly() => instance != null && instance.m_freeFly;
 
-    public void LateUpdate() => UpdateCamera(Time.deltaTime);
+    public void LateUpdate()
+    {
+        UpdateMouseCapture();
+        UpdateCamera(Time.deltaTime);
+    }
+
+    // Sin ventanas abiertas el ratón queda capturado para mirar.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateMouseCapture()
+    {
+        bool ui = InventoryGui.IsVisible() || Menu.IsVisible() || Minimap.IsOpen() || global::Console.IsVisible() || TextInput.IsVisible();
+        ZCursor.LockState = ui ? CursorLockMode.None : CursorLockMode.Locked;
+        if (ui) ZCursor.Show(); else ZCursor.Hide();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCamera(float dt)

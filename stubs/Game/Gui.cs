@@ -9,12 +9,15 @@ public class InventoryGui : MonoBehaviour
     public InventoryGrid m_playerGrid;
     public TMP_Text m_playerName;
     public TMP_Text m_armor;
+    public UnityEngine.UI.Button m_craftButton;
 
     public bool m_open;
 
     public void Awake() => instance = this;
 
     public static bool IsVisible() => instance != null && instance.m_open;
+    public void Show(Container container = null) => m_open = true;
+    public void Hide() => m_open = false;
 }
 
 public class InventoryGrid : MonoBehaviour

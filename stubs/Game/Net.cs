@@ -277,6 +277,11 @@ public class ZNet : MonoBehaviour
     /// <summary>Ids of the server's admins (the adminlist).</summary>
     public List<string> m_adminList = new List<string>();
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
+    public string GetWorldName() => World?.m_name;
+    public int m_saveCount;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) => m_saveCount++;
     public bool InPasswordDialog() => m_passwordDialog != null && m_passwordDialog.gameObject.activeSelf;
 
     // Este servidor acepta conexiones en la dirección dada.

@@ -61,12 +61,28 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    /// <summary>What the character looks at.</summary>
+    public GameObject m_hovering;
+
     public Inventory GetInventory() => m_inventory;
+    public GameObject GetHoverObject() => m_hovering;
+
+    // Usar un ítem: sobre lo que se mira, si lo acepta (desde la barra rápida).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        Interactable target = !fromInventoryGui && m_hovering != null ? m_hovering.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item))
+            return;
+        Message(MessageHud.MessageType.Center, "$msg_cantuseitem");
+    }
 }
 
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    public long m_playerID = System.Math.Abs(System.Guid.NewGuid().GetHashCode()) + 1L;
+    public string m_playerName = "Jugador";
     public float m_maxPlaceDistance = 8f;
     public bool m_autoRun;
     public float m_timeSinceSensed = 1000f;
@@ -92,6 +108,8 @@ public class Player : Humanoid
             m_localPlayer = null;
     }
 
+    public long GetPlayerID() => m_playerID;
+    public string GetPlayerName() => m_playerName;
     public bool InPlaceMode() => m_buildPieces != null;
     public bool InCutscene() => m_inCutscene;
     public bool InIntro() => m_inIntro;

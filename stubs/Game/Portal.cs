@@ -8,6 +8,7 @@ public static class ZDOVars
 {
     public static readonly int s_creatorIndex = "creatorIndex".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
+    public static readonly int s_type = "type".GetStableHashCode();
 }
 
 public static class ZDOExtraData
@@ -56,7 +57,19 @@ public class TextInput : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public bool m_recover = true;
+    }
+
     public string m_name = string.Empty;
+    public string m_description = string.Empty;
+    public PieceCategory m_category;
+    public Requirement[] m_resources = new Requirement[0];
 }
 
 public class TeleportWorld : MonoBehaviour, TextReceiver

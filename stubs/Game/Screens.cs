@@ -1,5 +1,6 @@
 // Stand-in of the game's screens and panels: what is open is a flag each screen holds; the parts
 // only ask whether one is open.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Chat : Terminal
@@ -27,6 +28,14 @@ public class Menu : MonoBehaviour
 {
     public static bool s_visible;
     public static bool IsVisible() => s_visible;
+
+    // Esc abre y cierra el menú de pausa.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+        if (ZInput.GetKeyDown(KeyCode.Escape))
+            s_visible = !s_visible;
+    }
 }
 
 public class Minimap : MonoBehaviour

@@ -79,6 +79,30 @@ public class RandEventSystem : MonoBehaviour
 
 public static class Utils
 {
+    /// <summary>Where the game keeps its saves (the host sets it).</summary>
+    public static string s_saveDataPath = Application.persistentDataPath;
+    public static string GetSaveDataPath(FileHelpers.FileSource fileSource) => s_saveDataPath;
+
+    public static byte[] Compress(byte[] data)
+    {
+        using (var output = new System.IO.MemoryStream())
+        {
+            using (var gz = new System.IO.Compression.GZipStream(output, System.IO.Compression.CompressionLevel.Optimal))
+                gz.Write(data, 0, data.Length);
+            return output.ToArray();
+        }
+    }
+
+    public static byte[] Decompress(byte[] data)
+    {
+        using (var input = new System.IO.Compression.GZipStream(new System.IO.MemoryStream(data), System.IO.Compression.CompressionMode.Decompress))
+        using (var output = new System.IO.MemoryStream())
+        {
+            input.CopyTo(output);
+            return output.ToArray();
+        }
+    }
+
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     public static string GetPrefabName(string name)
     {

@@ -7,7 +7,7 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
     }
 
-    public class Sprite : Object { }
+    public partial class Sprite : Object { }
 
     public class Shader : Object
     {
@@ -21,6 +21,13 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
+        readonly System.Collections.Generic.Dictionary<string, object> m_properties = new System.Collections.Generic.Dictionary<string, object>();
+        static readonly string[] s_standard = { "_MainTex", "_Color", "_BumpMap", "_MetallicGlossMap", "_EmissionMap" };
+
+        public bool HasProperty(string name) => System.Array.IndexOf(s_standard, name) >= 0;
+        public void SetTexture(string name, Texture value) => m_properties[name] = value;
+        public void SetColor(string name, Color value) => m_properties[name] = value;
+        public Texture GetTexture(string name) => m_properties.TryGetValue(name, out object v) ? v as Texture : null;
     }
 
     public class Font : Object { }

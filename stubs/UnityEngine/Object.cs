@@ -82,13 +82,11 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>();
             GameObject copy = CopyTree(original, map);
             copy.name = original.name + "(Clone)";
+            var copies = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             foreach (Object o in map.Values)
                 if (o is Component comp)
                     foreach (FieldInfo f in AllFields(comp.GetType()))
-                    {
-                        if (f.GetValue(comp) is Object target && map.TryGetValue(target, out Object mapped))
-                            f.SetValue(comp, mapped);
-                    }
+                        f.SetValue(comp, CopyValue(f.GetValue(comp), map, copies));
             if (parent != null)
                 copy.transform.SetParent(parent, false);
             foreach (Object o in map.Values)
@@ -123,6 +121,55 @@ namespace UnityEngine
             return copy;
         }
 
+        // Como al instanciar en Unity: las referencias a objetos de la jerarquía pasan a las copias y
+        // los datos (clases, listas, tablas) se copian; los objetos de fuera se comparten.
+        static object CopyValue(object value, Dictionary<Object, Object> map, Dictionary<object, object> copies)
+        {
+            if (value == null || value is string || value is Delegate || value.GetType().IsValueType)
+                return value;
+            if (value is Object uo)
+                return map.TryGetValue(uo, out Object mapped) ? mapped : uo;
+            if (copies.TryGetValue(value, out object done))
+                return done;
+            Type t = value.GetType();
+            if (t.Assembly == typeof(object).Assembly && !(value is System.Collections.IList) && !(value is System.Collections.IDictionary))
+                return value;
+            if (value is Array array)
+            {
+                var a = (Array)array.Clone();
+                copies[value] = a;
+                for (int i = 0; i < a.Length; i++)
+                    a.SetValue(CopyValue(array.GetValue(i), map, copies), i);
+                return a;
+            }
+            if (value is System.Collections.IList list)
+            {
+                var l = (System.Collections.IList)Activator.CreateInstance(t);
+                copies[value] = l;
+                foreach (object item in list)
+                    l.Add(CopyValue(item, map, copies));
+                return l;
+            }
+            if (value is System.Collections.IDictionary dict)
+            {
+                var d = (System.Collections.IDictionary)Activator.CreateInstance(t);
+                copies[value] = d;
+                foreach (System.Collections.DictionaryEntry e in dict)
+                    d[e.Key] = CopyValue(e.Value, map, copies);
+                return d;
+            }
+            object copy = MemberwiseCopy(value);
+            copies[value] = copy;
+            for (Type bt = t; bt != null && bt != typeof(object); bt = bt.BaseType)
+                foreach (FieldInfo f in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly)
+                        f.SetValue(copy, CopyValue(f.GetValue(copy), map, copies));
+            return copy;
+        }
+
+        static readonly MethodInfo s_memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        static object MemberwiseCopy(object o) => s_memberwise.Invoke(o, null);
+
         internal static IEnumerable<FieldInfo> AllFields(Type type)
         {
             for (Type t = type; t != null && t != typeof(Component); t = t.BaseType)
@@ -156,7 +203,7 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal static readonly List<GameObject> s_all = new List<GameObject>();
         internal readonly List<Component> m_components = new List<Component>();

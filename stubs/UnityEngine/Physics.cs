@@ -18,6 +18,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Material material { get; set; }
         public Material sharedMaterial { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
     }
 
     public class MeshRenderer : Renderer { }

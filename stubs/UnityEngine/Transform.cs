@@ -156,15 +156,27 @@ namespace UnityEngine
             anchoredPosition = o.anchoredPosition;
         }
 
-        // Tamaño del rectángulo: el del padre entre anclas más sizeDelta (sin padre, la pantalla).
+        // Tamaño del rectángulo: el del padre entre anclas más sizeDelta; un canvas raíz ocupa la pantalla.
         public Rect rect
         {
             get
             {
-                Vector2 parentSize = parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
-                Vector2 size = Vector2.Scale(anchorMax - anchorMin, parentSize) + sizeDelta;
-                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+                Rect screen = ScreenRect();
+                return new Rect(-pivot.x * screen.width, -pivot.y * screen.height, screen.width, screen.height);
             }
+        }
+
+        // El rectángulo en la pantalla (canvas superpuesto, escala 1, sin giros).
+        internal Rect ScreenRect()
+        {
+            if (!(parent is RectTransform p))
+                return GetComponent<Canvas>() != null ? new Rect(0f, 0f, Screen.width, Screen.height) : new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+            Rect pr = p.ScreenRect();
+            Vector2 aMin = pr.position + Vector2.Scale(pr.size, anchorMin);
+            Vector2 aMax = pr.position + Vector2.Scale(pr.size, anchorMax);
+            Vector2 size = aMax - aMin + sizeDelta;
+            Vector2 pivotPos = aMin + Vector2.Scale(aMax - aMin, pivot) + anchoredPosition;
+            return new Rect(pivotPos - Vector2.Scale(size, pivot), size);
         }
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
@@ -175,15 +187,28 @@ namespace UnityEngine
             if (i == 0) sd.x = size - anchorSpan; else sd.y = size - anchorSpan;
             sizeDelta = sd;
         }
+        // Esquinas en pantalla: abajo-izquierda, arriba-izquierda, arriba-derecha, abajo-derecha.
         public void GetWorldCorners(Vector3[] corners)
         {
-            Rect r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
-            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
-            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+            Rect r = ScreenRect();
+            corners[0] = new Vector3(r.xMin, r.yMin, 0f);
+            corners[1] = new Vector3(r.xMin, r.yMax, 0f);
+            corners[2] = new Vector3(r.xMax, r.yMax, 0f);
+            corners[3] = new Vector3(r.xMax, r.yMin, 0f);
         }
         public enum Axis { Horizontal, Vertical }
+    }
+
+    public static class RectTransformUtility
+    {
+        // Punto de pantalla → coordenadas locales del rectángulo (origen en el pivote).
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            Rect r = rect.ScreenRect();
+            Vector2 pivotPos = r.position + Vector2.Scale(r.size, rect.pivot);
+            localPoint = screenPoint - pivotPos;
+            return true;
+        }
     }
 
     public static class Screen

@@ -80,7 +80,7 @@ namespace TALRONOR.Carto.Canvas
         /// <summary>
         /// Textura nueva para el render. RGBA32, clamp, sin mipmaps.
         /// </summary>
-        public static Texture2D NewTexture(CanvasModel model, FilterMode filter)
+        public static Texture2D NewTexture(CanvasModel model, FilterMode filter = FilterMode.Point)
         {
             var tex = new Texture2D(model.Width, model.Height, TextureFormat.RGBA32, false);
             tex.filterMode = filter;

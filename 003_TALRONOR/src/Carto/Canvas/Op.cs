@@ -4,19 +4,6 @@ using System.IO;
 
 namespace TALRONOR.Carto.Canvas
 {
-    /// <summary>Tipo de operación sobre el lienzo.</summary>
-    public enum OpType : byte
-    {
-        /// <summary>Trazo: polilínea con el mismo pincel.</summary>
-        Stroke = 0,
-        /// <summary>Cubo: relleno por inundación desde un punto.</summary>
-        Fill = 1,
-        /// <summary>Pinta todo el lienzo de un color.</summary>
-        Clear = 2,
-        /// <summary>Parche por índices lineales: la inversa que se manda al deshacer.</summary>
-        Patch = 3,
-    }
-
     /// <summary>Operación sobre el lienzo y su serialización binaria.</summary>
     public sealed class Op
     {
@@ -65,11 +52,11 @@ namespace TALRONOR.Carto.Canvas
         public static Op ClearAll(byte color) { return new Op { Type = OpType.Clear, Color = color }; }
 
         /// <summary>
-        /// Aplica la operación al lienzo; con <paramref name="track"/> devuelve los cambios hechos, si no null.
+        /// Aplica la operación al lienzo; con <paramref name="wantUndo"/> devuelve los cambios hechos, si no null.
         /// </summary>
-        public Changes Apply(CanvasModel canvas, bool track)
+        public Changes Apply(CanvasModel canvas, bool wantUndo)
         {
-            Changes changes = track ? new Changes() : null;
+            Changes changes = wantUndo ? new Changes() : null;
             byte color = (byte)(Color & 15);
             switch (Type)
             {

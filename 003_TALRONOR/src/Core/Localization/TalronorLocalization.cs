@@ -51,7 +51,7 @@ namespace TALRONOR.Core.Localization
         /// El texto final tal como lo ve el jugador: resuelve la clave contra el catálogo, deja intacto el texto libre y
         /// aplica los argumentos con <c>string.Format</c>.
         /// </summary>
-        public static string Localize(string token, params object[] args)
+        public static string Localize(this string token, params object[] args)
         {
             // Any failure below leaves the raw token as the shown text.
             var text = token;
