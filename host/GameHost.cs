@@ -66,6 +66,7 @@ namespace TalronorHost
                 camera.AddComponent<GameCamera>();
                 camera.AddComponent<CameraEffects>();
                 new GameObject("_Environment").AddComponent<EnvMan>();
+                Game.instance.m_playerProfile = new PlayerProfile("jugador");
                 Game.instance.SpawnPlayer(Vector3.zero);
             }
             Frames.Run(3);

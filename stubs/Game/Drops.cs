@@ -5,13 +5,40 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public struct HitData
+public struct DamageTypes
 {
-    public float m_damage;
+    public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+    public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+}
+
+// Un golpe: daño por tipos, de dónde viene y quién lo dio.
+public class HitData
+{
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean, AshlandsLava, Incinerator, DrawBridge }
+
+    public DamageTypes m_damage;
+    public HitType m_hitType;
     public Vector3 m_point;
-    public ZDOID m_attacker;
-    public HitData(float damage) : this() { m_damage = damage; }
-    public float GetTotalDamage() => m_damage;
+    public ZDOID m_attacker = ZDOID.None;
+    public int m_variant;
+
+    public HitData() { }
+    public HitData(float damage) { m_damage.m_damage = damage; }
+
+    public float GetTotalDamage() => m_damage.GetTotalDamage();
+    public bool HaveAttacker() => !m_attacker.IsNone();
+    public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
+
+    // El atacante, si sigue en la escena.
+    public Character GetAttacker()
+    {
+        if (m_attacker.IsNone())
+            return null;
+        foreach (Character c in Object.FindObjectsOfType<Character>())
+            if (c.GetZDOID() == m_attacker)
+                return c;
+        return null;
+    }
 }
 
 public class DropTable

@@ -24,3 +24,8 @@ public class InventoryGrid : MonoBehaviour
 {
     public RectTransform m_gridRoot;
 }
+
+public class UITooltip : MonoBehaviour
+{
+    public string m_text = string.Empty;
+}

@@ -65,6 +65,17 @@ public static class FileHelpers
 
 public class PlayerProfile
 {
+    // Estadísticas de un personaje: contadores por tipo, muertes de enemigos por nombre (0: todas;
+    // 1..4: desarmado, magia, distancia, cuerpo a cuerpo) y segundos jugados por mundo.
+    public class PlayerStats
+    {
+        public Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
+        public Dictionary<string, float>[] m_enemyStats = { new Dictionary<string, float>(), new Dictionary<string, float>(), new Dictionary<string, float>(), new Dictionary<string, float>(), new Dictionary<string, float>() };
+        public Dictionary<string, float> m_knownWorlds = new Dictionary<string, float>();
+    }
+
+    public PlayerStats[] m_playerStats = { new PlayerStats() };
+    public System.DateTime m_lastSaveLoad = System.DateTime.Now;
     public string m_filename;
     public FileHelpers.FileSource m_fileSource;
     public string m_playerName;

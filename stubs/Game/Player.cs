@@ -15,16 +15,53 @@ public class MessageHud : MonoBehaviour
     public void Awake() => instance = this;
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null) => m_shown.Add(Localization.instance.Localize(text));
+    public void ShowMessage(MessageType type, string text, int amount, Sprite icon, bool notifyUser, bool logMessage) => ShowMessage(type, text, amount, icon);
+}
+
+// Efectos de estado activos (quemado, envenenado...) por hash de nombre, con su tiempo restante.
+public class SEMan
+{
+    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
+    public static readonly int s_statusEffectSpirit = "Spirit".GetStableHashCode();
+    public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
+    readonly Dictionary<int, float> m_effects = new Dictionary<int, float>();
+
+    public bool HaveStatusEffect(int nameHash) => m_effects.ContainsKey(nameHash);
+    public void AddStatusEffect(int nameHash, float duration = 5f) => m_effects[nameHash] = duration;
+    public void RemoveStatusEffect(int nameHash) => m_effects.Remove(nameHash);
+
+    public void Update(float dt)
+    {
+        foreach (int key in new List<int>(m_effects.Keys))
+            if ((m_effects[key] -= dt) <= 0f)
+                m_effects.Remove(key);
+    }
 }
 
 public class Character : MonoBehaviour
 {
+    public string m_name = string.Empty;
     public float m_health = 100f;
+    public bool m_boss;
+    public int m_level = 1;
+    public bool m_tamed;
     public Transform m_eye;
+    public ZNetView m_nview;
     public Action<float, Character> m_onDamaged;
+    public HitData m_lastHit;
+    readonly SEMan m_seman = new SEMan();
+
+    public SEMan GetSEMan() => m_seman;
+    public float GetHealth() => m_health;
+    public int GetLevel() => m_level;
+    public bool IsBoss() => m_boss;
+    public bool IsTamed() => m_tamed;
+    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
     public virtual void Awake()
     {
+        if (m_nview == null)
+            m_nview = GetComponent<ZNetView>();
         if (m_eye == null)
         {
             m_eye = new GameObject("EyePos").transform;
@@ -47,9 +84,14 @@ public class Character : MonoBehaviour
     {
         if (IsDead())
             return;
+        m_lastHit = hit;
+        // El fuego, el veneno y el espíritu dejan su efecto de estado.
+        if (hit.m_damage.m_fire > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectBurning);
+        if (hit.m_damage.m_poison > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectPoison);
+        if (hit.m_damage.m_spirit > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectSpirit);
         float damage = hit.GetTotalDamage();
         m_health -= damage;
-        m_onDamaged?.Invoke(damage, null);
+        m_onDamaged?.Invoke(damage, hit.GetAttacker());
         if (IsDead())
             OnDeath();
     }
@@ -82,6 +124,8 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     public long m_playerID = System.Math.Abs(System.Guid.NewGuid().GetHashCode()) + 1L;
+    /// <summary>Data of mods and the game kept in the character file.</summary>
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public string m_playerName = "Jugador";
     public float m_maxPlaceDistance = 8f;
     public bool m_autoRun;
@@ -129,8 +173,39 @@ public class Player : Humanoid
     }
 
     // El controlador del jugador: teclado y ratón pasan por SetControls y SetMouseLook.
+    // Aparece en el mundo (al entrar o al reaparecer tras morir).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned(bool spawnValkyrie) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnDeath()
+    {
+        if (this == m_localPlayer && Game.instance != null)
+            Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
+    }
+
+    // El personaje al fichero: sus datos propios (m_customData) van dentro.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> kv in m_customData)
+        {
+            pkg.Write(kv.Key);
+            pkg.Write(kv.Value);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_customData.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+            m_customData[pkg.ReadString()] = pkg.ReadString();
+    }
+
     public void Update()
     {
+        GetSEMan().Update(Time.deltaTime);
         m_timeSinceSensed += Time.deltaTime;
         if (this != m_localPlayer)
             return;

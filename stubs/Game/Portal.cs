@@ -9,6 +9,10 @@ public static class ZDOVars
     public static readonly int s_creatorIndex = "creatorIndex".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_type = "type".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_playerName = "playerName".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
 }
 
 public static class ZDOExtraData
@@ -114,7 +118,16 @@ public class TeleportWorld : MonoBehaviour, TextReceiver
     }
 }
 
-public enum PlayerStatType { Deaths, PortalsUsed }
+public enum PlayerStatType
+{
+    Deaths, CraftsOrUpgrades, Builds, Jumps, Cheats, EnemyHits, EnemyKills, EnemyKillsLastHits, PlayerHits, PlayerKills, HitsTakenEnemies, ItemsPickedUp, Crafts, Upgrades,
+    PortalsUsed, DistanceTraveled, DistanceWalk, DistanceRun, DistanceSail, DistanceAir, TimeInBase, TimeOutOfBase, Sleep, ArrowsShot, BossKills, CreatureTamed, FoodEaten,
+    ConsecutiveDaysSurvived, ConsecutiveDaysSurvivedMax, Logs, Mines, HarvestBerry, HarvestCrop, HarvestMushroom, HarvestVine, BeesHarvested, SapHarvested,
+    DeathByUndefined, DeathByEnemyHit, DeathByPlayerHit, DeathByFall, DeathByDrowning, DeathByBurning, DeathByFreezing, DeathByPoisoned, DeathByWater, DeathBySmoke,
+    DeathByEdgeOfWorld, DeathByImpact, DeathByCart, DeathByTree, DeathBySelf, DeathByStructural, DeathByTurret, DeathByBoat, DeathByStalagtite, DeathByCatapult,
+    DeathByCinderFire, DeathByAshlandsOcean, DeathByAshlandsLava, DeathByIncinerator, DeathByDrawBridge,
+    TreeFir = 193, TreeOak, TreePine, TreeAshlands, TreeYggdrasilShoot, TreeSwamp, TreeBeech, TreeBirch, TreeSnowFir, TreeSnowPine
+}
 
 public class Game : MonoBehaviour
 {
@@ -136,10 +149,22 @@ public class Game : MonoBehaviour
         return ScaleByResourceRate(amount, nonScaled);
     }
 
+    /// <summary>The profile of the character being played.</summary>
+    public PlayerProfile m_playerProfile;
+
     public void Awake() => instance = this;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDestroy()
+    {
+        if (instance == this)
+            instance = null;
+    }
+
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
     // El jugador local aparece en el mundo.
     public Player SpawnPlayer(Vector3 spawnPoint)
@@ -147,6 +172,7 @@ public class Game : MonoBehaviour
         Player player = new GameObject("Player").AddComponent<Player>();
         player.transform.position = spawnPoint;
         player.SetLocalPlayer();
+        player.OnSpawned(true);
         return player;
     }
 
@@ -154,6 +180,11 @@ public class Game : MonoBehaviour
     {
         m_playerStats.TryGetValue(stat, out float v);
         m_playerStats[stat] = v + amount;
+        if (m_playerProfile != null)
+        {
+            m_playerProfile.m_playerStats[0].m_stats.TryGetValue(stat, out float p);
+            m_playerProfile.m_playerStats[0].m_stats[stat] = p + amount;
+        }
     }
 
     public bool IsCurrentlyConnectingPortal(ZDO portal) => m_connecting.Contains(portal.m_uid);

@@ -32,3 +32,13 @@ namespace UnityEngine
 
     public class Font : Object { }
 }
+
+namespace UnityEngine
+{
+    public static class ColorUtility
+    {
+        static string Hex(float f) => Mathf.RoundToInt(Mathf.Clamp01(f) * 255f).ToString("X2");
+        public static string ToHtmlStringRGB(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b);
+        public static string ToHtmlStringRGBA(Color c) => ToHtmlStringRGB(c) + Hex(c.a);
+    }
+}

@@ -272,6 +272,13 @@ namespace TALRONOR.Stats
             { "talronor_stats_tab_bestiary", "Bestiario" },
             { "talronor_stats_tab_deaths", "Muertes" },
             { "talronor_stats_obituary_sender", "Valhalla" },
+            { "talronor_stats_col_creature", "Criatura" },
+            { "talronor_stats_col_kills", "Matados" },
+            { "talronor_stats_col_killedyou", "Te mataron" },
+            { "talronor_stats_bestiary_empty", "Todavía no has matado a ninguna criatura." },
+            { "talronor_stats_bestiary_range", "{0}–{1} de {2} (rueda para desplazar)" },
+            { "talronor_stats_footer", "Mundo: {0} · contando desde {1} · {2} cierra" },
+            { "talronor_stats_footer_split", "Mundo: {0} · contando desde {1} (némesis desde {3}) · {2} cierra" },
         };
     }
 }

@@ -3,6 +3,16 @@ using UnityEngine;
 namespace TALRONOR.Core.Camera
 {
     /// <summary>
+    /// Ajustes de movimiento de la cámara: velocidad, multiplicador rápido y si avanzar sigue la mirada.
+    /// </summary>
+    internal struct RigSettings
+    {
+        public float Speed;
+        public float FastMultiplier;
+        public bool MoveRelativeToView;
+    }
+
+    /// <summary>
     /// Pure math for the free-flight camera. It works on Vector3/Quaternion and scalars only; input, the
     /// Camera component and game state are owned by the caller.
     ///
