@@ -93,7 +93,9 @@ namespace TALRONOR.Tests
         // El jugador local de este proceso (entrada de las pruebas).
         public static Player LocalPlayer(Vector3 position = default)
         {
-            var player = new GameObject("Player").AddComponent<Player>();
+            var go = new GameObject("Player");
+            go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(position, "Player".GetStableHashCode());
+            var player = go.AddComponent<Player>();
             player.transform.position = position;
             player.SetLocalPlayer();
             return player;

@@ -85,10 +85,10 @@ public class Character : MonoBehaviour
         if (IsDead())
             return;
         m_lastHit = hit;
-        // El fuego, el veneno y el espíritu dejan su efecto de estado.
-        if (hit.m_damage.m_fire > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectBurning);
-        if (hit.m_damage.m_poison > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectPoison);
-        if (hit.m_damage.m_spirit > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectSpirit);
+        // El fuego, el veneno y el espíritu no hieren al momento: pasan a su efecto de estado.
+        if (hit.m_damage.m_fire > 0f) { m_seman.AddStatusEffect(SEMan.s_statusEffectBurning); hit.m_damage.m_fire = 0f; }
+        if (hit.m_damage.m_poison > 0f) { m_seman.AddStatusEffect(SEMan.s_statusEffectPoison); hit.m_damage.m_poison = 0f; }
+        if (hit.m_damage.m_spirit > 0f) { m_seman.AddStatusEffect(SEMan.s_statusEffectSpirit); hit.m_damage.m_spirit = 0f; }
         float damage = hit.GetTotalDamage();
         m_health -= damage;
         m_onDamaged?.Invoke(damage, hit.GetAttacker());

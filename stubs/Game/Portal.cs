@@ -169,7 +169,9 @@ public class Game : MonoBehaviour
     // El jugador local aparece en el mundo.
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
-        Player player = new GameObject("Player").AddComponent<Player>();
+        var go = new GameObject("Player");
+        go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance?.CreateNewZDO(spawnPoint, "Player".GetStableHashCode());
+        Player player = go.AddComponent<Player>();
         player.transform.position = spawnPoint;
         player.SetLocalPlayer();
         player.OnSpawned(true);
