@@ -50,12 +50,7 @@ namespace TALRONOR.Tests
             Frames.Run();
         }
 
-        static void Toggle()
-        {
-            Input.Press(KeyCode.F6);
-            Frames.Run();
-            Input.Release(KeyCode.F6);
-        }
+        static void Toggle() => World.Key(KeyCode.F6);
 
         static bool Active => GameHost.Run("talronor_buildcam")[1].StartsWith("activa=True");
         static bool LockHeld => GameCamera.instance.transform.Cast<Transform>().Any(t => t.name.StartsWith("talronor_camera_lock:"));

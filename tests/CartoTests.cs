@@ -128,12 +128,7 @@ namespace TALRONOR.Tests
             Frames.Run(2);
         }
 
-        static void Key(KeyCode key)
-        {
-            Input.Press(key);
-            Frames.Run();
-            Input.Release(key);
-        }
+        static void Key(KeyCode key) => World.Key(key);
 
         static GameObject Window => UnityEngine.Object.FindObjectsOfType<Canvas>(true).FirstOrDefault(c => c.name == "talronor_carto_window")?.gameObject;
         static bool IsOpen => Window != null && Window.activeSelf;

@@ -101,6 +101,14 @@ namespace TALRONOR.Tests
             return player;
         }
 
+        // Pulsa una tecla durante un frame, como el jugador.
+        public static void Key(KeyCode key)
+        {
+            Input.Press(key);
+            Frames.Run();
+            Input.Release(key);
+        }
+
         public static string LastMessage() => MessageHud.instance.m_shown.Count == 0 ? null : MessageHud.instance.m_shown[MessageHud.instance.m_shown.Count - 1];
     }
 }

@@ -41,12 +41,7 @@ namespace TALRONOR.Tests
             Frames.Run();
         }
 
-        static void Key(KeyCode key)
-        {
-            Input.Press(key);
-            Frames.Run();
-            Input.Release(key);
-        }
+        static void Key(KeyCode key) => World.Key(key);
 
         static string Status => GameHost.Run("talronor_photo").Single();
         static bool Active => Status.Contains("| activo=True |");

@@ -51,12 +51,7 @@ namespace TALRONOR.Tests
             Frames.Run();
         }
 
-        static void Key(KeyCode key)
-        {
-            Input.Press(key);
-            Frames.Run();
-            Input.Release(key);
-        }
+        static void Key(KeyCode key) => World.Key(key);
 
         static GameObject Window => UnityEngine.Object.FindObjectsOfType<RectTransform>(true).FirstOrDefault(t => t.name == "talronor_stats_window")?.gameObject;
         static bool Visible => Window != null && Window.activeSelf;
