@@ -8,6 +8,18 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    // El ítem cae al suelo como objeto del mundo.
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = item.m_dropPrefab != null ? Instantiate(item.m_dropPrefab, position, rotation) : new GameObject("item", typeof(ItemDrop));
+        go.SetActive(true);
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        drop.m_itemData.m_equipped = false;
+        return drop;
+    }
+
     // Los datos de un ítem guardados en un ZDO (lo que lleva un soporte, un objeto en el suelo...).
     public static void SaveToZDO(ItemData item, ZDO zdo)
     {
@@ -54,11 +66,18 @@ public class ItemDrop : MonoBehaviour
             public Sprite[] m_icons = new Sprite[0];
             public List<ItemStand.OrientationSettings> m_itemStandOffsets = new List<ItemStand.OrientationSettings>();
             public PieceTable m_buildPieces;
+            public int m_variants;
+            public bool m_useDurability;
+            public float m_maxDurability = 100f;
+            public float m_equipDuration = 1f;
+            public string m_dlc = string.Empty;
         }
 
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public int m_quality = 1;
+        public int m_worldLevel;
+        public float m_durability = 100f;
         public int m_variant;
         public long m_crafterID;
         public string m_crafterName = string.Empty;
@@ -70,6 +89,22 @@ public class ItemDrop : MonoBehaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool includeWeight = true)
             => Localization.instance.Localize(item.m_shared.m_name + "\n" + item.m_shared.m_description);
+
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+
+        // Lo que se lleva puesto: armadura, accesorios, armas y herramientas.
+        public bool IsEquipable()
+        {
+            switch (m_shared.m_itemType)
+            {
+                case ItemType.Helmet: case ItemType.Chest: case ItemType.Legs: case ItemType.Shoulder: case ItemType.Utility: case ItemType.Trinket:
+                case ItemType.OneHandedWeapon: case ItemType.TwoHandedWeapon: case ItemType.TwoHandedWeaponLeft: case ItemType.Bow: case ItemType.Shield:
+                case ItemType.Tool: case ItemType.Torch: case ItemType.Ammo:
+                    return true;
+                default:
+                    return false;
+            }
+        }
 
         public ItemData Clone()
         {
@@ -292,6 +327,28 @@ public class Inventory
             RemoveItem(i, take);
             amount -= take;
         }
+    }
+
+    // Sitio libre en las pilas existentes de ese ítem.
+    public int FindFreeStackSpace(string name, float worldLevel)
+    {
+        int room = 0;
+        foreach (ItemDrop.ItemData i in m_inventory)
+            if (i.m_shared.m_name == name && i.m_worldLevel == (int)worldLevel)
+                room += i.m_shared.m_maxStackSize - i.m_stack;
+        return room;
+    }
+
+    // Todo lo de otro inventario a este: a la misma celda si está libre, si no donde quepa.
+    public void MoveAll(Inventory fromInventory)
+    {
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToArray())
+        {
+            ItemDrop.ItemData copy = item.Clone();
+            if (AddItem(copy, item.m_stack, item.m_gridPos.x, item.m_gridPos.y) || AddItem(copy))
+                fromInventory.RemoveItem(item);
+        }
+        Changed();
     }
 
     public void Changed() => m_onChanged?.Invoke();

@@ -103,6 +103,85 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    public ItemDrop.ItemData m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem;
+    public VisEquipment m_visEquipment;
+
+    // El hueco de equipo de cada tipo.
+    ref ItemDrop.ItemData SlotFor(ItemDrop.ItemData item, out bool ok)
+    {
+        ok = true;
+        switch (item.m_shared.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.Helmet: return ref m_helmetItem;
+            case ItemDrop.ItemData.ItemType.Chest: return ref m_chestItem;
+            case ItemDrop.ItemData.ItemType.Legs: return ref m_legItem;
+            case ItemDrop.ItemData.ItemType.Shoulder: return ref m_shoulderItem;
+            case ItemDrop.ItemData.ItemType.Utility: return ref m_utilityItem;
+            case ItemDrop.ItemData.ItemType.Trinket: return ref m_trinketItem;
+            case ItemDrop.ItemData.ItemType.Shield: case ItemDrop.ItemData.ItemType.Torch: return ref m_leftItem;
+            default:
+                ok = item.IsEquipable();
+                return ref m_rightItem;
+        }
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !item.IsEquipable())
+            return false;
+        ref ItemDrop.ItemData slot = ref SlotFor(item, out _);
+        if (slot != null && slot != item)
+            slot.m_equipped = false;
+        slot = item;
+        item.m_equipped = true;
+        SetupVisEquipment(m_visEquipment, false);
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null)
+            return;
+        ref ItemDrop.ItemData slot = ref SlotFor(item, out _);
+        if (slot == item)
+            slot = null;
+        item.m_equipped = false;
+        SetupVisEquipment(m_visEquipment, false);
+    }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem || item == m_helmetItem || item == m_chestItem
+        || item == m_legItem || item == m_shoulderItem || item == m_utilityItem || item == m_trinketItem);
+
+    static int Hash(ItemDrop.ItemData item) => item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
+
+    // Lo puesto, tal cual se dibuja.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
+    {
+        if (visEq == null)
+            return;
+        visEq.SetHelmetItem(Hash(m_helmetItem));
+        visEq.SetChestItem(Hash(m_chestItem));
+        visEq.SetLegItem(Hash(m_legItem));
+        visEq.SetShoulderItem(Hash(m_shoulderItem), m_shoulderItem != null ? m_shoulderItem.m_variant : 0, m_shoulderItem != null ? m_shoulderItem.m_quality : 0);
+        visEq.SetUtilityItem(Hash(m_utilityItem));
+        visEq.SetTrinketItem(m_trinketItem != null && m_trinketItem.m_dropPrefab != null ? m_trinketItem.m_dropPrefab.name : string.Empty);
+    }
+
+    // Lo que queda fuera de la cuadrícula cae al suelo.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropInvalidItems()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
+        {
+            if (item.m_gridPos.x < m_inventory.m_width && item.m_gridPos.y < m_inventory.m_height)
+                continue;
+            if (IsItemEquiped(item))
+                UnequipItem(item, false);
+            m_inventory.RemoveItem(item);
+            ItemDrop.DropItem(item, item.m_stack, transform.position, Quaternion.identity);
+        }
+    }
     /// <summary>What the character looks at.</summary>
     public GameObject m_hovering;
 
@@ -152,7 +231,46 @@ public class Player : Humanoid
             m_localPlayer = null;
     }
 
+    public bool m_isLoading;
+    public HashSet<string> m_knownMaterial = new HashSet<string>();
+    public Dictionary<string, string> m_uniques = new Dictionary<string, string>();
+    readonly List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
+
     public long GetPlayerID() => m_playerID;
+    public float GetMaxCarryWeight() => 300f;
+    public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
+    public bool HaveUniqueKey(string name) => m_uniques.ContainsKey(name);
+    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniques.TryGetValue(key, out value);
+    public void AddUniqueKey(string name) => m_uniques[name] = string.Empty;
+    public void QueueEquipAction(ItemDrop.ItemData item) => m_equipQueue.Add(item);
+    public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Contains(item);
+    public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetInventorySize(int rows)
+    {
+        m_inventory.m_height = rows;
+        DropInvalidItems();
+    }
+
+    // Al morir: una tumba con todo el inventario, tal como estaba colocado.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public TombStone CreateTombStone()
+    {
+        var go = new GameObject("Player_tombstone");
+        go.transform.position = transform.position;
+        go.AddComponent<Container>().m_inventory = new Inventory("Grave", null, m_inventory.m_width, m_inventory.m_height);
+        TombStone tomb = go.AddComponent<TombStone>();
+        tomb.m_ownerID = GetPlayerID();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
+        {
+            if (IsItemEquiped(item))
+                UnequipItem(item, false);
+            tomb.m_container.GetInventory().AddItem(item.Clone(), item.m_stack, item.m_gridPos.x, item.m_gridPos.y, true);
+            m_inventory.RemoveItem(item);
+        }
+        return tomb;
+    }
     public string GetPlayerName() => m_playerName;
     public bool InPlaceMode() => m_buildPieces != null;
     public bool InCutscene() => m_inCutscene;

@@ -137,6 +137,8 @@ public class Game : MonoBehaviour
     public Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
     /// <summary>The world's Resources modifier.</summary>
     public static float m_resourceRate = 1f;
+    /// <summary>The world's level (world modifiers).</summary>
+    public static int m_worldLevel;
     public List<ItemDrop.ItemData.ItemType> m_nonScaledDropTypes = new List<ItemDrop.ItemData.ItemType> { ItemDrop.ItemData.ItemType.Trophy, ItemDrop.ItemData.ItemType.Fish };
 
     // Cantidad de un drop con el modificador de Recursos del mundo.

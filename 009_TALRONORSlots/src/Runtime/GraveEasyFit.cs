@@ -42,7 +42,7 @@ namespace TALRONOR.Slots.Runtime
                 bool smith = slot != null && slot.Accepts(item)
                              && inv.GetItemAt(item.m_gridPos.x, item.m_gridPos.y) == null
                              && item.m_customData != null
-                             && item.m_customData.TryGetValue(SlotState.SealKey, out string seal)
+                             && item.m_customData.TryGetValue(SlotState.GraveSealKey, out string seal)
                              && seal == me;
                 if (smith)
                 {

@@ -220,7 +220,7 @@ namespace TALRONOR.Slots.Runtime
         private static bool IsOwnGraveSeal(Player p, ItemDrop.ItemData item)
         {
             return item.m_customData != null
-                   && item.m_customData.TryGetValue(SlotState.SealKey, out string id)
+                   && item.m_customData.TryGetValue(SlotState.GraveSealKey, out string id)
                    && id == p.GetPlayerID().ToString();
         }
 
@@ -228,7 +228,7 @@ namespace TALRONOR.Slots.Runtime
         {
             if (item.m_customData != null)
             {
-                item.m_customData.Remove(SlotState.SealKey);
+                item.m_customData.Remove(SlotState.GraveSealKey);
             }
         }
 
