@@ -124,7 +124,8 @@ namespace ConditionalConfigSync
             int syncs = pkg.ReadInt();
             for (int i = 0; i < syncs; i++)
             {
-                ConfigSync sync = s_all.Find(s => s.Name == pkg.ReadString());
+                string name = pkg.ReadString();
+                ConfigSync sync = s_all.Find(s => s.Name == name);
                 bool admin = pkg.ReadBool();
                 var entries = new Dictionary<ConfigDefinition, string>();
                 for (int n = pkg.ReadInt(); n > 0; n--)

@@ -234,7 +234,7 @@ public class Player : Humanoid
     public bool m_isLoading;
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     public Dictionary<string, string> m_uniques = new Dictionary<string, string>();
-    readonly List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
+    readonly List<(ItemDrop.ItemData item, float at)> m_equipQueue = new List<(ItemDrop.ItemData, float)>();
 
     public long GetPlayerID() => m_playerID;
     public float GetMaxCarryWeight() => 300f;
@@ -242,13 +242,26 @@ public class Player : Humanoid
     public bool HaveUniqueKey(string name) => m_uniques.ContainsKey(name);
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniques.TryGetValue(key, out value);
     public void AddUniqueKey(string name) => m_uniques[name] = string.Empty;
-    public void QueueEquipAction(ItemDrop.ItemData item) => m_equipQueue.Add(item);
-    public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Contains(item);
-    public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
+    // Ponerse algo lleva su tiempo (m_equipDuration): se encola y se equipa al cumplirse.
+    public void QueueEquipAction(ItemDrop.ItemData item) => m_equipQueue.Add((item, Time.time + item.m_shared.m_equipDuration));
+    public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Exists(q => q.item == item);
+    public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.RemoveAll(q => q.item == item);
+
+    void UpdateEquipQueue()
+    {
+        foreach (var q in m_equipQueue.ToArray())
+            if (Time.time >= q.at)
+            {
+                m_equipQueue.Remove(q);
+                if (m_inventory.ContainsItem(q.item))
+                    EquipItem(q.item);
+            }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetInventorySize(int rows)
     {
+        m_uniques["invrows"] = rows.ToString();
         m_inventory.m_height = rows;
         DropInvalidItems();
     }
@@ -324,6 +337,7 @@ public class Player : Humanoid
     public void Update()
     {
         GetSEMan().Update(Time.deltaTime);
+        UpdateEquipQueue();
         m_timeSinceSensed += Time.deltaTime;
         if (this != m_localPlayer)
             return;
