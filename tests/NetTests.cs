@@ -28,6 +28,10 @@ namespace TALRONOR.Tests
             ZNet.instance.m_isServer = true;
             foreach (ZNetPeer p in ZNet.instance.m_peers.ToArray())
                 ZNet.instance.Disconnect(p);
+            // Los clientes terminan su sesión: otra prueba no hereda su configuración recibida.
+            foreach (ZNet client in UnityEngine.Object.FindObjectsOfType<ZNet>())
+                if (client != ZNet.instance)
+                    UnityEngine.Object.Destroy(client.gameObject);
             foreach (ZDO z in ZDOMan.instance.m_objectsByID.Values.ToArray())
                 ZDOMan.instance.DestroyZDO(z);
         }
