@@ -108,7 +108,7 @@ public class ZRpc
     public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => Add(name, f);
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
-    void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = (f, f.GetType().GetMethod("Invoke").GetParameters().Skip(1).Select(p => p.ParameterType).ToArray());
+    void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = (f, ZRpcArgs.ParamTypes(f));
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -152,6 +152,9 @@ public static class ZRpcArgs
             Debug.LogException(e.InnerException ?? e);
         }
     }
+
+    // Tipos de los argumentos de un manejador, sin el primero (el ZRpc o el remitente).
+    public static Type[] ParamTypes(Delegate f) => f.GetType().GetMethod("Invoke").GetParameters().Skip(1).Select(p => p.ParameterType).ToArray();
 
     public static void Write(ZPackage pkg, object p)
     {
@@ -448,7 +451,7 @@ public class ZRoutedRpc
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
-    void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = (f, f.GetType().GetMethod("Invoke").GetParameters().Skip(1).Select(p => p.ParameterType).ToArray());
+    void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = (f, ZRpcArgs.ParamTypes(f));
 
     public long GetServerPeerID() => m_net.m_isServer ? m_net.m_zdoMan.m_sessionID : m_net.GetServerPeer()?.m_uid ?? 0L;
 

@@ -12,6 +12,8 @@ public class ZDO
     public Vector3 m_position;
     public uint DataRevision;
     readonly Dictionary<int, object> m_data = new Dictionary<int, object>();
+    // Tipos de dato que un ZDO guarda; en el envío cada valor va con su índice aquí.
+    internal static readonly Type[] s_dataTypes = { typeof(int), typeof(long), typeof(float), typeof(bool), typeof(string), typeof(Vector3), typeof(byte[]) };
 
     public long GetOwner() => m_owner;
     public void SetOwner(long uid)
@@ -57,7 +59,7 @@ public class ZDO
     public void Set(string name, byte[] value) => Put(name.GetStableHashCode(), value);
     public void Set(int hash, byte[] value) => Put(hash, value);
 
-    void Put(int hash, object value)
+    internal void Put(int hash, object value)
     {
         m_data[hash] = value;
         DataRevision++;
@@ -99,7 +101,7 @@ public class ZDO
         foreach (KeyValuePair<int, object> kv in m_data)
         {
             pkg.Write(kv.Key);
-            pkg.Write(kv.Value.GetType().Name);
+            pkg.Write(Array.IndexOf(s_dataTypes, kv.Value.GetType()));
             ZRpcArgs.Write(pkg, kv.Value);
         }
     }
@@ -229,17 +231,7 @@ public class ZDOMan
             for (int j = 0; j < n; j++)
             {
                 int key = body.ReadInt();
-                string type = body.ReadString();
-                Type t = type == "Int32" ? typeof(int) : type == "Int64" ? typeof(long) : type == "Single" ? typeof(float) : type == "Boolean" ? typeof(bool)
-                    : type == "String" ? typeof(string) : type == "Vector3" ? typeof(Vector3) : typeof(byte[]);
-                object v = ZRpcArgs.Read(body, t);
-                if (v is int iv) zdo.Set(key, iv);
-                else if (v is long lv) zdo.Set(key, lv);
-                else if (v is float fv) zdo.Set(key, fv);
-                else if (v is bool bv) zdo.Set(key, bv);
-                else if (v is string sv) zdo.Set(key, sv);
-                else if (v is Vector3 vv) zdo.Set(key, vv);
-                else zdo.Set(key, (byte[])v);
+                zdo.Put(key, ZRpcArgs.Read(body, ZDO.s_dataTypes[body.ReadInt()]));
             }
             zdo.DataRevision = rev;
             m_zdosRecv++;

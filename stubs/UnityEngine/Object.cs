@@ -160,16 +160,16 @@ namespace UnityEngine
             }
             object copy = MemberwiseCopy(value);
             copies[value] = copy;
-            for (Type bt = t; bt != null && bt != typeof(object); bt = bt.BaseType)
-                foreach (FieldInfo f in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly)
-                        f.SetValue(copy, CopyValue(f.GetValue(copy), map, copies));
+            foreach (FieldInfo f in AllFields(t))
+                if (!f.IsInitOnly)
+                    f.SetValue(copy, CopyValue(f.GetValue(copy), map, copies));
             return copy;
         }
 
         static readonly MethodInfo s_memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         static object MemberwiseCopy(object o) => s_memberwise.Invoke(o, null);
 
+        // Campos de instancia del tipo y sus bases, hasta Component (en un tipo que no lo es, todos).
         internal static IEnumerable<FieldInfo> AllFields(Type type)
         {
             for (Type t = type; t != null && t != typeof(Component); t = t.BaseType)
