@@ -57,11 +57,11 @@ namespace TALRONOR.Tests
         static bool Visible => Window != null && Window.activeSelf;
         static List<string> Texts => Window.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList();
 
-        // Un banco de prueba: una plantilla por causa que dice la causa.
+        // Un banco de prueba: una plantilla por causa que dice la causa; acaba en "{asesino}.".
         void OneLinePerCause()
         {
             string file = Path.Combine(GameHost.Root, "esquelas-prueba.txt");
-            File.WriteAllText(file, string.Join("\n", CauseMap.KnownCauses.Select(c => c + ": <" + c + "> {jugador} / {mob} / {asesino}")));
+            File.WriteAllText(file, string.Join("\n", CauseMap.KnownCauses.Select(c => c + ": <" + c + "> {jugador} / {mob} / {asesino}.")));
             StatsPlugin.TemplatesFile.Value = file;
             GameHost.Run("talronor_stats_reload");
         }
@@ -105,26 +105,37 @@ namespace TALRONOR.Tests
             return line;
         }
 
-        [Fact]
-        public void WindowShowsTabsFromTheProfileAndCloses()
+        // El jugador mata a la criatura de un golpe.
+        void Kill(Character victim)
         {
-            PlayerProfile.PlayerStats stats = Game.instance.m_playerProfile.m_playerStats[0];
-            stats.m_stats[PlayerStatType.Deaths] = 4;
-            stats.m_enemyStats[0]["$enemy_boar"] = 7;
-            stats.m_enemyStats[0]["$enemy_troll"] = 3;
+            var hit = new HitData(500f) { m_hitType = HitData.HitType.PlayerHit };
+            hit.SetAttacker(P);
+            victim.RPC_Damage(0L, hit);
+        }
+
+        [Fact]
+        public void WindowShowsKillsAndDeathCausesAndCloses()
+        {
+            Kill(Creature("Boar"));
+            Kill(Creature("Boar"));
+            Kill(Creature("Troll"));
+            Die(() => Hit(500f, HitData.HitType.EnemyHit, Creature("Troll")));
+            Die(() => Hit(500f, HitData.HitType.Fall));
             StatsPlugin.WindowScale.Value = 1.5f;
             Key(KeyCode.F7);
             Assert.True(Visible);
-            Assert.Contains("Estadísticas de Ana", Texts);
+            List<string> summary = Texts;
+            Assert.Contains("Estadísticas de Ana", summary);
+            Assert.Equal("3", summary[summary.IndexOf(StatsReport.KillsLabel) + 1]);
             Assert.Equal(Vector3.one * 1.5f, Window.GetComponentsInChildren<RectTransform>().First(t => t.parent == Window.transform).localScale);
 
             Window.GetComponentsInChildren<TMP_Text>().First(t => t.text == "Bestiario").GetComponentInParent<Button>().onClick.Invoke();
             List<string> bestiary = Texts;
             Assert.Contains(bestiary, t => t.Contains("Criatura"));
-            Assert.Contains("enemy_boar", bestiary);
-            Assert.True(bestiary.IndexOf("enemy_boar") < bestiary.IndexOf("enemy_troll"));
+            Assert.Equal(new[] { "enemy_boar", "2", "-", "enemy_troll", "1", "1" }, bestiary.SkipWhile(t => t != "enemy_boar").Take(6));
             Window.GetComponentsInChildren<TMP_Text>().First(t => t.text == "Muertes").GetComponentInParent<Button>().onClick.Invoke();
-            Assert.Contains(Texts, t => t.Contains("Muertes"));
+            List<string> deaths = Texts;
+            Assert.Equal(new[] { "Enemigos", "1", "Caídas", "1" }, deaths.SkipWhile(t => !t.Contains("Muertes por causa")).Skip(1).Take(4));
 
             Key(KeyCode.Escape);
             Assert.False(Visible);
@@ -173,7 +184,7 @@ namespace TALRONOR.Tests
         {
             OneLinePerCause();
             Character troll = Creature("Troll", level: 3);
-            Assert.Equal("Valhalla: <estrellas> Ana / [$enemy_troll] / [$enemy_troll]", Die(() => Hit(500f, HitData.HitType.EnemyHit, troll)));
+            Assert.Equal("Valhalla: <estrellas> Ana / [$enemy_troll] / [$enemy_troll].", Die(() => Hit(500f, HitData.HitType.EnemyHit, troll)));
             Assert.Contains("$enemy_troll", P.m_customData["talronor.stats.nemesis"]);
 
             Character king = Creature("Eikthyr", boss: true);
@@ -181,7 +192,7 @@ namespace TALRONOR.Tests
             Character wolf = Creature("Wolf");
             wolf.m_tamed = true;
             wolf.m_nview.GetZDO().Set(ZDOVars.s_tamedName, "Firulais");
-            Assert.Equal("Valhalla: <mascota> Ana / Firulais / Firulais", Die(() => Hit(500f, HitData.HitType.EnemyHit, wolf)));
+            Assert.Equal("Valhalla: <mascota> Ana / Firulais / Firulais.", Die(() => Hit(500f, HitData.HitType.EnemyHit, wolf)));
 
             Player bjorn = World.LocalPlayer();
             bjorn.m_playerName = "Bjorn";
@@ -192,12 +203,12 @@ namespace TALRONOR.Tests
             Assert.StartsWith("Valhalla: <uno_mismo>", Die(() => Hit(500f, HitData.HitType.EnemyHit, P)));
 
             Character surtling = Creature("Surtling");
-            Assert.Equal("Valhalla: <quemado_por> Ana / [$enemy_surtling] / [$enemy_surtling]", Die(() =>
+            Assert.Equal("Valhalla: <quemado_por> Ana / [$enemy_surtling] / [$enemy_surtling].", Die(() =>
             {
                 Hit(5f, HitData.HitType.EnemyHit, surtling, fire: 5f);
                 Hit(500f, HitData.HitType.Burning);
             }));
-            Assert.Equal("Valhalla: <caida_empujado> Ana / [$enemy_troll] / [$enemy_troll]", Die(() =>
+            Assert.Equal("Valhalla: <caida_empujado> Ana / [$enemy_troll] / [$enemy_troll].", Die(() =>
             {
                 Hit(1f, HitData.HitType.EnemyHit, troll);
                 Hit(500f, HitData.HitType.Fall);
@@ -258,8 +269,8 @@ namespace TALRONOR.Tests
         {
             OneLinePerCause();
             MessageHud.instance.m_shown.Clear();
-            GameHost.Run("talronor_stats_obituary humo");
-            Assert.StartsWith("Valhalla: [prueba] <humo> Vikingo de prueba / ", LastObituary());
+            GameHost.Run("talronor_stats_obituary quemado_por");
+            Assert.Equal("Valhalla: [prueba] <quemado_por> Vikingo de prueba / [$enemy_surtling] / [$enemy_surtling].", LastObituary());
             Assert.Empty(MessageHud.instance.m_shown);
             StatsPlugin.ObituaryChannel.Value = ObituaryChannelMode.TopLeft;
             Chat.instance.m_chatBuffer.Clear();

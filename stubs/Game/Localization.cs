@@ -8,7 +8,8 @@ public class Localization
     public static Localization instance => s_instance ?? (s_instance = new Localization());
 
     readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
-    static readonly Regex s_token = new Regex(@"\$[A-Za-z0-9_.]+");
+    // Un token acaba donde lo acaba el localizador del juego: en espacio, paréntesis, signos o ".".
+    static readonly Regex s_token = new Regex(@"\$[^ (){}\[\]+\-!?/\\&%,.:=<>\n]+");
 
     public string GetSelectedLanguage() => "Spanish";
 

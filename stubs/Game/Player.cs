@@ -96,8 +96,17 @@ public class Character : MonoBehaviour
             OnDeath();
     }
 
+    // Muere: si el golpe fue del jugador local, el juego le apunta la muerte, en total y por criatura (m_name).
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void OnDeath() { }
+    public virtual void OnDeath()
+    {
+        if (Player.m_localPlayer == null || m_lastHit?.GetAttacker() != Player.m_localPlayer || Game.instance == null)
+            return;
+        Game.instance.IncrementPlayerStat(PlayerStatType.EnemyKills);
+        Dictionary<string, float> kills = Game.instance.m_playerProfile?.m_playerStats[0].m_enemyStats[0];
+        if (kills != null)
+            kills[m_name] = (kills.TryGetValue(m_name, out float n) ? n : 0f) + 1f;
+    }
 }
 
 public class Humanoid : Character
@@ -308,11 +317,15 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie) { }
 
+    // Muere el jugador local: cuenta la muerte y su causa (DeathBy<tipo de golpe>).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDeath()
     {
-        if (this == m_localPlayer && Game.instance != null)
-            Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
+        if (this != m_localPlayer || Game.instance == null)
+            return;
+        Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
+        if (Enum.TryParse("DeathBy" + (m_lastHit != null ? m_lastHit.m_hitType : HitData.HitType.Undefined), out PlayerStatType cause))
+            Game.instance.IncrementPlayerStat(cause);
     }
 
     // El personaje al fichero: sus datos propios (m_customData) van dentro.
