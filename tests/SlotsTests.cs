@@ -17,7 +17,8 @@ namespace TALRONOR.Tests
     {
         readonly Loaded L = Loaded.Instance;
         static readonly Dictionary<string, GameObject> s_items = new Dictionary<string, GameObject>();
-        static InventoryGrid s_grid;
+        // La cuadrícula del jugador en la pantalla de inventario del juego.
+        static InventoryGrid Grid => InventoryGui.instance.m_playerGrid;
         readonly Player P;
         Inventory Inv => P.m_inventory;
 
@@ -33,7 +34,6 @@ namespace TALRONOR.Tests
             P = World.LocalPlayer();
             P.m_playerName = "Ana";
             P.OnSpawned(true);
-            s_grid.m_inventory = P.m_inventory;
             Later();
         }
 
@@ -41,8 +41,7 @@ namespace TALRONOR.Tests
         {
             SlotsPlugin.EnabledSlots.Value = "helmet,chest,legs,shoulder,utility,trinket";
             SlotsPlugin.RowsCap.Value = RowsCapMode.Legal;
-            InventoryGui.instance.m_open = false;
-            InventoryGui.instance.SetupDragItem(null, null, 1);
+            InventoryGui.instance.Hide();
             GameHost.Server.MakeCurrent();
             UnityEngine.Object.Destroy(P.gameObject);
             Frames.Run();
@@ -70,21 +69,7 @@ namespace TALRONOR.Tests
             return go;
         }
 
-        static TMP_Text Tmp(Transform parent, string name)
-        {
-            var t = new GameObject(name, typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
-            t.transform.SetParent(parent, false);
-            return t;
-        }
-
-        static Image Img(Transform parent, string name)
-        {
-            var i = new GameObject(name, typeof(RectTransform)).AddComponent<Image>();
-            i.transform.SetParent(parent, false);
-            return i;
-        }
-
-        // Los ítems del mundo y la pantalla de inventario del juego (entrada de las pruebas).
+        // Los ítems del mundo (entrada de las pruebas).
         static void BuildWorld()
         {
             Item("HelmetBronze", ItemType.Helmet, attach: "attach");
@@ -95,38 +80,6 @@ namespace TALRONOR.Tests
             Item("BeltStrength", ItemType.Utility);
             Item("Club", ItemType.OneHandedWeapon);
             Item("Stone", ItemType.Material, 50);
-
-            InventoryGui gui = InventoryGui.instance;
-            var canvas = new GameObject("InventoryGui_canvas", typeof(RectTransform)).AddComponent<Canvas>();
-            gui.m_player = new GameObject("Player", typeof(RectTransform)).GetComponent<RectTransform>();
-            gui.m_player.SetParent(canvas.transform, false);
-            gui.m_player.sizeDelta = new Vector2(600f, 400f);
-            gui.m_crafting = new GameObject("Crafting", typeof(RectTransform)).GetComponent<RectTransform>();
-            gui.m_crafting.SetParent(canvas.transform, false);
-            gui.m_crafting.sizeDelta = new Vector2(500f, 600f);
-            gui.m_playerName = Tmp(gui.m_player, "name");
-            gui.m_armor = Tmp(gui.m_player, "armor");
-            gui.m_weight = Tmp(gui.m_player, "weight");
-            var element = new GameObject("InventoryElement", typeof(RectTransform), typeof(Button));
-            element.SetActive(false);
-            var e = element.AddComponent<InventoryElement>();
-            e.m_icon = Img(element.transform, "icon");
-            e.m_equiped = Img(element.transform, "equiped");
-            e.m_queued = Img(element.transform, "queued");
-            e.m_noteleport = Img(element.transform, "noteleport");
-            e.m_food = Img(element.transform, "food");
-            e.m_amount = Tmp(element.transform, "amount");
-            e.m_quality = Tmp(element.transform, "quality");
-            e.m_durability = new GameObject("durability").AddComponent<GuiBar>();
-            e.m_durability.transform.SetParent(element.transform, false);
-            e.m_selected = new GameObject("selected");
-            e.m_selected.transform.SetParent(element.transform, false);
-            s_grid = new GameObject("PlayerGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
-            s_grid.transform.SetParent(gui.m_player, false);
-            s_grid.m_gridRoot = new GameObject("Root", typeof(RectTransform)).GetComponent<RectTransform>();
-            s_grid.m_gridRoot.SetParent(s_grid.transform, false);
-            s_grid.m_elementPrefab = element;
-            gui.m_playerGrid = s_grid;
         }
 
         ItemDrop.ItemData Give(string prefab, int x, int y)
@@ -215,9 +168,10 @@ namespace TALRONOR.Tests
         public void DragIntoAndOutOfASlot()
         {
             InventoryGui gui = InventoryGui.instance;
+            World.Key(KeyCode.Tab);
             ItemDrop.ItemData helmet = Give("HelmetBronze", 3, 0);
-            gui.OnSelectedItem(s_grid, helmet, helmet.m_gridPos, InventoryGrid.Modifier.Select);
-            gui.OnSelectedItem(s_grid, null, Cell("helmet"), InventoryGrid.Modifier.Select);
+            gui.OnSelectedItem(Grid, helmet, helmet.m_gridPos, InventoryGrid.Modifier.Select);
+            gui.OnSelectedItem(Grid, null, Cell("helmet"), InventoryGrid.Modifier.Select);
             // Ponerse el casco lleva su segundo de equipo.
             Frames.Run(70);
             ItemDrop.ItemData inSlot = Inv.GetAllItems().Single(i => i.m_shared.m_itemType == ItemType.Helmet);
@@ -226,15 +180,15 @@ namespace TALRONOR.Tests
             Assert.Null(gui.m_dragItem);
 
             ItemDrop.ItemData stone = Give("Stone", 0, 0);
-            gui.OnSelectedItem(s_grid, stone, stone.m_gridPos, InventoryGrid.Modifier.Select);
-            gui.OnSelectedItem(s_grid, null, Cell("chest"), InventoryGrid.Modifier.Select);
+            gui.OnSelectedItem(Grid, stone, stone.m_gridPos, InventoryGrid.Modifier.Select);
+            gui.OnSelectedItem(Grid, null, Cell("chest"), InventoryGrid.Modifier.Select);
             Assert.Same(stone, gui.m_dragItem);
             Assert.Equal("Eso no va en la ranura de Pecho", World.LastMessage());
             gui.SetupDragItem(null, null, 1);
 
             ItemDrop.ItemData worn = Inv.GetItemAt(Cell("helmet").x, Cell("helmet").y);
-            gui.OnSelectedItem(s_grid, worn, worn.m_gridPos, InventoryGrid.Modifier.Select);
-            gui.OnSelectedItem(s_grid, null, new Vector2i(7, 3), InventoryGrid.Modifier.Select);
+            gui.OnSelectedItem(Grid, worn, worn.m_gridPos, InventoryGrid.Modifier.Select);
+            gui.OnSelectedItem(Grid, null, new Vector2i(7, 3), InventoryGrid.Modifier.Select);
             ItemDrop.ItemData moved = Inv.GetItemAt(7, 3);
             Assert.Equal(ItemType.Helmet, moved.m_shared.m_itemType);
             Assert.False(moved.m_equipped);
@@ -244,23 +198,21 @@ namespace TALRONOR.Tests
         [Fact]
         public void EquipmentPanelBesideTheInventory()
         {
-            InventoryGui.instance.m_open = true;
-            s_grid.UpdateGui(P, null);
-            Frames.Run();
+            World.Key(KeyCode.Tab);
+            Assert.True(InventoryGui.IsVisible());
             RectTransform panel = InventoryGui.instance.m_player.Find("talronor_slots_panel") as RectTransform;
             Assert.NotNull(panel);
             List<string> texts = panel.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text).ToList();
             foreach (string caption in new[] { "Casco", "Pecho", "Piernas", "Capa", "Cinturón", "Trinket" })
                 Assert.Contains(caption, texts);
             Assert.Contains("Transfigurar", texts);
-            Assert.True(s_grid.GetElement(0, 4, 8).gameObject.activeSelf);
+            Assert.True(Grid.GetElement(0, 4, 8).gameObject.activeSelf);
 
             SlotsPlugin.PanelOffsetY.Value = -25f;
             SlotsPlugin.PanelGapX.Value = 12f;
             SlotsPlugin.ShowSlotLabels.Value = false;
             try
             {
-                s_grid.UpdateGui(P, null);
                 Frames.Run();
                 Assert.Equal(-25f, panel.anchoredPosition.y);
                 Assert.True(panel.anchoredPosition.x >= 12f);
@@ -282,9 +234,7 @@ namespace TALRONOR.Tests
             P.EquipItem(helmet);
             P.m_visEquipment = P.gameObject.AddComponent<VisEquipment>();
             P.m_knownMaterial.Add("$item_helmetleather");
-            gui.m_open = true;
-            s_grid.UpdateGui(P, null);
-            Frames.Run();
+            World.Key(KeyCode.Tab);
             Button Labelled(Transform root, string label) => root.GetComponentsInChildren<TMP_Text>(true).First(t => t.text == label).GetComponentInParent<Button>();
             Labelled(gui.m_player, "Transfigurar").onClick.Invoke();
             Frames.Run();
@@ -345,15 +295,18 @@ namespace TALRONOR.Tests
         [Fact]
         public void GraveGivesWornItemsBackToTheirSlots()
         {
-            ItemDrop.ItemData helmet = Give("HelmetBronze", 1, 1);
-            P.EquipItem(helmet);
+            P.EquipItem(Give("HelmetBronze", 1, 1));
+            P.EquipItem(Give("ArmorBronzeChest", 2, 1));
             Frames.Run();
             Give("Stone", 5, 2);
-            TombStone grave = P.CreateTombStone();
+            P.RPC_Damage(0L, new HitData(500f));
+            TombStone grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Single(t => t.m_ownerID == P.GetPlayerID());
             Assert.Empty(Inv.GetAllItems());
             Assert.Equal(P.GetPlayerID().ToString(), grave.m_container.GetInventory().GetItemAt(0, 4).m_customData["talronor.slots.grave"]);
+            P.m_health = 100f;
+            P.OnSpawned(false);
 
-            // Lleno salvo la ranura del casco: la tumba cuenta como que cabe.
+            // Lleno salvo las ranuras: la tumba cuenta como que cabe.
             for (int y = 0; y < 4; y++)
                 for (int x = 0; x < 8; x++)
                     Give("Stone", x, y);
@@ -365,6 +318,8 @@ namespace TALRONOR.Tests
             Assert.True(back.m_equipped);
             Assert.Same(back, P.m_helmetItem);
             Assert.False(back.m_customData.ContainsKey("talronor.slots.grave"));
+            Assert.Same(Inv.GetItemAt(1, 4), P.m_chestItem);
+            Assert.True(P.m_chestItem.m_equipped);
         }
 
         [Fact]

@@ -1,7 +1,9 @@
-// Stand-in of the game's inventory screen: the fields the parts' UI helpers read.
+// Stand-in of the game's inventory screen: its plain layout (player area with name, armour, weight and
+// the player grid, crafting area), the inventory key (Tab) and the grid's refresh while it is shown.
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class InventoryGui : MonoBehaviour
 {
@@ -23,7 +25,60 @@ public class InventoryGui : MonoBehaviour
 
     public bool m_open;
 
-    public void Awake() => instance = this;
+    // La pantalla tal como la trae el juego: zona del jugador con su cuadrícula (y el prefab de celda) y zona de crafteo.
+    public void Awake()
+    {
+        instance = this;
+        Transform canvas = Part<Canvas>("InventoryGui_canvas", transform).transform;
+        m_player = Part<RectTransform>("Player", canvas);
+        m_player.sizeDelta = new Vector2(600f, 400f);
+        m_crafting = Part<RectTransform>("Crafting", canvas);
+        m_crafting.sizeDelta = new Vector2(500f, 600f);
+        m_playerName = Part<TextMeshProUGUI>("name", m_player);
+        m_armor = Part<TextMeshProUGUI>("armor", m_player);
+        m_weight = Part<TextMeshProUGUI>("weight", m_player);
+        var element = new GameObject("InventoryElement", typeof(RectTransform), typeof(Button));
+        element.SetActive(false);
+        var e = element.AddComponent<InventoryElement>();
+        e.m_icon = Part<Image>("icon", element.transform);
+        e.m_equiped = Part<Image>("equiped", element.transform);
+        e.m_queued = Part<Image>("queued", element.transform);
+        e.m_noteleport = Part<Image>("noteleport", element.transform);
+        e.m_food = Part<Image>("food", element.transform);
+        e.m_amount = Part<TextMeshProUGUI>("amount", element.transform);
+        e.m_quality = Part<TextMeshProUGUI>("quality", element.transform);
+        e.m_durability = Part<GuiBar>("durability", element.transform);
+        e.m_selected = Part<RectTransform>("selected", element.transform).gameObject;
+        m_playerGrid = Part<InventoryGrid>("PlayerGrid", m_player);
+        m_playerGrid.m_gridRoot = Part<RectTransform>("Root", m_playerGrid.transform);
+        m_playerGrid.m_elementPrefab = element;
+    }
+
+    static T Part<T>(string name, Transform parent) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return go.GetComponent<T>() ?? go.AddComponent<T>();
+    }
+
+    // Tab abre y cierra el inventario; abierto, la cuadrícula del jugador se redibuja cada frame.
+    public void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+            return;
+        if (ZInput.GetButtonDown("Inventory"))
+        {
+            if (m_open)
+                Hide();
+            else
+                Show();
+        }
+        if (!m_open)
+            return;
+        m_playerGrid.m_inventory = player.GetInventory();
+        m_playerGrid.UpdateGui(player, m_dragItem);
+    }
 
     public static bool IsVisible() => instance != null && instance.m_open;
     public void Show(Container container = null) => m_open = true;

@@ -317,15 +317,20 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie) { }
 
-    // Muere el jugador local: cuenta la muerte y su causa (DeathBy<tipo de golpe>).
+    // Muere el jugador local: cuenta la muerte y su causa (DeathBy<tipo de golpe>) y, si lleva algo, deja su tumba.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDeath()
     {
-        if (this != m_localPlayer || Game.instance == null)
+        if (this != m_localPlayer)
             return;
-        Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
-        if (Enum.TryParse("DeathBy" + (m_lastHit != null ? m_lastHit.m_hitType : HitData.HitType.Undefined), out PlayerStatType cause))
-            Game.instance.IncrementPlayerStat(cause);
+        if (Game.instance != null)
+        {
+            Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
+            if (Enum.TryParse("DeathBy" + (m_lastHit != null ? m_lastHit.m_hitType : HitData.HitType.Undefined), out PlayerStatType cause))
+                Game.instance.IncrementPlayerStat(cause);
+        }
+        if (m_inventory.GetAllItems().Count > 0)
+            CreateTombStone();
     }
 
     // El personaje al fichero: sus datos propios (m_customData) van dentro.

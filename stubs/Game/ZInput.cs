@@ -27,6 +27,7 @@ public class ZInput
             case "Crouch": return KeyCode.LeftControl;
             case "Run": return KeyCode.LeftShift;
             case "Use": return KeyCode.E;
+            case "Inventory": return KeyCode.Tab;
             default: return KeyCode.None;
         }
     }
