@@ -134,7 +134,7 @@ namespace TALRONOR.Tests
         static bool IsOpen => Window != null && Window.activeSelf;
         static RawImage Image => Window.GetComponentsInChildren<RawImage>(true).Single(i => i.name == "image");
         static string StatusText => Window.GetComponentsInChildren<TextMeshProUGUI>(true).Single(t => t.name == "status").text;
-        // El botón Cerrar de la ventana (Esc también abre el menú del juego en el mismo frame).
+        // El botón Cerrar de la ventana.
         static void CloseWindow()
         {
             ButtonLabelled("Cerrar").onClick.Invoke();
@@ -368,6 +368,10 @@ namespace TALRONOR.Tests
         [Fact]
         public void MapsHangOnRemovablePlayerBuiltStands()
         {
+            // Otro jugador conectado: su copia de los ZDO no pisa la del servidor.
+            ZNet client = Net.ConnectClient("Bea");
+            m_objects.Add(client.gameObject);
+            GameHost.Server.MakeCurrent();
             ItemDrop.ItemData map = MapItem("Costa");
             ItemStand Stand(bool removable)
             {
@@ -395,12 +399,20 @@ namespace TALRONOR.Tests
             Assert.Equal(new Vector3(1f, 0.5f, 1f), sheet.localScale);
             Assert.StartsWith("<color=orange>Costa</color> <color=#bbbbbb>(Ana)</color>", stand.GetHoverText());
             Assert.EndsWith("Tamaño 1 m", stand.GetHoverText());
+            // Mayús+E dos veces seguidas: dos pasos de tamaño.
+            Assert.True(stand.Interact(P, false, true));
+            Frames.Run();
             Assert.True(stand.Interact(P, false, true));
             Frames.Run(20);
-            Assert.Equal(new Vector3(1.5f, 0.75f, 1f), sheet.localScale);
-            Assert.EndsWith("Tamaño 1,5 m", stand.GetHoverText());
+            Assert.Equal(new Vector3(2f, 1f, 1f), sheet.localScale);
+            Assert.EndsWith("Tamaño 2 m", stand.GetHoverText());
+            ZDO seen = client.m_zdoMan.GetZDO(stand.m_nview.GetZDO().m_uid);
+            Assert.Equal(stand.m_nview.GetZDO().GetInt(ZDOVars.s_type), seen.GetInt(ZDOVars.s_type));
             Assert.True(stand.Interact(P, true, false));
+            Frames.Run(20);
             Assert.Contains(P.m_inventory.GetAllItems(), i => i.m_customData["talronor_carto_title"] == "Costa");
+            Assert.False(stand.HaveAttachment());
+            Assert.Equal(0, seen.GetInt("itemHash"));
         }
 
         [Fact]
@@ -459,7 +471,7 @@ namespace TALRONOR.Tests
             Assert.Contains(status, l => l.StartsWith("  " + CanvasKey(table.transform.position) + ": 512x512 dibujantes=1"));
             Key(KeyCode.Escape);
             Assert.False(IsOpen);
-            global::Menu.s_visible = false;
+            Assert.False(global::Menu.IsVisible());
             Assert.True(P.TakeInput());
         }
     }

@@ -167,7 +167,7 @@ public class ZDOMan
     {
         var peer = new ZDOPeer { m_peer = netPeer };
         m_peers.Add(peer);
-        netPeer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => RPC_ZDOData(pkg));
+        netPeer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => RPC_ZDOData(peer, pkg));
     }
 
     public void RemovePeer(ZNetPeer netPeer) => m_peers.RemoveAll(p => p.m_peer == netPeer);
@@ -212,17 +212,23 @@ public class ZDOMan
         return true;
     }
 
-    void RPC_ZDOData(ZPackage pkg)
+    // Guarda lo recibido solo si es más nuevo que lo propio; el peer queda marcado con la revisión que tiene.
+    void RPC_ZDOData(ZDOPeer peer, ZPackage pkg)
     {
         int count = pkg.ReadInt();
         ZPackage body = pkg.ReadPackage();
         for (int i = 0; i < count; i++)
         {
             var id = new ZDOID(body.ReadLong(), body.ReadUInt());
-            if (!m_objectsByID.TryGetValue(id, out ZDO zdo))
-                m_objectsByID[id] = zdo = new ZDO { m_uid = id };
-            zdo.SetOwner(body.ReadLong());
+            long owner = body.ReadLong();
             uint rev = body.ReadUInt();
+            peer.m_zdos[id] = rev;
+            bool known = m_objectsByID.TryGetValue(id, out ZDO zdo);
+            if (known && rev <= zdo.DataRevision)
+                zdo = new ZDO { m_uid = id }; // una copia que no es más nueva se lee y se descarta
+            else if (!known)
+                m_objectsByID[id] = zdo = new ZDO { m_uid = id };
+            zdo.SetOwner(owner);
             zdo.m_position = body.ReadVector3();
             zdo.m_rotation = Quaternion.Euler(body.ReadVector3());
             for (int c = body.ReadInt(); c > 0; c--)

@@ -236,8 +236,8 @@ namespace TALRONOR.Carto
             static bool Prefix()
             {
                 // Skipping Menu.Update keeps Escape from opening the pause menu while the window
-                // is open.
-                return !CartoWindow.IsOpen;
+                // is open or has just been closed by it.
+                return !CartoWindow.BlocksMenu;
             }
         }
 

@@ -82,6 +82,13 @@ namespace TALRONOR.Carto
 
         public static bool IsOpen => s_root != null && s_root.activeSelf;
 
+        /// <summary>Frame on which Escape closed the window.</summary>
+        private static int s_closedFrame = -1;
+
+        /// <summary>Open, or closed by Escape on this very frame, so that the same Escape does
+        /// not also open the pause menu.</summary>
+        public static bool BlocksMenu => IsOpen || Time.frameCount == s_closedFrame;
+
         public static bool IsDrawing => IsOpen && s_mode == Mode.Draw;
 
         /// <summary>
@@ -433,6 +440,7 @@ namespace TALRONOR.Carto
             // dismiss the other dialog first.
             if (ZInput.GetKeyDown(KeyCode.Escape) && (s_canvas == null || s_canvas.enabled) && !TextInput.IsVisible())
             {
+                s_closedFrame = Time.frameCount;
                 Close();
                 return;
             }
