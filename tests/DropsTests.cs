@@ -88,6 +88,7 @@ namespace TALRONOR.Tests
             Item("Sludge", ItemType.Material);
             Item("Amber", ItemType.Misc);
             Item("FishRaw", ItemType.Fish);
+            Item("CobaltOre", ItemType.Material);
 
             var db = new GameObject("ObjectDB");
             db.SetActive(false);
@@ -100,9 +101,11 @@ namespace TALRONOR.Tests
         {
             var deer = Thing<CharacterDrop>("Deer");
             deer.m_drops.Add(new CharacterDrop.Drop { m_prefab = s_items["Sludge"] });
+            var rock = Thing<MineRock>("Rock");
+            rock.m_dropItems = Table(("CobaltOre", 1));
             var scene = new GameObject("ZNetScene");
             scene.SetActive(false);
-            scene.AddComponent<ZNetScene>().m_prefabs = new List<GameObject> { deer.gameObject };
+            scene.AddComponent<ZNetScene>().m_prefabs = new List<GameObject> { deer.gameObject, rock.gameObject };
             scene.SetActive(true);
         }
 
@@ -216,6 +219,12 @@ namespace TALRONOR.Tests
             Assert.Equal("Raspberry → Cosecha (regla, x4.00)", Class("Raspberry"));
             Assert.Equal("Sludge → Drops de mobs (regla, x3.00)", Class("Sludge"));
             Assert.Equal("Amber → Otros (regla, x2.00)", Class("Amber"));
+            Assert.Equal("SurtlingCore → Otros (regla, x2.00)", Class("SurtlingCore"));
+            Assert.Equal("LeatherScraps → Drops de mobs (regla, x3.00)", Class("LeatherScraps"));
+            Assert.Equal("CopperOre → Ores (tabla por defecto, x1.50)", Class("CopperOre"));
+            Assert.Equal("IronScrap → Ores (tabla por defecto, x1.50)", Class("IronScrap"));
+            // Fuera de la tabla: una mena que solo sueltan las rocas.
+            Assert.Equal("CobaltOre → Mena (regla, x1.00)", Class("CobaltOre"));
             int mark = L.Mark;
             Assert.Equal("Chirimbolo → Otros (regla, x2.00)", Class("Chirimbolo"));
             Assert.Contains(L.LogsSince(mark, LogLevel.Info), l => l == "[talronor.drops] Sin clasificar → Otros: Chirimbolo (sin ItemDrop)");

@@ -29,8 +29,7 @@ public static class CategoryRules
     private static readonly KeyValuePair<string, DropCategory>[] s_fragments =
     {
         new KeyValuePair<string, DropCategory>("trophy", DropCategory.Excluido),
-        new KeyValuePair<string, DropCategory>("ore", DropCategory.Ores),
-        new KeyValuePair<string, DropCategory>("scrap", DropCategory.Ores),
+        new KeyValuePair<string, DropCategory>("core", DropCategory.Otros),
         new KeyValuePair<string, DropCategory>("wood", DropCategory.Madera),
         new KeyValuePair<string, DropCategory>("log", DropCategory.Madera),
         new KeyValuePair<string, DropCategory>("bark", DropCategory.Madera),

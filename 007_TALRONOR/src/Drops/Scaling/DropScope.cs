@@ -38,8 +38,6 @@ namespace TALRONOR.Drops.Scaling
 
         public static DropSource Current => s_frames.Count == 0 ? DropSource.None : s_frames.Peek().Source;
 
-        public static int Depth => s_frames.Count;
-
         public static void Enter(DropSource source, bool neutralize)
         {
             s_frames.Push(new Frame { Source = source, Neutralized = neutralize, SavedRate = Game.m_resourceRate });
