@@ -38,6 +38,7 @@ namespace TALRONOR.Tests
             GuardPlugin.DebugDropChunk.Value = false;
             GuardPlugin.ClientRequireGuardServer.Value = true;
             GuardPlugin.DisconnectDelaySeconds.Value = 1.5f;
+            GuardPlugin.UnknownMods.Value = UnknownModsMode.Reject;
             WritePolicy(s_autoPolicy);
             foreach (ZNet c in m_clients)
                 UnityEngine.Object.Destroy(c.gameObject);
@@ -168,6 +169,19 @@ namespace TALRONOR.Tests
             GuardPlugin.HashMode.Value = HashMode.Off;
             try { Assert.True(Join("Cai").admitted); }
             finally { GuardPlugin.HashMode.Value = HashMode.Strict; }
+        }
+
+        [Fact]
+        public void UnknownModIsAdmittedAndLoggedWhenWarn()
+        {
+            Policy policy = Auto();
+            policy.Required.RemoveAll(r => r.Guid == "talronor.locks");
+            WritePolicy(policy.Serialize());
+            GuardPlugin.UnknownMods.Value = UnknownModsMode.Warn;
+            int mark = L.Mark;
+            Assert.True(Join("Dan").admitted);
+            Assert.Equal("talronor.guard: 127.0.0.1:50000 entra con un mod que la política no nombra: talronor.locks 0.1.2",
+                L.LogsSince(mark, LogLevel.Warning).Single(l => l.Contains("no nombra")));
         }
 
         [Fact]

@@ -155,6 +155,13 @@ namespace TALRONOR.Guard.Admission
             string version = manifest != null ? manifest.GuardVersion : "?";
             if (reasons.Count == 0)
             {
+                // Con UnknownMods=Warn el cliente entra, y cada mod que ninguna lista de la política nombra queda en el log.
+                Policy policy = PolicyManager.Current;
+                if (GuardPlugin.UnknownMods.Value == UnknownModsMode.Warn && policy != null && manifest != null)
+                    foreach (PluginEntry p in manifest.Plugins)
+                        if (!string.IsNullOrEmpty(p.Guid) && policy.FindRequired(p.Guid) == null && policy.FirstMatch(policy.ClientOptional, p.Guid) == null
+                            && policy.FirstMatch(policy.Forbidden, p.Guid) == null && policy.FirstMatch(policy.ServerOnly, p.Guid) == null)
+                            s_log?.LogWarning("talronor.guard: " + state.HostName + " entra con un mod que la política no nombra: " + p.Guid + " " + p.Version);
                 s_log?.LogInfo(Texts.Get("talronor_guard_admitted_log", state.HostName, version, manifest != null ? manifest.Plugins.Count : 0));
                 return true;
             }
