@@ -25,13 +25,17 @@ public class InventoryGui : MonoBehaviour
 
     public bool m_open;
 
-    // La pantalla tal como la trae el juego: zona del jugador con su cuadrícula (y el prefab de celda) y zona de crafteo.
+    // La pantalla tal como la trae el juego: zona del jugador con su fondo y su cuadrícula (y el prefab de celda) y zona de crafteo.
     public void Awake()
     {
         instance = this;
         Transform canvas = Part<Canvas>("InventoryGui_canvas", transform).transform;
         m_player = Part<RectTransform>("Player", canvas);
         m_player.sizeDelta = new Vector2(600f, 400f);
+        // Su placa de fondo: un sprite en blanco en lugar del arte del juego.
+        Image background = Part<Image>("Bkg", m_player);
+        background.sprite = Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), Vector2.zero);
+        background.rectTransform.sizeDelta = m_player.sizeDelta;
         m_crafting = Part<RectTransform>("Crafting", canvas);
         m_crafting.sizeDelta = new Vector2(500f, 600f);
         m_playerName = Part<TextMeshProUGUI>("name", m_player);
