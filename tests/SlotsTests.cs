@@ -205,6 +205,7 @@ namespace TALRONOR.Tests
             List<string> texts = panel.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text).ToList();
             foreach (string caption in new[] { "Casco", "Pecho", "Piernas", "Capa", "Cinturón", "Trinket" })
                 Assert.Contains(caption, texts);
+            Assert.Contains("Equipo", texts);
             Assert.Contains("Transfigurar", texts);
             Assert.True(Grid.GetElement(0, 4, 8).gameObject.activeSelf);
 
