@@ -41,6 +41,7 @@ namespace TALRONOR.Tests
             global::Menu.s_visible = false;
             TextInput.instance.m_queuedSign = null;
             CartoPlugin.MaxPrintKB.Value = 160;
+            CartoPlugin.AllowClear.Value = true;
             CartoPlugin.CanvasSize.Value = 512;
             Time.deltaTime = 1f / 60f;
             foreach (GameObject go in m_objects)
@@ -211,6 +212,19 @@ namespace TALRONOR.Tests
             Assert.Equal(1, Saved(table).Get(150, 100));
             Assert.Equal(Ink(1), Shown(150, 100));
             Assert.True(applied > 0);
+
+            // Con el borrado prohibido, un lote de otro jugador que lo lleva solo aplica y reenvía el resto.
+            CartoPlugin.AllowClear.Value = false;
+            var batch = new ZPackage();
+            batch.Write(Op.Serialize(new[] { Op.ClearAll(0), Op.Stroke(2, 2, new[] { 300 }, new[] { 50 }) }));
+            other.MakeCurrent();
+            ZRoutedRpc.instance.InvokeRoutedRPC("TALRONOR_Carto_Ops", table.GetComponent<ZNetView>().GetZDO().m_uid, batch);
+            GameHost.Server.MakeCurrent();
+            Frames.Run(10);
+            Assert.Equal(1, Saved(table).Get(150, 100));
+            Assert.Equal(Ink(1), Shown(150, 100));
+            Assert.Equal(Ink(2), Shown(300, 50));
+            CartoPlugin.AllowClear.Value = true;
 
             ButtonLabelled("Cubo").onClick.Invoke();
             Input.mousePosition = Screen(10, 10);

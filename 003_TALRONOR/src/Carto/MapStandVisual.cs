@@ -268,7 +268,7 @@ namespace TALRONOR.Carto
             float lift = 1f - (1f - _unfold) * (1f - _unfold);
 
             // The bottom edge stays put; the sheet grows upwards from there.
-            Vector3 centre = st.position + n * 0.02f + dir * (y * 0.5f * (1f - lift));
+            Vector3 centre = st.position + n * 0.02f + dir * (y * 0.5f * (lift - 1f));
             _sheet.transform.SetPositionAndRotation(centre, Quaternion.LookRotation(-n, dir));
             // Height is kept above zero so the scale never collapses to a degenerate transform.
             _sheet.transform.localScale = new Vector3(x, Mathf.Max(0.001f, y * lift), 1f);

@@ -139,8 +139,8 @@ namespace TALRONOR.Carto.Net
                 // Written to a .tmp file first so a failed write never truncates the existing
                 // save. Dirty stays set on failure, so a later tick retries.
                 File.WriteAllBytes(tmp, global::Utils.Compress(st.Model.Pack()));
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
                 st.Dirty = false;
             }
             catch (Exception ex)
@@ -206,19 +206,22 @@ namespace TALRONOR.Carto.Net
                     stack = new UndoStack();
                     st.Undo[sender] = stack;
                 }
+                var applied = new List<Op>();
                 foreach (Op op in ops)
                 {
-                    // Patch ops are skipped from clients, and Clear only when allowed. The
-                    // original bytes are still forwarded, so peers receive them regardless.
+                    // Patch ops are skipped from clients, and Clear only when allowed. Skipped ops
+                    // are not forwarded either, so peers apply what the server applied.
                     if (op.Type == OpType.Patch) continue;
                     if (op.Type == OpType.Clear && !CartoPlugin.AllowClear.Value) continue;
                     stack.Push(op.Apply(st.Model, wantUndo: true));
+                    applied.Add(op);
                 }
                 MarkChanged(st);
 
-                // Forward the very same bytes — already validated as a whole.
+                // Forward the very same bytes — already validated as a whole — unless an op was
+                // skipped.
                 var copy = new ZPackage();
-                copy.Write(data);
+                copy.Write(applied.Count == ops.Count ? data : Op.Serialize(applied));
                 foreach (long peer in Live(st))
                 {
                     if (peer == sender) continue;            // it already has them

@@ -28,9 +28,9 @@ namespace TALRONOR.Core.Net
         /// </summary>
         public static string ReadBoundedString(this ZPackage pkg, int maxLength)
         {
-            var text = pkg.ReadString();
-            // Both a null string and one longer than maxLength give null, so callers treat null as
-            // rejected. A maxLength of 0 accepts only the empty string.
+            var text = pkg.HasMore() ? pkg.ReadString() : null;
+            // A payload that ran out, a null string and one longer than maxLength give null, so
+            // callers treat null as rejected. A maxLength of 0 accepts only the empty string.
             return text != null && text.Length <= maxLength ? text : null;
         }
     }
