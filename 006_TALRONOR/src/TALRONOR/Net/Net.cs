@@ -86,6 +86,7 @@ namespace TALRONOR.Net
 
         public double LastSendTime = -1;
         private bool _haveCycle;
+        private bool _haveAvg;
 
         /// <summary>
         /// Called once per SendZDOs when the prefix read the queue; queueBefore and queueAfter are
@@ -101,7 +102,8 @@ namespace TALRONOR.Net
             if (queueBefore > QueueMax) QueueMax = queueBefore;
             // The first call seeds the average with its own sample; afterwards it is an
             // exponential mean with alpha 0.05, so a jump from 0 to 2000 moves it to 100.
-            QueueAvg = Calls == 1 ? queueBefore : QueueAvg + (queueBefore - QueueAvg) * 0.05;
+            QueueAvg = _haveAvg ? QueueAvg + (queueBefore - QueueAvg) * 0.05 : queueBefore;
+            _haveAvg = true;
 
             // Blocking and queue size are counted for every call, but bytes and the send rate only
             // for calls that queued something.

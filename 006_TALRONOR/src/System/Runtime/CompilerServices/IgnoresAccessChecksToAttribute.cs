@@ -5,9 +5,9 @@ namespace System.Runtime.CompilerServices
     /// non-public members of the named assembly.
     /// </summary>
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    internal sealed class IgnoresAccessToAssemblyAttribute : Attribute
+    internal sealed class IgnoresAccessChecksToAttribute : Attribute
     {
-        public IgnoresAccessToAssemblyAttribute(string assemblyName)
+        public IgnoresAccessChecksToAttribute(string assemblyName)
         {
         }
     }
