@@ -177,7 +177,7 @@ namespace TALRONOR.Slots.Transmog
                 var p = __instance as Player;
                 // Only the local player is restyled; other players and ragdolls keep their normal
                 // gear.
-                if (p == null || p != Player.m_localPlayer || visEq == null || p.m_isLoading || !Active)
+                if (p == null || p != Player.m_localPlayer || isRagdoll || visEq == null || p.m_isLoading || !Active)
                 {
                     return;
                 }

@@ -50,11 +50,18 @@ namespace TALRONOR.Slots.Ui
 
         /// <summary>
         /// Releases the whole panel and drops every cached reference, so the next Ensure rebuilds
-        /// from scratch instead of touching destroyed objects.
+        /// from scratch instead of touching destroyed objects. The hidden row's cells belong to the
+        /// player grid and go back under its root first.
         /// </summary>
         public static void Destroy()
         {
-            if (s_panel != null) Object.Destroy(s_panel.gameObject);
+            if (s_panel != null)
+            {
+                InventoryGrid grid = InventoryGui.instance != null ? InventoryGui.instance.m_playerGrid : null;
+                if (grid != null && grid.m_gridRoot != null)
+                    foreach (InventoryElement e in s_panel.GetComponentsInChildren<InventoryElement>(true)) e.transform.SetParent(grid.m_gridRoot, false);
+                Object.Destroy(s_panel.gameObject);
+            }
             s_panel = null;
             s_transmogButton = null;
             s_title = null;
