@@ -103,10 +103,10 @@ namespace TALRONOR.Connect
         {
             string tmp = path + ".tmp";
             File.WriteAllText(tmp, Serialize() + "\n", new UTF8Encoding(false));
-            // The old file is deleted first because File.Move on .NET Framework fails if the
-            // destination exists.
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            // File.Replace swaps an existing file in one step, because File.Move on .NET Framework
+            // fails if the destination exists.
+            if (File.Exists(path)) File.Replace(tmp, path, null);
+            else File.Move(tmp, path);
         }
 
         public static LastServer LoadFrom(string path)

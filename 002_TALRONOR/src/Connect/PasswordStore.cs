@@ -159,10 +159,10 @@ namespace TALRONOR.Connect
             string tmp = path + ".tmp";
             // Written without a BOM, matching the format described above.
             File.WriteAllText(tmp, Serialize(), new UTF8Encoding(false));
-            // Deleted first because File.Move on .NET Framework will not overwrite an existing
-            // file.
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            // File.Replace swaps an existing file in one step, so a crash never leaves the store
+            // missing; File.Move on .NET Framework will not overwrite one.
+            if (File.Exists(path)) File.Replace(tmp, path, null);
+            else File.Move(tmp, path);
         }
 
         // 0 si el fichero no existe.

@@ -55,8 +55,8 @@ namespace TALRONOR.Core.Localization
                 if (global::Localization.instance != null && !string.IsNullOrEmpty(token))
                 {
                     // Con o sin '$' delante.
-                    bool keyLike = token[0] != '$' && token.IndexOf(' ') < 0 && token.IndexOf('\n') < 0;
-                    string cleaned = global::Localization.instance.Localize(keyLike ? "$" + token : token);
+                    bool keyLike = token.IndexOf(' ') < 0 && token.IndexOf('\n') < 0;
+                    string cleaned = global::Localization.instance.Localize(keyLike && token[0] != '$' ? "$" + token : token);
                     // El juego envuelve las palabras que no encuentra en "[clave]".
                     text = keyLike && cleaned.Length > 1 && cleaned[0] == '[' && cleaned[cleaned.Length - 1] == ']'
                         ? token : cleaned;
