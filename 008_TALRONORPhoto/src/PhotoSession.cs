@@ -249,9 +249,9 @@ namespace TALRONOR.Photo
             catch (Exception ex)
             {
                 PhotoPlugin.Log.LogError("talronor.photo: error al entrar en modo foto: " + ex);
-                // Null player: the handler may not have been added yet, and removing it is
-                // skipped; the lock is still released in Restore's finally.
-                Restore(null);
+                // Removing a handler that was not added yet does nothing; the lock is still
+                // released in Restore's finally.
+                Restore(player);
                 denial = PhotoDenial.Error;
                 return false;
             }
