@@ -59,7 +59,10 @@ namespace TALRONOR.Slots.Ui
             {
                 InventoryGrid grid = InventoryGui.instance != null ? InventoryGui.instance.m_playerGrid : null;
                 if (grid != null && grid.m_gridRoot != null)
-                    foreach (InventoryElement e in s_panel.GetComponentsInChildren<InventoryElement>(true)) e.transform.SetParent(grid.m_gridRoot, false);
+                {
+                    foreach (InventoryElement e in s_panel.GetComponentsInChildren<InventoryElement>(true))
+                        e.transform.SetParent(grid.m_gridRoot, false);
+                }
                 Object.Destroy(s_panel.gameObject);
             }
             s_panel = null;
