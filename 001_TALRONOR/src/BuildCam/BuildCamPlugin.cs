@@ -31,7 +31,7 @@ namespace TALRONOR.BuildCam
         /// This is also the minimum required version, so a bump makes ConfigSync turn away peers
         /// running older builds.
         /// </summary>
-        private const string PluginVersion = "0.1.2";
+        internal const string PluginVersion = "0.1.2";
 
         /// <summary>
         /// Assigned first thing in Awake. Verbose guards with ?. for calls made before that.

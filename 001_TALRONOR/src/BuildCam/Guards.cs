@@ -102,12 +102,12 @@ namespace TALRONOR.BuildCam
                 CraftingStation s = stations[i];
                 if (s == null) continue;
                 Vector3 sp = s.transform.position;
-                Vector3 ref_ = point;
+                Vector3 levelled = point;
                 // Height is copied from the station, so only horizontal distance counts: a point
                 // 30 m above a bench still lies within its range.
-                ref_.y = sp.y;   // pliegue xz: la cota no abre el rango
+                levelled.y = sp.y;   // pliegue xz: la cota no abre el rango
                 // Strictly less than: a point exactly at the range limit does not count.
-                if (Vector3.Distance(sp, ref_) < s.GetStationBuildRange()) return true;
+                if (Vector3.Distance(sp, levelled) < s.GetStationBuildRange()) return true;
             }
             return false;
         }

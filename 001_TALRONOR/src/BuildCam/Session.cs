@@ -279,7 +279,7 @@ namespace TALRONOR.BuildCam
 
         public static System.Collections.Generic.IEnumerable<string> StatusLines()
         {
-            yield return "talronor.buildcam 0.1.2" +
+            yield return "talronor.buildcam " + BuildCamPlugin.PluginVersion +
                          " | parches=" + (BuildCamPlugin.PatchesOk ? "ok" : "FALTAN") +
                          " | alcance ampliado=" + (BuildCamPlugin.ReachPatched ? "sí" : "no") +
                          " | config lista=" + BuildCamPlugin.IsConfigReady;

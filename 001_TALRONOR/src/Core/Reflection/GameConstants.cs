@@ -52,7 +52,7 @@ namespace TALRONOR.Core.Reflection
                 // Const fields must be read with GetRawConstantValue; static readonly fields are
                 // read with GetValue.
                 object raw = f.IsLiteral ? f.GetRawConstantValue() : f.GetValue(null);
-                if (raw is T) return (T)raw;
+                if (raw is T value) return value;
                 // Converts integral types of another width, such as int to uint; a failed
                 // conversion goes on to the next name.
                 try { return (T)Convert.ChangeType(raw, typeof(T)); }
