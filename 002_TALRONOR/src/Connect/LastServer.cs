@@ -38,7 +38,7 @@ namespace TALRONOR.Connect
                 {
                     case ServerKind.Dedicated:
                         // The port must be in the TCP/UDP range 1..65535; 0 is rejected.
-                        return Port > 0 && Port <= 65535;
+                        return Port > 0 && Port <= ushort.MaxValue;
                     case ServerKind.Steam:
                         ulong id;
                         // NumberStyles.None accepts only plain digits, with no sign or spaces, and

@@ -103,7 +103,7 @@ namespace TALRONOR.Connect
                     s.Kind = ServerKind.Dedicated;
                     s.Address = data.Dedicated.m_host;
                     // The port is stored as an int here and narrowed back to ushort in ToJoinData.
-                    s.Port = (int)data.Dedicated.m_port;
+                    s.Port = data.Dedicated.m_port;
                     break;
                 case ServerJoinDataType.SteamUser:
                     s.Kind = ServerKind.Steam;

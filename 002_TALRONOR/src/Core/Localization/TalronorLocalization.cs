@@ -31,14 +31,14 @@ namespace TALRONOR.Core.Localization
             }
 
             // A null directory gives the relative path "Translations".
-            string translatDir = Path.Combine(pluginDirectory ?? string.Empty, "Translations");
+            string translations = Path.Combine(pluginDirectory ?? string.Empty, "Translations");
             // 2) Spanish.json — sobrescribible por el usuario si edita el archivo del plugin.
-            MergeFile(log, Path.Combine(translatDir, "Spanish.json"), words);
+            MergeFile(log, Path.Combine(translations, "Spanish.json"), words);
             string language = SafeSelectedLanguage();
             // Spanish.json was merged just above, so it is not merged twice.
             if (!string.Equals(language, "Spanish", StringComparison.OrdinalIgnoreCase))
             {
-                MergeFile(log, Path.Combine(translatDir, language + ".json"), words);
+                MergeFile(log, Path.Combine(translations, language + ".json"), words);
             }
 
             Apply(log, words);
