@@ -254,7 +254,7 @@ namespace TALRONOR.Carto
             y += 50f;
 
             Header(tools, L("talronor_carto_inks"), ref y);
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < Palette.Count; i++)
             {
                 byte ink = (byte)i;
                 GameObject tile = new GameObject("ink" + i, typeof(RectTransform));

@@ -35,8 +35,8 @@ namespace TALRONOR.Carto.Canvas
         /// <summary>Trazo a partir de lo muestreado por el cliente; las listas se copian y el radio se acota a [0, 32].</summary>
         public static Op Stroke(byte color, int radius, IList<int> xs, IList<int> ys)
         {
-            // 32 matches CanvasModel.MaxRadius and fits the byte field.
-            var op = new Op { Type = OpType.Stroke, Color = color, Radius = (byte)System.Math.Max(0, System.Math.Min(32, radius)) };
+            // MaxRadius fits the byte field.
+            var op = new Op { Type = OpType.Stroke, Color = color, Radius = (byte)System.Math.Max(0, System.Math.Min(CanvasModel.MaxRadius, radius)) };
             op.Xs.AddRange(xs);
             op.Ys.AddRange(ys);
             return op;

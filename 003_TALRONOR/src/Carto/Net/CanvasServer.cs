@@ -125,7 +125,7 @@ namespace TALRONOR.Carto.Net
                 catch (Exception) { }
             }
             // New canvases are square, with the configured side clamped to 128–1024.
-            int size = Mathf.Clamp(CartoPlugin.CanvasSize.Value, 128, 1024);
+            int size = Mathf.Clamp(CartoPlugin.CanvasSize.Value, 128, CanvasModel.MaxSize);
             return new CanvasModel(size, size);
         }
 
