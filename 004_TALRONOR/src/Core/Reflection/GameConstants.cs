@@ -55,7 +55,7 @@ namespace TALRONOR.Core.Reflection
                 // A const has no storage, so its value comes from metadata; a static field is read
                 // from the type.
                 object value = field.IsLiteral ? field.GetRawConstantValue() : field.GetValue(null);
-                if (value is T) return (T)value;
+                if (value is T exact) return exact;
                 try { return (T)Convert.ChangeType(value, typeof(T)); }
                 catch (Exception) { continue; }
             }

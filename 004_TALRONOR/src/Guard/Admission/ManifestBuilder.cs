@@ -106,8 +106,7 @@ namespace TALRONOR.Guard.Admission
                     var h = sha.ComputeHash(fs);
                     // Example: bytes 0A-1F become "0a1f"; output is always 64 lowercase hex
                     // characters for SHA-256.
-                    var sb = BitConverter.ToString(h).Replace("-", string.Empty).ToLowerInvariant();
-                    return sb;
+                    return BitConverter.ToString(h).Replace("-", string.Empty).ToLowerInvariant();
                 }
             }
             catch (Exception)
@@ -171,8 +170,7 @@ namespace TALRONOR.Guard.Admission
                 // If the field is absent or unreadable the result is true, which applies the
                 // stricter instance filter.
                 if (fi == null) return true; // conservatively assume true
-                var v = fi.GetValue(null);
-                return (bool)v;
+                return (bool)fi.GetValue(null);
             }
             catch (Exception)
             {
