@@ -87,7 +87,7 @@ internal static class VanillaStyle
 
     public static TMP_Text BodyFont
         => InventoryGui.instance != null
-            ? (InventoryGui.instance.m_armor != null ? InventoryGui.instance.m_armor : (TMP_Text)InventoryGui.instance.m_playerName)
+            ? (InventoryGui.instance.m_armor != null ? InventoryGui.instance.m_armor : InventoryGui.instance.m_playerName)
             : null;
 
     /// <summary>Nuevo texto con la tipografía de <paramref name="style"/>, sin raycast ni ajuste de línea y con
