@@ -14,7 +14,7 @@ using TALRONOR.Core.Reflection;
 namespace TALRONOR.Net
 {
     /// <summary>
-    /// talronor.net etapa 0: telemetría del plano de datos de ZDO.
+    /// talronor.net: telemetría del plano de datos de ZDO.
     ///
     ///   ZDOMan.SendZDOs(peer, flush) se invoca por peer. En cada llamada rellena la cola de salida
     ///   del socket con ZDO y devuelve true si encoló algo.
@@ -43,7 +43,7 @@ namespace TALRONOR.Net
             LogToCsv = Config.Bind("1. Telemetría (servidor)", "LogToCsv", true,
                 "Además del log, añadir filas a BepInEx/config/talronor.net/telemetria.csv.");
 
-            Log.LogInfo($"talronor.net 0.1.2 (etapa 0: telemetría) | Valheim {GameConstants.GameVersionString} | red {GameConstants.NetworkVersion} | headless={Core.Runtime.Headless.IsHeadless}");
+            Log.LogInfo($"talronor.net 0.1.2 (telemetría) | Valheim {GameConstants.GameVersionString} | red {GameConstants.NetworkVersion} | headless={Core.Runtime.Headless.IsHeadless}");
             _harmony = new Harmony("talronor.net");
             PatchUtil.PatchAllSafely(Log, _harmony, System.Reflection.Assembly.GetExecutingAssembly());
             if (PatchUtil.IsDegraded)
