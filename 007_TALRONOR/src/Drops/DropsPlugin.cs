@@ -250,7 +250,7 @@ namespace TALRONOR.Drops
                 if (Game.instance != null && Game.instance.m_nonScaledDropTypes != null)
                 {
                     Log.LogInfo("talronor.drops: tipos no escalables vanilla = " +
-                        string.Join(", ", Game.instance.m_nonScaledDropTypes.ConvertAll(delegate(ItemDrop.ItemData.ItemType t) { return t.ToString(); }).ToArray()));
+                        string.Join(", ", Game.instance.m_nonScaledDropTypes.ConvertAll(delegate(ItemDrop.ItemData.ItemType t) { return t.ToString(); })));
                 }
             }
             catch (Exception e)
@@ -370,7 +370,7 @@ namespace TALRONOR.Drops
                     " | activo=" + (Enabled.Value && IsConfigReady) +
                     " | config lista=" + IsConfigReady +
                     " | Recursos mundo=" + Game.m_resourceRate +
-                    (PatchUtil.IsDegraded ? " | DEGRADADO: " + string.Join(" | ", new List<string>(PatchUtil.FailedTargets).ToArray()) : string.Empty));
+                    (PatchUtil.IsDegraded ? " | DEGRADADO: " + string.Join(" | ", PatchUtil.FailedTargets) : string.Empty));
                 args.Context.AddString("Multiplicadores: Madera x" + Madera.Value + " Ores x" + Ores.Value + " Piedras x" + Piedras.Value +
                     " Mobs x" + DropsDeMobs.Value + " Cosecha x" + Cosecha.Value + " Otros x" + Otros.Value);
                 bool any = false;
