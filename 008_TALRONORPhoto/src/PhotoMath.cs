@@ -24,7 +24,7 @@ namespace TALRONOR.Photo
             // The step percent is clamped to 1..50 and divided by 100, so each notch changes the
             // FOV by 1% to 50%; for example 10 gives a factor of 0.9 zooming in and 1.1 zooming
             // out.
-            float step = Mathf.Clamp(stepPercent, 1f, 50f) / MaxFov;
+            float step = Mathf.Clamp(stepPercent, 1f, 50f) / 100f;
             float factor = 1f - Mathf.Sign(scroll) * step;
             return Mathf.Clamp(fov * factor, MinFov, MaxFov);
         }
@@ -63,15 +63,15 @@ namespace TALRONOR.Photo
         {
             // The square root widens the peaks: at f=0.125 the midnight weight is sqrt(0.5), about
             // 0.71, not 0.5.
-            float scale = Mathf.Pow(Mathf.Max(Mathf.Clamp01(1f - f / 0.25f), Mathf.Clamp01((f - 0.75f) / 0.25f)), 0.5f);
+            float night = Mathf.Pow(Mathf.Max(Mathf.Clamp01(1f - f / 0.25f), Mathf.Clamp01((f - 0.75f) / 0.25f)), 0.5f);
             float day = Mathf.Pow(Mathf.Clamp01(1f - Mathf.Abs(f - 0.5f) / 0.25f), 0.5f);
             // This is a tent around 0.26, transitionL wide before it and transitionH wide after; a
             // zero transition gives a division by zero, and Clamp01 decides what comes out.
-            float sunset = Mathf.Min(Mathf.Clamp01(1f - (f - 0.26f) / -transitionL), Mathf.Clamp01(1f - (f - 0.26f) / transitionH));
-            float night = Mathf.Min(Mathf.Clamp01(1f - (f - 0.74f) / -transitionH), Mathf.Clamp01(1f - (f - 0.74f) / transitionL));
-            float total = scale + day + sunset + night;
+            float morning = Mathf.Min(Mathf.Clamp01(1f - (f - 0.26f) / -transitionL), Mathf.Clamp01(1f - (f - 0.26f) / transitionH));
+            float evening = Mathf.Min(Mathf.Clamp01(1f - (f - 0.74f) / -transitionH), Mathf.Clamp01(1f - (f - 0.74f) / transitionL));
+            float total = night + day + morning + evening;
             // A total that is all zero falls back to pure day, so the division never runs on zero.
-            return total <= 1e-6f ? new Vector4(0f, 1f, 0f, 0f) : new Vector4(scale / total, day / total, sunset / total, night / total);
+            return total <= 1e-6f ? new Vector4(0f, 1f, 0f, 0f) : new Vector4(night / total, day / total, morning / total, evening / total);
         }
 
         /// <summary>Hora y minuto, HH:MM, de la fracción del día.</summary>

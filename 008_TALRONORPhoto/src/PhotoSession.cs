@@ -197,7 +197,7 @@ namespace TALRONOR.Photo
                 // A field of view of 1 or less is treated as unset and 65 is used, so zoom and
                 // look scaling never divide by a near-zero base.
                 s_baseFov = cam.m_fov > 1f ? cam.m_fov : 65f;
-                s_fov = Mathf.Clamp(s_savedCamFov, 10f, 100f);
+                s_fov = Mathf.Clamp(s_savedCamFov, PhotoMath.MinFov, PhotoMath.MaxFov);
                 s_roll = 0f;
 
                 s_rig.Reset(cam.transform.position, cam.transform.forward);
@@ -432,7 +432,7 @@ namespace TALRONOR.Photo
                 {
                     PhotoPlugin.Aperture.Value = Mathf.Clamp(
                         Mathf.Round((PhotoPlugin.Aperture.Value + step * 0.05f) * 20f) / 20f,
-                        0.05f, 0.9f);
+                        0.05f, PhotoMath.MaxAperture);
                     PhotoOverlay.Toast(L("talronor_photo_aperture",
                         PhotoPlugin.Aperture.Value.ToString("0.00")), 1f);
                 }
@@ -447,14 +447,14 @@ namespace TALRONOR.Photo
             if (KeyDown(PhotoPlugin.ResetKey.Value))
             {
                 s_roll = 0f;
-                s_fov = Mathf.Clamp(s_baseFov, 10f, 100f);
+                s_fov = Mathf.Clamp(s_baseFov, PhotoMath.MinFov, PhotoMath.MaxFov);
                 PhotoOverlay.Toast(L("talronor_photo_reset"), 1.2f);
             }
 
-            bool dayHeld = Key(PhotoPlugin.TimeEarlierKey.Value);
-            bool nightHeld = Key(PhotoPlugin.TimeLaterKey.Value);
+            bool earlierHeld = Key(PhotoPlugin.TimeEarlierKey.Value);
+            bool laterHeld = Key(PhotoPlugin.TimeLaterKey.Value);
             // Holding both keys moves later, since the direction checks only the later key.
-            if ((dayHeld || nightHeld) && PhotoPlugin.AllowTimeOfDay.Value && EnvMan.instance != null)
+            if ((earlierHeld || laterHeld) && PhotoPlugin.AllowTimeOfDay.Value && EnvMan.instance != null)
             {
                 if (!s_timeOverride)
                 {
@@ -463,7 +463,7 @@ namespace TALRONOR.Photo
                     s_time = EnvMan.instance.GetDayFraction();
                 }
                 s_time = PhotoMath.TimeOfDay(s_time,
-                    (nightHeld ? 1f : -1f) * PhotoPlugin.TimeSpeed.Value * dt);
+                    (laterHeld ? 1f : -1f) * PhotoPlugin.TimeSpeed.Value * dt);
                 PhotoOverlay.Toast(L("talronor_photo_time", PhotoMath.Clock(s_time)), 1f);
             }
             // Going back to real time only clears the flag; the chosen hour stays in s_time and is
@@ -799,7 +799,7 @@ namespace TALRONOR.Photo
             s_focus = Mathf.Lerp(s_focus, distance, 0.25f);
 
             SetDofField(dof, "focalLength", s_focus);
-            SetDofField(dof, "aperture", Mathf.Clamp(PhotoPlugin.Aperture.Value, 0.05f, 0.9f));
+            SetDofField(dof, "aperture", Mathf.Clamp(PhotoPlugin.Aperture.Value, 0.05f, PhotoMath.MaxAperture));
         }
 
         private static void RestoreDof()
