@@ -266,7 +266,7 @@ namespace TALRONOR.Carto
                 CartoPlugin.LastViewedMap = item;
                 string author;
                 // If the item has no author key, author stays null and the viewer receives null.
-                item.m_customData.TryGetValue("talronor_carto_author", out author);
+                item.m_customData.TryGetValue(MapData.KeyAuthor, out author);
                 CartoWindow.OpenView(MapData.FromItem(item), MapData.Title(item), author);
                 return false;
             }
@@ -282,7 +282,7 @@ namespace TALRONOR.Carto
                 {
                     if (!MapData.IsMap(item)) return;
                     string author;
-                    item.m_customData.TryGetValue("talronor_carto_author", out author);
+                    item.m_customData.TryGetValue(MapData.KeyAuthor, out author);
                     // The title and optional author are put in front of the vanilla tooltip text
                     // rather than replacing it.
                     __result = "<color=orange>" + MapData.Title(item) + "</color>" + (string.IsNullOrEmpty(author) ? string.Empty : "  (" + author + ")") + "\n" + __result;

@@ -87,7 +87,7 @@ namespace TALRONOR.Carto
                 ItemDrop.LoadFromZDO(item, _nview.GetZDO(), -1);
                 model = MapData.FromItem(item);
                 Title = MapData.Title(item);
-                item.m_customData.TryGetValue("talronor_carto_author", out string author);
+                item.m_customData.TryGetValue(MapData.KeyAuthor, out string author);
                 Author = author ?? string.Empty;
             }
             if (model == null)

@@ -77,7 +77,7 @@ namespace TALRONOR.Carto
 
             Inventory inv = player.GetInventory();
             ItemDrop.ItemData item = inv.AddItem(
-                "talronor_MapScroll", 1, 1, 0,
+                CartoPrefabs.MapItemName, 1, 1, 0,
                 player.GetPlayerID(), player.GetPlayerName());
             if (item == null)
             {
@@ -87,9 +87,9 @@ namespace TALRONOR.Carto
 
             // The picture, title and author are written before the cost is paid. When the scroll
             // cannot be added, nothing is taken.
-            item.m_customData["talronor_carto_img"] = _image;
-            item.m_customData["talronor_carto_title"] = title;
-            item.m_customData["talronor_carto_author"] = player.GetPlayerName();
+            item.m_customData[MapData.KeyImage] = _image;
+            item.m_customData[MapData.KeyTitle] = title;
+            item.m_customData[MapData.KeyAuthor] = player.GetPlayerName();
 
             // Cost is charged after the scroll exists, using the same parsed requirements that
             // HasCost just checked.

@@ -42,14 +42,14 @@ namespace TALRONOR.Carto.Net
             Drawers = string.Empty;
             Waiting = true;
             s_outbox.Clear();
-            CartoNet.ToServer("TALRONOR_Carto_Open", table);
+            CartoNet.ToServer(CartoNet.Open, table);
         }
 
         public static void End()
         {
             if (!Active) return;
             Flush();
-            CartoNet.ToServer("TALRONOR_Carto_Close", Table);
+            CartoNet.ToServer(CartoNet.Close, Table);
             Table = ZDOID.None;
             Model = null;
             Waiting = false;
@@ -75,7 +75,7 @@ namespace TALRONOR.Carto.Net
         {
             if (!Active) return;
             Flush();                               // order first: our ops, then the undo
-            CartoNet.ToServer("TALRONOR_Carto_Undo", Table);
+            CartoNet.ToServer(CartoNet.Undo, Table);
         }
 
         public static void Tick()
@@ -92,7 +92,7 @@ namespace TALRONOR.Carto.Net
             var pkg = new ZPackage();
             pkg.Write(Op.Serialize(s_outbox));     // never cut mid-gesture
             s_outbox.Clear();
-            CartoNet.ToServer("TALRONOR_Carto_Ops", Table, pkg);
+            CartoNet.ToServer(CartoNet.Ops, Table, pkg);
         }
 
         // ---- from the server ----------------------------------------------

@@ -88,7 +88,7 @@ namespace TALRONOR.Carto.Net
             // With no table prefabs registered, any existing ZDO is accepted.
             if (zdo == null || (s_tableHashes.Count > 0 && !s_tableHashes.Contains(zdo.GetPrefab())))
             {
-                CartoNet.ToPeer(sender, "TALRONOR_Carto_Denied", table, "talronor_carto_err_notable");
+                CartoNet.ToPeer(sender, CartoNet.Denied, table, "talronor_carto_err_notable");
                 return null;
             }
             string key = KeyFor(zdo.GetPosition());
@@ -174,7 +174,7 @@ namespace TALRONOR.Carto.Net
                 st.Subscribers.Add(sender);
                 var pkg = new ZPackage();
                 pkg.Write(global::Utils.Compress(st.Model.Pack()));
-                CartoNet.ToPeer(sender, "TALRONOR_Carto_Snapshot", table, pkg);
+                CartoNet.ToPeer(sender, CartoNet.Snapshot, table, pkg);
                 BroadcastDrawers(st, table);
             }
             catch (Exception ex)
@@ -225,7 +225,7 @@ namespace TALRONOR.Carto.Net
                 foreach (long peer in Live(st))
                 {
                     if (peer == sender) continue;            // it already has them
-                    CartoNet.ToPeer(peer, "TALRONOR_Carto_Apply", table, copy);
+                    CartoNet.ToPeer(peer, CartoNet.Apply, table, copy);
                 }
             }
             catch (Exception ex)
@@ -253,13 +253,13 @@ namespace TALRONOR.Carto.Net
                 if (data.Length > MaxMessageBytes)
                 {
                     pkg.Write(global::Utils.Compress(st.Model.Pack()));
-                    foreach (long peer in Live(st)) CartoNet.ToPeer(peer, "TALRONOR_Carto_Snapshot", table, pkg);
+                    foreach (long peer in Live(st)) CartoNet.ToPeer(peer, CartoNet.Snapshot, table, pkg);
                     return;
                 }
                 pkg.Write(data);
                 // The undoer also receives the inverse, because its own model holds the undone
                 // change.
-                foreach (long peer in Live(st)) CartoNet.ToPeer(peer, "TALRONOR_Carto_Apply", table, pkg);
+                foreach (long peer in Live(st)) CartoNet.ToPeer(peer, CartoNet.Apply, table, pkg);
             }
             catch (Exception ex)
             {
@@ -320,7 +320,7 @@ namespace TALRONOR.Carto.Net
             string text = string.Join(",", names.ToArray());
             foreach (long peer in live)
             {
-                CartoNet.ToPeer(peer, "TALRONOR_Carto_Drawers", table, text);
+                CartoNet.ToPeer(peer, CartoNet.Drawers, table, text);
             }
         }
 
