@@ -326,13 +326,13 @@ namespace TALRONOR.Slots
             [HarmonyPostfix]
             private static void Postfix()
             {
-                var rrpc = ZRoutedRpc.instance;
+                var rpc = ZRoutedRpc.instance;
                 // Game.Start can run more than once per process; the per-session state is reset
                 // only when the RPC object is new.
-                if (rrpc != null && rrpc != s_registeredFor)
+                if (rpc != null && rpc != s_registeredFor)
                 {
-                    rrpc.Register<string, int, int>("TALRONOR_Slots_RowsTrimmed", RowCap.RPC_RowsTrimmed);
-                    s_registeredFor = rrpc;
+                    rpc.Register<string, int, int>(RowCap.TrimmedRpc, RowCap.RPC_RowsTrimmed);
+                    s_registeredFor = rpc;
                     // Slot state and reconciler memory belong to the previous session's player and
                     // inventory, so they are dropped together with the new registration.
                     SlotState.Reset();

@@ -38,7 +38,7 @@ namespace TALRONOR.Slots.Core
             // Free items that keep a visible cell claim it first.
             var occupied = new HashSet<long>();
             var slotCells = new HashSet<int>();
-            var clone = new HashSet<int>();
+            var claimed = new HashSet<int>();
             foreach (var e in items)
             {
                 // The first free item in each kept cell claims it; later items at the same cell go
@@ -46,7 +46,7 @@ namespace TALRONOR.Slots.Core
                 if (e.SlotOrder < 0 && InGrid(e, width) && e.Y < newH && occupied.Add(Key(e.X, e.Y)))
                 {
                     // Marked so the placement loop skips these items.
-                    clone.Add(e.Id);
+                    claimed.Add(e.Id);
                 }
             }
 
@@ -101,7 +101,7 @@ namespace TALRONOR.Slots.Core
 
             foreach (var e in ordered)
             {
-                if (clone.Contains(e.Id))
+                if (claimed.Contains(e.Id))
                 {
                     continue; // already claimed its cell above
                 }

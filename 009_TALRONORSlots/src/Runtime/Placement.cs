@@ -155,9 +155,9 @@ namespace TALRONOR.Slots.Runtime
         /// <summary>Intercambio de celdas entre dos ítems, avisando del cambio.</summary>
         public static void Swap(Inventory inv, ItemDrop.ItemData a, ItemDrop.ItemData b)
         {
-            Vector2i ga = a.m_gridPos;
+            Vector2i posA = a.m_gridPos;
             a.m_gridPos = b.m_gridPos;
-            b.m_gridPos = ga;
+            b.m_gridPos = posA;
             inv.Changed();
         }
     }

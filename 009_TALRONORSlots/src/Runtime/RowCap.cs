@@ -19,8 +19,8 @@ namespace TALRONOR.Slots.Runtime
         {
             if (!SlotsPlugin.IsConfigReady || p == null)
             {
-                // With config not ready or no player, 9 rows are allowed.
-                return 9;
+                // With config not ready or no player, SlotLayout.MaxRows rows are allowed.
+                return SlotLayout.MaxRows;
             }
 
             switch (SlotsPlugin.RowsCap.Value)
@@ -44,7 +44,7 @@ namespace TALRONOR.Slots.Runtime
                     return SlotLayout.ClampRows(SlotsPlugin.RowsFixedMax.Value);
 
                 default:
-                    return 9;
+                    return SlotLayout.MaxRows;
             }
         }
 

@@ -95,7 +95,7 @@ namespace TALRONOR.Slots.Transmog
             // Skipped while the player is loading, when visual equipment is not ready.
             if (p != null && p.m_visEquipment != null && !p.m_isLoading)
             {
-                ((Humanoid)p).SetupVisEquipment(p.m_visEquipment, false);
+                p.SetupVisEquipment(p.m_visEquipment, false);
             }
         }
 

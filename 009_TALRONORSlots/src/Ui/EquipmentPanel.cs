@@ -154,9 +154,9 @@ namespace TALRONOR.Slots.Ui
 
             // The hidden row holds eight cells; columns without a slot definition are hidden
             // together with their caption.
-            for (int slotX = 0; slotX < 8; slotX++)
+            for (int slotX = 0; slotX < SlotLayout.Width; slotX++)
             {
-                InventoryElement element = grid.GetElement(slotX, hiddenY, 8);
+                InventoryElement element = grid.GetElement(slotX, hiddenY, SlotLayout.Width);
                 if (element == null) continue;
 
                 SlotDefinition slot = SlotLayout.SlotAt(new Vector2i(slotX, hiddenY), hiddenY);
