@@ -32,21 +32,21 @@ namespace TALRONOR.Slots.Runtime
             Inventory container = __instance.m_container.GetInventory();
             string me = player.GetPlayerID().ToString();
 
-            int plainSeals = 0, plainStacks = 0, plainFits = 0;
+            int seals = 0, plainStacks = 0, plainFits = 0;
             foreach (ItemDrop.ItemData item in container.GetAllItems())
             {
                 SlotDefinition slot = SlotLayout.SlotAt(item.m_gridPos, v);
                 // An item counts as returning to a slot only if its grave position maps to an
                 // enabled-type slot that accepts it, that slot cell is empty now, and the seal
                 // equals this player's ID.
-                bool smith = slot != null && slot.Accepts(item)
+                bool returnsToSlot = slot != null && slot.Accepts(item)
                              && inv.GetItemAt(item.m_gridPos.x, item.m_gridPos.y) == null
                              && item.m_customData != null
                              && item.m_customData.TryGetValue(SlotState.GraveSealKey, out string seal)
                              && seal == me;
-                if (smith)
+                if (returnsToSlot)
                 {
-                    plainSeals++;                               // vuelve a su ranura libre
+                    seals++;                                    // vuelve a su ranura libre
                     continue;
                 }
 
@@ -59,7 +59,7 @@ namespace TALRONOR.Slots.Runtime
                 }
             }
 
-            if (plainSeals == 0)
+            if (seals == 0)
             {
                 return;                                         // nada sellado: vale la cuenta del juego
             }

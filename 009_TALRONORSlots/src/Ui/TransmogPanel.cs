@@ -98,7 +98,7 @@ namespace TALRONOR.Slots.Ui
             }
 
             ItemDrop.ItemData real = s_slot.Equipped(p);
-            p.m_customData.TryGetValue("talronor.slots.transmog", out string raw);
+            p.m_customData.TryGetValue(TransmogData.Key, out string raw);
             // Covers the selected slot, the equipped item, the count of known materials, the saved
             // looks and both transmog options; a change in any of them rebuilds the cells.
             string signature = s_slot.Id + "|" + (real != null && real.m_dropPrefab != null ? real.m_dropPrefab.name : (real != null ? real.m_shared.m_name : "-"))
