@@ -35,7 +35,7 @@ namespace TALRONOR.Stats.Deaths
             AttackerInfo info = new AttackerInfo { Time = UnityEngine.Time.time };
 
             // Self is checked first, so the victim's own damage is never tagged Player.
-            if (victim != null && attacker == (Character)victim)
+            if (victim != null && attacker == victim)
             {
                 info.Flags = DeathFlags.Self;
                 return info;

@@ -129,8 +129,7 @@ namespace TALRONOR.Stats.Deaths
 
             // A move is stored under the key "from>to".
             string key = from + ">" + to;
-            string f, t;
-            if (!TrySplit(key, out f, out t)) return;
+            if (!TrySplit(key, out _, out _)) return;
 
             int current;
             if (moves.TryGetValue(key, out current))

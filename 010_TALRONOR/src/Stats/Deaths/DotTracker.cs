@@ -19,7 +19,7 @@ namespace TALRONOR.Stats.Deaths
 
             Player player = Player.m_localPlayer;
             // Only hits on the local player are tracked.
-            if (hit == null || player == null || victim != (Character)player) return;
+            if (hit == null || player == null || victim != player) return;
 
             AttackerInfo who = null;
             if (hit.HaveAttacker())

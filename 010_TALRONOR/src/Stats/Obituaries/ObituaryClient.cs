@@ -50,7 +50,7 @@ namespace TALRONOR.Stats.Obituaries
 
             // Chat is the fallback when the config entry is not bound.
             ObituaryChannelMode channel = StatsPlugin.ObituaryChannel != null
-                ? (ObituaryChannelMode)StatsPlugin.ObituaryChannel.Value
+                ? StatsPlugin.ObituaryChannel.Value
                 : ObituaryChannelMode.Chat;
 
             if (channel == ObituaryChannelMode.Chat || channel == ObituaryChannelMode.Both)

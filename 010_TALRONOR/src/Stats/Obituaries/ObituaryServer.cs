@@ -319,7 +319,7 @@ namespace TALRONOR.Stats.Obituaries
 
         private static string VictimName(long sender)
         {
-            string raw = null;
+            string raw;
 
             // El informe viene del propio host: su jugador es el de este juego.
             if (sender == ZDOMan.GetSessionID())
@@ -360,8 +360,7 @@ namespace TALRONOR.Stats.Obituaries
         {
             EnsureLoaded();
             DeathReport sample = SampleFor(cause);
-            string obituary = ObituaryComposer.Compose(s_book, sample, victim, s_rng);
-            return obituary;
+            return ObituaryComposer.Compose(s_book, sample, victim, s_rng);
         }
 
         // Informe bien formado de cada causa para la muestra: así sale la sección que le
