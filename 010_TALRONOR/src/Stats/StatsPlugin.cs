@@ -87,7 +87,7 @@ namespace TALRONOR.Stats
             // With the lock on, only server admins can change synced entries.
             s_sync.AddLockingConfigEntry(ServerLock);
 
-            TemplatesFile = Config.Bind("3. Servidor (no se sincroniza)", "TemplatesFile", "talronor.stats.obituaries.txt",
+            TemplatesFile = Config.Bind("3. Servidor (no se sincroniza)", "TemplatesFile", ObituaryServer.DefaultFileName,
                 "Archivo de plantillas de las esquelas (relativo a BepInEx/config o ruta absoluta). Si no existe se crea con los textos por defecto; se recarga solo al guardarlo o con 'talronor_stats_reload'.");
             // The 2 s floor stays below the 10 s respawn time, so one death never yields two
             // obituaries.

@@ -210,7 +210,7 @@ namespace TALRONOR.Stats.Deaths
             if (key == null) return;
 
             // PvP and creature tallies are kept under separate custom-data keys.
-            string dataKey = pvp ? "talronor.stats.nemesis.pvp" : "talronor.stats.nemesis";
+            string dataKey = pvp ? NemesisBook.PlayersKey : NemesisBook.MobsKey;
             string data = player.m_customData.TryGetValue(dataKey, out string text) ? text : null;
             var board = NemesisBook.Parse(data);
             NemesisBook.Increment(board, key, 200);
@@ -241,7 +241,7 @@ namespace TALRONOR.Stats.Deaths
         public static System.Collections.Generic.Dictionary<string, int> Read(Player player, bool players)
         {
             string data = null;
-            if (player != null) player.m_customData.TryGetValue(players ? "talronor.stats.nemesis.pvp" : "talronor.stats.nemesis", out data);
+            if (player != null) player.m_customData.TryGetValue(players ? NemesisBook.PlayersKey : NemesisBook.MobsKey, out data);
             return NemesisBook.Parse(data);
         }
     }

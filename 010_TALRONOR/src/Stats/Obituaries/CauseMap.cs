@@ -47,7 +47,7 @@ namespace TALRONOR.Stats.Obituaries
             "agua", "fin_del_mundo", "impacto", "carro", "arbol", "estructura", "torreta",
             "barco", "estalactita", "catapulta", "mar_cenizas", "incinerador", "puente_levadizo",
             // Residuo: lo que nada de lo anterior cubre.
-            "desconocido"
+            Unknown
         };
 
         // HitType con causas propias, de más a menos concreta. El chain siempre cierra por

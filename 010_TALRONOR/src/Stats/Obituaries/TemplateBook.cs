@@ -183,6 +183,6 @@ namespace TALRONOR.Stats.Obituaries
         /// <summary>Si ni el recurso embebido se leyó: un banco mínimo aceptable para no quedarse mudo.</summary>
         const string FallbackFileText =
             "# talronor.stats: no se encontró el recurso de plantillas por defecto\n" +
-            "desconocido: " + FallbackTemplate + "\n";
+            CauseMap.Unknown + ": " + FallbackTemplate + "\n";
     }
 }
