@@ -68,9 +68,9 @@ namespace TALRONOR.Stats
         private static TextMeshProUGUI s_tableRange;
         private static TextMeshProUGUI s_tableEmpty;
         private static readonly Button[] s_tabButtons = new Button[3];
-        private static readonly RectTransform[] s_columns = new RectTransform[3];
-        private static readonly List<TextMeshProUGUI>[] s_labels = new List<TextMeshProUGUI>[3];
-        private static readonly List<TextMeshProUGUI>[] s_values = new List<TextMeshProUGUI>[3];
+        private static readonly RectTransform[] s_columns = new RectTransform[Columns];
+        private static readonly List<TextMeshProUGUI>[] s_labels = new List<TextMeshProUGUI>[Columns];
+        private static readonly List<TextMeshProUGUI>[] s_values = new List<TextMeshProUGUI>[Columns];
         private static readonly List<TextMeshProUGUI> s_rowNames = new List<TextMeshProUGUI>();
         private static readonly List<TextMeshProUGUI> s_rowKills = new List<TextMeshProUGUI>();
         private static readonly List<TextMeshProUGUI> s_rowDeaths = new List<TextMeshProUGUI>();
@@ -126,7 +126,7 @@ namespace TALRONOR.Stats
             if (s_canvas != null) Object.Destroy(s_canvas);
             s_canvas = null;
             s_window = null;
-            for (var i = 0; i < 3; i++)
+            for (var i = 0; i < Columns; i++)
             {
                 s_columns[i] = null;
                 s_labels[i] = null;
@@ -248,8 +248,8 @@ namespace TALRONOR.Stats
             Place(s_columnsRoot, Pad, ContentTop, Width - 2f * Pad, ContentHeight);
 
             // Three equal columns.
-            var columnWidth = (Width - 2f * Pad) / 3f;
-            for (var c = 0; c < 3; c++)
+            var columnWidth = (Width - 2f * Pad) / Columns;
+            for (var c = 0; c < Columns; c++)
             {
                 var column = NewRect("column" + c, s_columnsRoot);
                 Place(column, c * columnWidth + 10f, 0f, columnWidth - 30f, ContentHeight);
@@ -494,21 +494,21 @@ namespace TALRONOR.Stats
             var used = new[] { 0, 0, 0 };
             // Every column has its own height, so one long section does not push
             // another off.
-            var taken = new float[3];
+            var taken = new float[Columns];
             foreach (var s in sections)
             {
                 // A section naming a column outside 0 - 2 is drawn in the nearest edge column
                 // instead of failing.
-                var c = Mathf.Clamp(s.Column, 0, 2);
+                var c = Mathf.Clamp(s.Column, 0, Columns - 1);
                 // The gap goes only between sections, never above the first one in a column.
                 if (taken[c] > 0f) taken[c] += SectionGap;
 
                 // Header only when its first row fits too.
-                if (taken[c] + 30f + RowHeight > ContentHeight) continue;
+                if (taken[c] + TitleRowHeight + RowHeight > ContentHeight) continue;
 
-                SetRow(c, used[c]++, taken[c], 30f, "<color=" + accent + ">" + s.Title + "</color>",
+                SetRow(c, used[c]++, taken[c], TitleRowHeight, "<color=" + accent + ">" + s.Title + "</color>",
                     string.Empty, 19f);
-                taken[c] += 30f;
+                taken[c] += TitleRowHeight;
 
                 foreach (var row in s.Rows)
                 {
@@ -520,7 +520,7 @@ namespace TALRONOR.Stats
             }
 
             // Hide the rows each column no longer uses.
-            for (var c = 0; c < 3; c++)
+            for (var c = 0; c < Columns; c++)
                 for (var l = used[c]; l < s_labels[c].Count; l++)
                 {
                     s_labels[c][l].gameObject.SetActive(false);
