@@ -182,11 +182,11 @@ namespace TALRONOR.Locks
         {
             if (!_started)
                 return;
-            var syntax = new List<string>();
+            var syntaxErrors = new List<string>();
             // When disabled, the rule list is empty, so the loop below unlocks and restores every
             // pinned entry.
-            List<LockRule> rules = Enabled.Value ? LockRule.ParseList(Rules.Value, syntax) : new List<LockRule>();
-            foreach (string e in syntax)
+            List<LockRule> rules = Enabled.Value ? LockRule.ParseList(Rules.Value, syntaxErrors) : new List<LockRule>();
+            foreach (string e in syntaxErrors)
                 WarnOnce("talronor.locks: " + e);
             var resolved = new Dictionary<ConfigEntryBase, LockRule>();
             foreach (LockRule rule in rules)
