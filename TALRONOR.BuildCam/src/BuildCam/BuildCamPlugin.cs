@@ -25,7 +25,7 @@ namespace TALRONOR.BuildCam
     [BepInDependency("_shudnal.ConditionalConfigSync")]
     public sealed class BuildCamPlugin : BaseUnityPlugin
     {
-        private const string PluginGuid = "talronor.buildcam";
+        internal const string PluginGuid = "talronor.buildcam";
         private const string PluginName = "TELDEBEX BuildCam";
         /// <summary>
         /// This is also the minimum required version, so a bump makes ConfigSync turn away peers

@@ -60,7 +60,7 @@ namespace TALRONOR.BuildCam
             if (cam == null) { denial = Denial.Error; return false; }
             // The lock is taken before the try so the catch below may release it; if it cannot be
             // taken, nothing was changed.
-            if (!CameraLock.TryAcquire("talronor.buildcam")) { denial = Denial.CameraBusy; return false; }
+            if (!CameraLock.TryAcquire(BuildCamPlugin.PluginGuid)) { denial = Denial.CameraBusy; return false; }
             try
             {
                 s_player = player;
@@ -95,7 +95,7 @@ namespace TALRONOR.BuildCam
                 BuildCamPlugin.Log.LogError("talronor.buildcam: error al activar la cámara: " + e);
                 Active = false;
                 s_player = null;
-                CameraLock.Release("talronor.buildcam");
+                CameraLock.Release(BuildCamPlugin.PluginGuid);
                 denial = Denial.Error;
                 return false;
             }
@@ -129,7 +129,7 @@ namespace TALRONOR.BuildCam
                 // restore.
                 s_savedValid = false;
                 s_body.Restore();
-                CameraLock.Release("talronor.buildcam");
+                CameraLock.Release(BuildCamPlugin.PluginGuid);
                 if (player != null)
                 {
                     player.m_onDamaged -= s_damageHandler;
@@ -163,7 +163,7 @@ namespace TALRONOR.BuildCam
             // behind.
             s_savedValid = false;
             s_body.Restore();
-            CameraLock.Release("talronor.buildcam");
+            CameraLock.Release(BuildCamPlugin.PluginGuid);
         }
 
         public static bool Owns(Player player)
