@@ -317,7 +317,7 @@ namespace TALRONOR.Carto.Net
                 // Commas inside names are replaced because the list is sent comma-joined.
                 names.Add(string.IsNullOrEmpty(n) ? "?" : n.Replace(",", " "));
             }
-            string text = string.Join(",", names.ToArray());
+            string text = string.Join(",", names);
             foreach (long peer in live)
             {
                 CartoNet.ToPeer(peer, CartoNet.Drawers, table, text);
