@@ -206,7 +206,7 @@ namespace TALRONOR.Guard
                             // target is null if RPC_PeerInfo is not declared on ZNet. The output
                             // then reports "(sin parches)".
                             Patches patchInfo = target != null ? Harmony.GetPatchInfo(target) : null;
-                            string owners = patchInfo == null ? "(sin parches)" : string.Join(", ", patchInfo.Owners.ToArray());
+                            string owners = patchInfo == null ? "(sin parches)" : string.Join(", ", patchInfo.Owners);
                             args.Context.AddString($"Dueños Harmony de RPC_PeerInfo: {owners}");
                             if (patchInfo != null)
                             {

@@ -182,7 +182,7 @@ namespace TALRONOR.Guard.Admission
             var reasons = new List<ReasonItem>();
             if (PatchUtil.IsDegraded)
             {
-                reasons.Add(new ReasonItem(ReasonCode.ServerMisconfig, "talronor.guard", "", "", "parches sin aplicar: " + string.Join(" | ", PatchUtil.FailedTargets.ToArray())));
+                reasons.Add(new ReasonItem(ReasonCode.ServerMisconfig, "talronor.guard", "", "", "parches sin aplicar: " + string.Join(" | ", PatchUtil.FailedTargets)));
                 return reasons;
             }
             if (GuardPlugin.SelfCheck.Value == SelfCheckMode.Strict && PolicyManager.SelfCheckFailed)

@@ -301,7 +301,7 @@ namespace TALRONOR.Guard.Admission
             // Writes fields in the order Parse reads them, so output reloads to the same entries.
             foreach (var r in Required)
                 sb.AppendLine(r.Guid + " = " + r.Version + " | " + r.Mode.ToString() + " | " +
-                              string.Join(",", r.Hashes.ToArray()) + " | " + r.Note);
+                              string.Join(",", r.Hashes) + " | " + r.Note);
             sb.AppendLine();
             sb.AppendLine("[clientOptional]");
             foreach (var p in ClientOptional) sb.AppendLine(p.Pattern + " = " + p.Note);

@@ -129,7 +129,7 @@ namespace TALRONOR.Guard.Admission
                     reasons.Add(new ReasonItem(ReasonCode.ServerMisconfig, required.Guid, required.Version, plugin.Version, "versión del servidor distinta"));
                 else if (hashMode == HashMode.Strict && required.Hashes.Count > 0
                          && !string.IsNullOrEmpty(plugin.Sha256) && !required.Hashes.Contains(plugin.Sha256))
-                    reasons.Add(new ReasonItem(ReasonCode.ServerMisconfig, required.Guid, string.Join(",", required.Hashes.ToArray()), plugin.Sha256, "hash del servidor distinto"));
+                    reasons.Add(new ReasonItem(ReasonCode.ServerMisconfig, required.Guid, string.Join(",", required.Hashes), plugin.Sha256, "hash del servidor distinto"));
             }
             return reasons;
         }
