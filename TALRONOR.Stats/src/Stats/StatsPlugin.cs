@@ -201,14 +201,14 @@ namespace TALRONOR.Stats
             string world = ZNet.instance != null ? ZNet.instance.GetWorldName() : "?";
             double onThisWorld = 0;
             double allWorlds = 0;
-            foreach (KeyValuePair<string, float> world2 in stats.m_knownWorlds)
+            foreach (KeyValuePair<string, float> knownWorld in stats.m_knownWorlds)
             {
-                allWorlds += world2.Value;
+                allWorlds += knownWorld.Value;
                 // Matched ordinally, so world names differing only in case count as different
                 // worlds.
-                if (string.Equals(world2.Key, world, StringComparison.Ordinal))
+                if (string.Equals(knownWorld.Key, world, StringComparison.Ordinal))
                 {
-                    onThisWorld = world2.Value;
+                    onThisWorld = knownWorld.Value;
                 }
             }
 
