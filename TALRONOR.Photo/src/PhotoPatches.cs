@@ -187,7 +187,7 @@ namespace TALRONOR.Photo
                 new Terminal.ConsoleCommand(
                     "talronor_photo",
                     "Estado y límites del modo foto (talronor.photo)",
-                    _ => _.Context.AddString(PhotoSession.Status()));
+                    args => args.Context.AddString(PhotoSession.Status()));
             }
         }
     }
