@@ -213,7 +213,7 @@ namespace TALRONOR.Stats.Deaths
             string dataKey = pvp ? NemesisBook.PlayersKey : NemesisBook.MobsKey;
             string data = player.m_customData.TryGetValue(dataKey, out string text) ? text : null;
             var board = NemesisBook.Parse(data);
-            NemesisBook.Increment(board, key, 200);
+            NemesisBook.Increment(board, key, NemesisBook.MaxEntries);
             // The whole board is read, changed and written back as one string on each death.
             player.m_customData[dataKey] = NemesisBook.Serialize(board);
         }

@@ -57,7 +57,7 @@ namespace TALRONOR.Stats.Deaths
                 Attacker = TextSanitizer.MobName(Attacker),
                 Level = Math.Max(0, Math.Min(MaxLevel, Level)),
                 Flags = Flags & AllFlags,
-                KillerName = TextSanitizer.FreeText(KillerName, 32),
+                KillerName = TextSanitizer.FreeText(KillerName, TextSanitizer.MaxNameLength),
                 TreeVariant = variant.StartsWith("Tree", StringComparison.Ordinal) ? variant : string.Empty
             };
         }

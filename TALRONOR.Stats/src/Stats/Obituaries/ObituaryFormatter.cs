@@ -71,7 +71,7 @@ namespace TALRONOR.Stats.Obituaries
         public static Dictionary<string, string> Values(DeathReport report, string victim)
         {
             DeathReport r = report ?? new DeathReport();
-            string killer = TextSanitizer.FreeText(r.KillerName, 32);
+            string killer = TextSanitizer.FreeText(r.KillerName, TextSanitizer.MaxNameLength);
             string mob = TextSanitizer.MobName(r.Attacker);
             // A pet's owner, or a player killer when no mob is named, stands in for {mob}.
             string byMob = (killer.Length > 0 && (r.Has(DeathFlags.Tamed) || (r.Has(DeathFlags.Player) && mob.Length == 0)))
@@ -80,7 +80,7 @@ namespace TALRONOR.Stats.Obituaries
             // Never empty, so a template never shows a blank where a mob name belongs.
             if (byMob.Length == 0) byMob = UnknownKiller;
 
-            string v = TextSanitizer.FreeText(victim, 32);
+            string v = TextSanitizer.FreeText(victim, TextSanitizer.MaxNameLength);
 
             return new Dictionary<string, string>(StringComparer.Ordinal)
             {

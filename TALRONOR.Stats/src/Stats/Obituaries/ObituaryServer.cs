@@ -346,7 +346,7 @@ namespace TALRONOR.Stats.Obituaries
                 }
             }
 
-            string clean = TextSanitizer.FreeText(raw, 32);
+            string clean = TextSanitizer.FreeText(raw, TextSanitizer.MaxNameLength);
             // Returns null only for refused senders; a known peer with no usable name becomes
             // "Vikingo anónimo".
             return clean.Length > 0 ? clean : ObituaryFormatter.UnknownVictim;
