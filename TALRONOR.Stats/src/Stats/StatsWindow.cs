@@ -491,7 +491,7 @@ namespace TALRONOR.Stats
         private static void RenderSections(List<Section> sections)
         {
             var accent = Accent();
-            var used = new[] { 0, 0, 0 };
+            var used = new int[Columns];
             // Every column has its own height, so one long section does not push
             // another off.
             var taken = new float[Columns];
